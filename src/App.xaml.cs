@@ -372,9 +372,6 @@ namespace IxtaVel
 
                 catch (Exception)
                 {
-                    _loadxmlCompleted = true;
-                    CheckAndLoadResourceDictionary();
-                    LoadThemes();
                 }
             };
         }

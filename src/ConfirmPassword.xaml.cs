@@ -107,13 +107,12 @@ namespace IxtaVel
             {
                 this.vsChangePwd.Errors.Clear();
                 ConfirmPwd = txtConfirmPwd.Password;
-                // Empty confirmation clears both boxes and adds the empty-entry message; the Count
+                // Empty confirmation clears its box and adds the empty-entry message; the Count
                 // check keeps a single message at a time.
                 if (string.IsNullOrEmpty(txtConfirmPwd.Password))
                 {
                     if (this.vsChangePwd.Errors.Count == 0)
                     {
-                        txtNewPwd.Password = string.Empty;
                         txtConfirmPwd.Password = string.Empty;
                         ValidationSummaryItem vsItem = new ValidationSummaryItem();
                         vsItem.Message = Common.ConfigManager.dMsgMaster["NNSL254"];
@@ -122,7 +121,6 @@ namespace IxtaVel
                 }
                 else if (txtNewPwd.Password != txtConfirmPwd.Password)
                 {
-                    txtNewPwd.Password = string.Empty;
                     txtConfirmPwd.Password = string.Empty;
 
                     if (this.vsChangePwd.Errors.Count == 0)

@@ -30,6 +30,9 @@ namespace IxtaVel
             objUserSettings.evtRequestSent += new UserSettings.RequestSent(objUserSettings_evtRequestSent);
             objUserSettings.evtValidateCipher += new UserSettings.ValidateCipher(objUserSettings_evtValidateCipher);
            objUserSettings.evtGetCipherType += new UserSettings.GetCipherType(objUserSettings_evtGetCipherType);
+            objUserSettings.evtResetPwd += new UserSettings.ResetPwd(objUserSettings_evtResetPwd);
+            objUserSettings.evtUnlockAcc += new UserSettings.UnlockAcc(objUserSettings_evtUnlockAcc);
+            objUserSettings.evtRegenCipher += new UserSettings.RegenCipher(objUserSettings_evtRegenCipher);
             objUserSettings.GetECipherType();
         }
 
@@ -48,9 +51,6 @@ namespace IxtaVel
                 
                 objUserSettings.ResetPasswordForUser();
             }
-                // A new handler is added on every callback, so a second submit in the same window
-                // runs the reset handler more than once.
-                objUserSettings.evtResetPwd += new UserSettings.ResetPwd(objUserSettings_evtResetPwd);
 
          }
         /// <summary>
@@ -73,7 +73,6 @@ namespace IxtaVel
                 lblResponseMsg.Content = objUserSettings.ResponseMsg;
                 if (rdbtnUnlockAcc != null && rdbtnUnlockAcc.IsChecked == true && objUserSettings.ResponseMsg == ConfigManager.dMsgMaster["11008"])
                 {
-                    objUserSettings.evtUnlockAcc += new UserSettings.UnlockAcc(objUserSettings_evtUnlockAcc);
                     objUserSettings.UnlockAccount();
                 }
             }
@@ -81,7 +80,6 @@ namespace IxtaVel
             {
                 if (r2faPwdRdBtn != null && r2faPwdRdBtn.IsChecked == true)
                 {
-                    objUserSettings.evtRegenCipher += new UserSettings.RegenCipher(objUserSettings_evtRegenCipher);
                     objUserSettings.ResetCipher();
                 }
             }
@@ -211,8 +209,8 @@ namespace IxtaVel
                 }
                 else if (txtUserId.Text.Trim().Length > 0)
                 {
-                    // More than 10 characters is rejected here. The regex below is unanchored, so
-                    // any string with one letter or digit passes it.
+                    // More than 10 characters is rejected here. The regex below is anchored, so
+                    // only letters and digits pass it.
                     if (txtUserId.Text.Trim().Length > 10)
                     {
                         vsi = new ValidationSummaryItem();
@@ -222,7 +220,7 @@ namespace IxtaVel
                     else
                     {
                         vsi = new ValidationSummaryItem();
-                        Regex reUserId = new Regex("([a-zA-Z0-9]+){1,10}");
+                        Regex reUserId = new Regex("^[a-zA-Z0-9]{1,10}$");
                         if (!reUserId.IsMatch(txtUserId.Text.Trim()))
                         {
                             vsi.Message = ConfigManager.dMsgMaster["NNSL5"];

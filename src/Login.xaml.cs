@@ -369,6 +369,7 @@ namespace IxtaVel
             {
                 if (objLogin.HasErrors)
                 {
+                    objLogin.evSendChangePwd2FARequestFirst -= new ClientLogin.SendChangePwd2FARequestFirst(objLogin_evSendChangePwd2FARequestFirst);
                     if (User.AuthCode == "10007")
                     {
                     }
@@ -620,6 +621,10 @@ namespace IxtaVel
 
                 #region remove proxy settings
                 objLogin.ProxyEnabled = false;
+                VisualStateManager.GoToState(this, "ProxyOff", true);
+                if (chkVKBoard.IsChecked.Value)
+                    VisualStateManager.GoToState(this, "KeypadOn", true);
+                SetProxyTabIndices(false);
                 objLogin.ActiveXFlag = false;
                 objLogin.ProxyIP = string.Empty;
                 objLogin.ProxyPort = string.Empty;

@@ -8,7 +8,7 @@ namespace IxtaVel
 	public partial class MemberIDControl : UserControl
 	{
 		/// <summary>
-		/// Code-behind only loads the XAML; the fields are filled from outside.
+		/// Code-behind only loads the XAML; the fields bind to the item set as its DataContext.
 		/// </summary>
 		public MemberIDControl()
 		{

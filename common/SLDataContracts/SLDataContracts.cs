@@ -1,13 +1,18 @@
 using System.Collections.Generic;
 using System.Runtime.Serialization;
+using IxtaVel.Common;
 
+// SLRequest and SLResponse live in namespace SLDataContracts; the data set types they carry
+// (SLDataSet, SLDataTable, SLDataRow) live in IxtaVel.Common, because FooterLinks names SLDataSet
+// and SLDataRow while importing IxtaVel.Common only. All five keep the XML namespace of
+// SLDataContracts, so the messages on the wire are the same whichever CLR namespace holds them.
 namespace SLDataContracts
 {
     /// <summary>
     /// One request to the LanteTorWCF service: a module, an operation code (ServiceOperations)
     /// and the operation's data.
     /// </summary>
-    [DataContract]
+    [DataContract(Namespace = DataNamespace.Value)]
     public class SLRequest
     {
         [DataMember]
@@ -21,7 +26,7 @@ namespace SLDataContracts
     /// <summary>
     /// The service's answer: a code (AuthCode for a login), a message, a status and the data.
     /// </summary>
-    [DataContract]
+    [DataContract(Namespace = DataNamespace.Value)]
     public class SLResponse
     {
         [DataMember]
@@ -33,11 +38,14 @@ namespace SLDataContracts
         [DataMember]
         public SLDataSet ResponseSLDataSet { get; set; }
     }
+}
 
+namespace IxtaVel.Common
+{
     /// <summary>
     /// Tables by name ("0", "1", ...).
     /// </summary>
-    [DataContract]
+    [DataContract(Namespace = DataNamespace.Value)]
     public class SLDataSet
     {
         public SLDataSet()
@@ -52,7 +60,7 @@ namespace SLDataContracts
     /// <summary>
     /// Rows by their index in the table.
     /// </summary>
-    [DataContract]
+    [DataContract(Namespace = DataNamespace.Value)]
     public class SLDataTable
     {
         public SLDataTable()
@@ -67,7 +75,7 @@ namespace SLDataContracts
     /// <summary>
     /// Field values by field name; a missing field reads as null.
     /// </summary>
-    [DataContract]
+    [DataContract(Namespace = DataNamespace.Value)]
     public class SLDataRow
     {
         public SLDataRow()
@@ -87,5 +95,16 @@ namespace SLDataContracts
             }
             set { Fields[field] = value == null ? null : value.ToString(); }
         }
+    }
+}
+
+namespace IxtaVel.Common
+{
+    /// <summary>
+    /// The XML namespace of every data contract of the service.
+    /// </summary>
+    internal static class DataNamespace
+    {
+        public const string Value = "http://schemas.datacontract.org/2004/07/SLDataContracts";
     }
 }

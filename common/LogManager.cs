@@ -1,0 +1,129 @@
+using System;
+using System.Globalization;
+using System.IO;
+using System.IO.IsolatedStorage;
+using System.Text;
+using System.Xml.Linq;
+
+namespace IxtaVel.Common
+{
+    /// <summary>
+    /// The client's error log: a text file in the application's isolated storage, named by the
+    /// log settings (InfoLog.xml, kept in isolated storage by InfoLogManager):
+    /// <code>&lt;InfoLog&gt;&lt;LogFile Name="ErrorLog.txt" Enabled="true"/&gt;&lt;/InfoLog&gt;</code>
+    /// Until the settings are read the log goes to ErrorLog.txt. Every entry also goes to the
+    /// standard error stream.
+    /// </summary>
+    public static class LogManager
+    {
+        const string DefaultLogFile = "ErrorLog.txt";
+        static readonly object sync = new object();
+
+        static string strLogFile = DefaultLogFile;
+        static bool bLogEnabled = true;
+
+        /// <summary>True once the log settings have been read.</summary>
+        public static bool bSuccess;
+
+        /// <summary>
+        /// Reads the log settings from isolated storage and sets bSuccess; without them (or
+        /// with a settings file that cannot be read) the defaults stay and bSuccess is false.
+        /// </summary>
+        public static void InitiateLogParams()
+        {
+            try
+            {
+                using (IsolatedStorageFile store = IsolatedStorageFile.GetUserStoreForApplication())
+                {
+                    if (!store.FileExists(InfoLogManager.FileName))
+                    {
+                        bSuccess = false;
+                        return;
+                    }
+
+                    XDocument doc;
+                    using (IsolatedStorageFileStream stream = store.OpenFile(InfoLogManager.FileName, FileMode.Open, FileAccess.Read))
+                        doc = XDocument.Load(stream);
+
+                    XElement logFile = doc.Root == null ? null : doc.Root.Element("LogFile");
+                    string name = logFile == null ? null : (string)logFile.Attribute("Name");
+                    string enabled = logFile == null ? null : (string)logFile.Attribute("Enabled");
+
+                    lock (sync)
+                    {
+                        strLogFile = string.IsNullOrWhiteSpace(name) ? DefaultLogFile : Path.GetFileName(name.Trim());
+                        bLogEnabled = enabled == null || !enabled.Trim().Equals("false", StringComparison.OrdinalIgnoreCase);
+                    }
+                    bSuccess = true;
+                }
+            }
+            catch (Exception ex)
+            {
+                bSuccess = false;
+                WriteErrorLog("LogManager.cs", "InitiateLogParams", ex);
+            }
+        }
+
+        /// <summary>
+        /// Appends one line: time, file, method and the exception (type and message). Never
+        /// throws.
+        /// </summary>
+        public static void WriteErrorLog(string strFileName, string strMethodName, Exception ex)
+        {
+            try
+            {
+                string line = string.Format(CultureInfo.InvariantCulture, "{0:yyyy-MM-dd HH:mm:ss} {1} {2}: {3}",
+                    DateTime.Now, strFileName, strMethodName, ex == null ? "(no exception)" : ex.GetType().FullName + ": " + ex.Message);
+                Console.Error.WriteLine("error log: " + line);
+
+                lock (sync)
+                {
+                    if (!bLogEnabled)
+                        return;
+                    using (IsolatedStorageFile store = IsolatedStorageFile.GetUserStoreForApplication())
+                    using (IsolatedStorageFileStream stream = store.OpenFile(strLogFile, FileMode.Append, FileAccess.Write))
+                    using (StreamWriter writer = new StreamWriter(stream, new UTF8Encoding(false)))
+                        writer.WriteLine(line);
+                }
+            }
+            catch (Exception)
+            {
+                // The log must never break its caller.
+            }
+        }
+    }
+
+    /// <summary>
+    /// The log settings file (InfoLog.xml) in isolated storage: whether it is there, and saving
+    /// the one the site serves.
+    /// </summary>
+    public class InfoLogManager
+    {
+        internal const string FileName = "InfoLog.xml";
+
+        /// <summary>Set by CheckFileExists (and by a save).</summary>
+        public bool bfileExists;
+
+        public void CheckFileExists()
+        {
+            try
+            {
+                using (IsolatedStorageFile store = IsolatedStorageFile.GetUserStoreForApplication())
+                    bfileExists = store.FileExists(FileName);
+            }
+            catch (Exception ex)
+            {
+                bfileExists = false;
+                LogManager.WriteErrorLog("InfoLogManager.cs", "CheckFileExists", ex);
+            }
+        }
+
+        public void SaveFileInIsoStorage(XDocument xDoc)
+        {
+            using (IsolatedStorageFile store = IsolatedStorageFile.GetUserStoreForApplication())
+            using (IsolatedStorageFileStream stream = store.OpenFile(FileName, FileMode.Create, FileAccess.Write))
+                xDoc.Save(stream);
+            bfileExists = true;
+        }
+    }
+}

@@ -1,0 +1,71 @@
+// Stand-in of the browser with the Silverlight plug-in: the program a user runs to start a xap
+// (`Host URL [--query "k=v&..."] [--oob]`) and drive it with typed commands on standard input.
+using System;
+
+namespace Host
+{
+    public static class Program
+    {
+        public static int Main(string[] args)
+        {
+            string url = null, query = null;
+            bool oob = false;
+            for (int i = 0; i < args.Length; i++)
+            {
+                if (args[i] == "--query" && i + 1 < args.Length)
+                    query = args[++i];
+                else if (args[i] == "--oob")
+                    oob = true;
+                else if (url == null && !args[i].StartsWith("--"))
+                    url = args[i];
+                else
+                    return Usage("unknown argument " + args[i]);
+            }
+            if (url == null)
+                return Usage(null);
+
+            HostSession session;
+            Console.WriteLine("loading " + url);
+            try
+            {
+                // Browser calls and screen changes are printed as they come, also during the start.
+                session = HostSession.Start(url, query, oob, Console.WriteLine, Console.WriteLine);
+            }
+            catch (Exception e)
+            {
+                Console.Error.WriteLine("error: cannot start " + url + ": " + e.Message);
+                return 1;
+            }
+            using (session)
+            {
+                // Out of browser, closing the main window ends the host as it ends the application.
+                session.Exited += () =>
+                {
+                    Console.WriteLine("exited");
+                    Environment.Exit(0);
+                };
+                Console.WriteLine(session.StartedIdle ? "ready" : "still busy after 30 s (type wait)");
+                while (!session.QuitRequested)
+                {
+                    Console.Write("> ");
+                    string line = Console.ReadLine();
+                    if (line == null)
+                        break;
+                    string output = session.Run(line);
+                    if (output.Length > 0)
+                        Console.WriteLine(output);
+                }
+            }
+            return 0;
+        }
+
+        static int Usage(string problem)
+        {
+            if (problem != null)
+                Console.Error.WriteLine(problem);
+            Console.Error.WriteLine("usage: Host URL-of-the-xap [--query \"k=v&...\"] [--oob]");
+            Console.Error.WriteLine("commands: dump | click NAME|\"TEXT\" | type NAME TEXT | key NAME|focused KEY | select NAME VALUE|#INDEX | wait | quit");
+            return 2;
+        }
+    }
+}
