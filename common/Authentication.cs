@@ -4,90 +4,50 @@ using SLDataContracts;
 
 namespace IxtaVel.Common
 {
-    /// <summary>
-    /// Second-level authentication: the user's second-factor settings and the check of a
-    /// one-time code, both asked of the service.
-    /// </summary>
+    /// <summary>Second-level authentication: the user's second-factor settings and the check of a one-time code.</summary>
     public class Authentication
     {
         public delegate void SetAuthenticationEvent(bool IsLoginLevel);
         public delegate void AuthenticationCompleteEvent(string strAuthMsg, bool bHideRegenerate);
 
-        /// <summary>Raised when the settings are in User, with the flag SetAuthenticationStatus got.</summary>
         public event SetAuthenticationEvent evtSetAuthentication;
 
-        /// <summary>Raised when a code was checked: the message is empty when it was right;
-        /// bHideRegenerate says no new code may be asked for.</summary>
+        /// <summary>Raised when a code was checked: the message is "" when it was right; bHideRegenerate: no new code may be asked for.</summary>
         public event AuthenticationCompleteEvent evtAuthenticationCompleteEvent;
 
-        /// <summary>
-        /// Reads User.UserId/GroupId's second-factor settings into User.AuthVendorId and
-        /// User.SSOEnabled, then raises evtSetAuthentication(bIsLoginLevel). If the settings
-        /// cannot be had, the second factor is asked for: SSOEnabled is cleared and the event
-        /// says true.
-        /// </summary>
+        /// <summary>Reads the user's second-factor settings into User; without them the event says true (ask for it).</summary>
         public void SetAuthenticationStatus(bool bIsLoginLevel)
         {
             SLDataSet request = ServiceManager.CreateRequestData("GroupId", User.GroupId, "UserId", User.UserId);
-            ServiceManager.Send(ServiceOperations.GetAuthSettings, request, delegate(SLResponse response, Exception error)
+            ServiceManager.Send(ServiceOperations.GetAuthSettings, request, "Authentication.cs", "SetAuthenticationStatus", delegate(SLResponse response)
             {
-                bool flag = bIsLoginLevel;
-                try
-                {
-                    if (error != null)
-                        throw error;
-                    if (!response.ResponseStatus)
-                        throw new InvalidOperationException("The second-factor settings were refused: " + response.ResponseMsg);
-
-                    SLDataRow row = ServiceManager.GetFirstRow(response.ResponseSLDataSet, "0");
-                    User.AuthVendorId = ServiceManager.GetField(row, "AuthVendorId") ?? "0";
-                    User.SSOEnabled = ServiceManager.IsFlagSet(ServiceManager.GetField(row, "SSOEnabled"));
-                }
-                catch (Exception ex)
-                {
-                    LogManager.WriteErrorLog("Authentication.cs", "SetAuthenticationStatus", ex);
+                if (!response.ResponseStatus)
+                    throw new InvalidOperationException("The second-factor settings were refused: " + response.ResponseMsg);
+                SLDataRow row = ServiceManager.GetFirstRow(response.ResponseSLDataSet, "0");
+                User.AuthVendorId = ServiceManager.GetField(row, "AuthVendorId") ?? "0";
+                User.SSOEnabled = ServiceManager.IsFlagSet(ServiceManager.GetField(row, "SSOEnabled"));
+            }, delegate(Exception error)
+            {
+                if (error != null)
                     User.SSOEnabled = false;
-                    flag = true;
-                }
-
-                if (evtSetAuthentication != null)
-                    evtSetAuthentication(flag);
+                evtSetAuthentication?.Invoke(bIsLoginLevel || error != null);
             });
         }
 
-        /// <summary>
-        /// Has the service check the one-time code of the user (isLogin: asked during a login;
-        /// the service does not need it) and raises evtAuthenticationCompleteEvent with its
-        /// message ("" when right). A refusal without a message, or a failed call, gives a
-        /// message of its own.
-        /// </summary>
+        /// <summary>Has the service check the user's one-time code (isLogin is not needed).</summary>
         public void AuthenticateUser(string strOTP, bool isLogin, string strUserId, string strGroupId, bool isChangePwdMandatory)
         {
-            SLDataSet request = ServiceManager.CreateRequestData(
-                "GroupId", strGroupId,
-                "UserId", strUserId,
-                "OTP", strOTP,
-                "IsChangePwdMandatory", ServiceManager.ToFlag(isChangePwdMandatory));
-            ServiceManager.Send(ServiceOperations.AuthenticateUser, request, delegate(SLResponse response, Exception error)
+            SLDataSet request = ServiceManager.CreateRequestData("GroupId", strGroupId, "UserId", strUserId, "OTP", strOTP,
+                "IsChangePwdMandatory", isChangePwdMandatory ? "1" : "0");
+            string message = "The code could not be checked: the service did not answer. Please try again.";
+            bool hideRegenerate = false;
+            ServiceManager.Send(ServiceOperations.AuthenticateUser, request, "Authentication.cs", "AuthenticateUser", delegate(SLResponse response)
             {
-                string message;
-                bool hideRegenerate = false;
-                if (error != null)
-                {
-                    LogManager.WriteErrorLog("Authentication.cs", "AuthenticateUser", error);
-                    message = "The code could not be checked: the service did not answer. Please try again.";
-                }
-                else
-                {
-                    message = response.ResponseMsg ?? string.Empty;
-                    if (!response.ResponseStatus && message.Length == 0)
-                        message = "The code was not accepted.";
-                    hideRegenerate = ServiceManager.IsFlagSet(ServiceManager.GetField(ServiceManager.GetFirstRow(response.ResponseSLDataSet, "0"), "HideRegenerate"));
-                }
-
-                if (evtAuthenticationCompleteEvent != null)
-                    evtAuthenticationCompleteEvent(message, hideRegenerate);
-            });
+                message = response.ResponseMsg ?? string.Empty;
+                if (!response.ResponseStatus && message.Length == 0)
+                    message = "The code was not accepted.";
+                hideRegenerate = ServiceManager.IsFlagSet(ServiceManager.GetField(ServiceManager.GetFirstRow(response.ResponseSLDataSet, "0"), "HideRegenerate"));
+            }, error => evtAuthenticationCompleteEvent?.Invoke(message, hideRegenerate));
         }
     }
 }

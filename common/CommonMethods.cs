@@ -5,38 +5,21 @@ using System.Windows.Controls;
 
 namespace IxtaVel.Common
 {
-    /// <summary>
-    /// Small helpers shared by the forms: the query string's base64 values, the site's base
-    /// address, and looking up a named child of a panel.
-    /// </summary>
+    /// <summary>Small helpers of the forms.</summary>
     public static class CommonMethods
     {
-        /// <summary>
-        /// Decodes a base64 value of the page's query string (e.g. uId, tkn) to its UTF-8 text.
-        /// A '+' that URL decoding turned into a space, the URL-safe alphabet ('-', '_') and
-        /// missing padding are accepted. A null value gives an empty string; a value that is not
-        /// base64 throws FormatException.
-        /// </summary>
+        /// <summary>A base64 query string value as text; '+' turned into ' ', the URL-safe alphabet and no padding are accepted.</summary>
         public static string DecodeToBase64(string strEncoded)
         {
             if (strEncoded == null)
                 return string.Empty;
-
             string value = strEncoded.Trim().Replace(' ', '+').Replace('-', '+').Replace('_', '/');
-            if (value.Length % 4 != 0)
-                value = value.PadRight(value.Length + 4 - value.Length % 4, '=');
-
-            return Encoding.UTF8.GetString(Convert.FromBase64String(value));
+            return Encoding.UTF8.GetString(Convert.FromBase64String(value.PadRight((value.Length + 3) / 4 * 4, '=')));
         }
 
-        /// <summary>
-        /// The first child of the collection whose Name is the given one, or null.
-        /// </summary>
+        /// <summary>The first child of the collection with the given Name, or null.</summary>
         public static FrameworkElement GetElementByName(this UIElementCollection children, string name)
         {
-            if (children == null)
-                return null;
-
             foreach (UIElement child in children)
             {
                 FrameworkElement element = child as FrameworkElement;
@@ -46,18 +29,12 @@ namespace IxtaVel.Common
             return null;
         }
 
-        /// <summary>
-        /// The site's base address: the xap's address cut before "/ClientBin" (for example
-        /// "http://srv/app/ClientBin/LoginScreen.xap" gives "http://srv/app"). Without a
-        /// "/ClientBin" segment the xap's folder is taken.
-        /// </summary>
+        /// <summary>The site's base address: the xap's address cut before "/ClientBin", else its folder.</summary>
         internal static string GetBaseUri()
         {
             string uri = Application.Current.Host.Source.AbsoluteUri;
             int index = uri.IndexOf("/ClientBin");
-            if (index < 0)
-                index = uri.LastIndexOf('/');
-            return uri.Substring(0, index);
+            return uri.Substring(0, index < 0 ? uri.LastIndexOf('/') : index);
         }
     }
 }

@@ -8,11 +8,7 @@ using SLDataContracts;
 
 namespace IxtaVel.Common
 {
-    /// <summary>
-    /// The application parameters (the site's appSettings) and the message master, loaded from
-    /// the service once at start. Every parameter field holds the value of the key of its name;
-    /// a key the service does not send leaves the field's default ("" or 0).
-    /// </summary>
+    /// <summary>The application parameters (each field takes the key of its name) and the message master.</summary>
     public static class ConfigManager
     {
         public delegate void LoadAppParamsHandler(bool bLoaded);
@@ -51,85 +47,47 @@ namespace IxtaVel.Common
         /// <summary>Message texts by code.</summary>
         public static Dictionary<string, string> dMsgMaster = new Dictionary<string, string>();
 
-        /// <summary>
-        /// Asks the service for the parameters (Tables["0"] rows Key/Value) and the message
-        /// master (Tables["1"] rows Code/Text), fills the fields and raises evLoadAppParams;
-        /// a failed call, a refusal or a parameter that does not fit its field raises it with
-        /// false.
-        /// </summary>
+        /// <summary>Loads both from the service; a failed call, a refusal or a value that does not fit gives false.</summary>
         public static void LoadAppParams()
         {
-            ServiceManager.Send(ServiceOperations.GetAppParams, new SLDataSet(), delegate(SLResponse response, Exception error)
+            ServiceManager.Send(ServiceOperations.GetAppParams, new SLDataSet(), "ConfigManager.cs", "LoadAppParams", delegate(SLResponse response)
             {
-                bool loaded = false;
-                try
-                {
-                    if (error != null)
-                        throw error;
-                    if (!response.ResponseStatus)
-                        throw new InvalidOperationException("The application parameters were refused: " + response.ResponseMsg);
+                if (!response.ResponseStatus)
+                    throw new InvalidOperationException("The application parameters were refused: " + response.ResponseMsg);
+                foreach (SLDataRow row in ServiceManager.GetRows(response.ResponseSLDataSet, "0"))
+                    SetParameter(ServiceManager.GetField(row, "Key"), ServiceManager.GetField(row, "Value"));
 
-                    foreach (SLDataRow row in ServiceManager.GetRows(response.ResponseSLDataSet, "0"))
-                        SetParameter(ServiceManager.GetField(row, "Key"), ServiceManager.GetField(row, "Value"));
-
-                    Dictionary<string, string> messages = new Dictionary<string, string>();
-                    foreach (SLDataRow row in ServiceManager.GetRows(response.ResponseSLDataSet, "1"))
-                    {
-                        string code = ServiceManager.GetField(row, "Code");
-                        if (!string.IsNullOrEmpty(code))
-                            messages[code] = ServiceManager.GetField(row, "Text") ?? string.Empty;
-                    }
-                    dMsgMaster = messages;
-                    loaded = true;
-                }
-                catch (Exception ex)
-                {
-                    LogManager.WriteErrorLog("ConfigManager.cs", "LoadAppParams", ex);
-                }
-
-                if (evLoadAppParams != null)
-                    evLoadAppParams(loaded);
-            });
+                Dictionary<string, string> messages = new Dictionary<string, string>();
+                foreach (SLDataRow row in ServiceManager.GetRows(response.ResponseSLDataSet, "1"))
+                    messages[ServiceManager.GetField(row, "Code")] = ServiceManager.GetField(row, "Text") ?? string.Empty;
+                dMsgMaster = messages;
+            }, error => evLoadAppParams?.Invoke(error == null));
         }
 
-        /// <summary>
-        /// The message of a code, or the fallback text when the message master lacks it;
-        /// arguments fill its {0}, {1}... places.
-        /// </summary>
+        /// <summary>The message of a code, or the fallback, formatted with args.</summary>
         internal static string GetMessage(string code, string fallback, params object[] args)
         {
             string text;
-            if (code == null || dMsgMaster == null || !dMsgMaster.TryGetValue(code, out text) || string.IsNullOrEmpty(text))
+            if (!dMsgMaster.TryGetValue(code, out text) || string.IsNullOrEmpty(text))
                 text = fallback;
-            if (args != null && args.Length > 0)
+            try
             {
-                try
-                {
-                    text = string.Format(CultureInfo.InvariantCulture, text, args);
-                }
-                catch (FormatException)
-                {
-                }
+                return args.Length == 0 ? text : string.Format(CultureInfo.InvariantCulture, text, args);
             }
-            return text;
+            catch (FormatException)
+            {
+                return text;
+            }
         }
 
-        /// <summary>
-        /// Sets the public string or int field named by the key (case ignored); other keys are
-        /// the service's own and are skipped.
-        /// </summary>
+        /// <summary>Sets the string or int field named by the key (case ignored); other keys are the service's own.</summary>
         static void SetParameter(string key, string value)
         {
-            if (string.IsNullOrEmpty(key))
-                return;
             FieldInfo field = typeof(ConfigManager).GetField(key.Trim(), BindingFlags.Public | BindingFlags.Static | BindingFlags.IgnoreCase);
-            if (field == null)
-                return;
-
-            value = value == null ? string.Empty : value.Trim();
-            if (field.FieldType == typeof(string))
+            value = (value ?? string.Empty).Trim();
+            if (field != null && field.FieldType == typeof(string))
                 field.SetValue(null, value);
-            else if (field.FieldType == typeof(int))
+            else if (field != null && field.FieldType == typeof(int))
                 field.SetValue(null, value.Length == 0 ? 0 : int.Parse(value, NumberStyles.Integer, CultureInfo.InvariantCulture));
         }
     }

@@ -7,108 +7,77 @@ using System.Text;
 
 namespace IxtaVel.Common
 {
-    /// <summary>
-    /// Small values kept in files of the application's isolated storage. A string is stored as
-    /// it is; a list of strings one entry a line. Retrieve gives the file's text as T (a string,
-    /// or a list of its lines), or null when there is no such file.
-    /// </summary>
+    /// <summary>Small values in isolated storage files: a string as it is, a list one entry a line; none gives null.</summary>
     public static class ISManager<T>
     {
         static readonly Encoding encoding = new UTF8Encoding(false);
 
         public static T Retrieve(string strFileName)
         {
-            try
+            T value = default(T);
+            Use("Retrieve", strFileName, delegate(IsolatedStorageFile store)
             {
-                using (IsolatedStorageFile store = IsolatedStorageFile.GetUserStoreForApplication())
-                {
-                    if (!store.FileExists(strFileName))
-                        return default(T);
-                    using (IsolatedStorageFileStream stream = store.OpenFile(strFileName, FileMode.Open, FileAccess.Read))
-                    using (StreamReader reader = new StreamReader(stream, encoding))
-                        return FromText(reader.ReadToEnd());
-                }
-            }
-            catch (Exception ex)
-            {
-                LogManager.WriteErrorLog("ISManager.cs", "Retrieve " + strFileName, ex);
-                return default(T);
-            }
+                if (store.FileExists(strFileName))
+                    using (StreamReader reader = new StreamReader(store.OpenFile(strFileName, FileMode.Open, FileAccess.Read), encoding))
+                        value = FromText(reader.ReadToEnd());
+            });
+            return value;
         }
 
-        /// <summary>
-        /// The same as Retrieve; used for files stored from a list.
-        /// </summary>
         public static T RetrieveScripList(string strFileName)
         {
             return Retrieve(strFileName);
         }
 
-        /// <summary>
-        /// Writes the value, replacing the file: a list of strings one entry a line (null
-        /// entries as empty lines), anything else as its text.
-        /// </summary>
+        /// <summary>Writes the value, replacing the file: a list of strings one entry a line, anything else as its text.</summary>
         public static void Store(string strFileName, object value)
         {
-            try
+            Use("Store", strFileName, delegate(IsolatedStorageFile store)
             {
-                using (IsolatedStorageFile store = IsolatedStorageFile.GetUserStoreForApplication())
-                using (IsolatedStorageFileStream stream = store.OpenFile(strFileName, FileMode.Create, FileAccess.Write))
-                using (StreamWriter writer = new StreamWriter(stream, encoding))
+                using (StreamWriter writer = new StreamWriter(store.OpenFile(strFileName, FileMode.Create, FileAccess.Write), encoding))
                 {
                     IEnumerable<string> lines = value as IEnumerable<string>;
-                    if (value is string || lines == null)
+                    if (lines == null)
                         writer.Write(Convert.ToString(value, CultureInfo.InvariantCulture));
                     else
-                    {
                         foreach (string line in lines)
-                        {
-                            writer.Write(line ?? string.Empty);
-                            writer.Write('\n');
-                        }
-                    }
+                            writer.Write((line ?? string.Empty) + "\n");
                 }
-            }
-            catch (Exception ex)
-            {
-                LogManager.WriteErrorLog("ISManager.cs", "Store " + strFileName, ex);
-            }
+            });
         }
 
         public static void Remove(string strFileName)
         {
+            Use("Remove", strFileName, delegate(IsolatedStorageFile store)
+            {
+                if (store.FileExists(strFileName))
+                    store.DeleteFile(strFileName);
+            });
+        }
+
+        /// <summary>Runs an action on the store; a failure is logged.</summary>
+        static void Use(string method, string strFileName, Action<IsolatedStorageFile> action)
+        {
             try
             {
                 using (IsolatedStorageFile store = IsolatedStorageFile.GetUserStoreForApplication())
-                {
-                    if (store.FileExists(strFileName))
-                        store.DeleteFile(strFileName);
-                }
+                    action(store);
             }
             catch (Exception ex)
             {
-                LogManager.WriteErrorLog("ISManager.cs", "Remove " + strFileName, ex);
+                LogManager.WriteErrorLog("ISManager.cs", method + " " + strFileName, ex);
             }
         }
 
         static T FromText(string text)
         {
-            if (typeof(T) == typeof(string) || typeof(T) == typeof(object))
+            if (typeof(T) == typeof(string))
                 return (T)(object)text;
-
-            if (typeof(T).IsAssignableFrom(typeof(List<string>)))
-            {
-                List<string> lines = new List<string>();
-                using (StringReader reader = new StringReader(text))
-                {
-                    string line;
-                    while ((line = reader.ReadLine()) != null)
-                        lines.Add(line);
-                }
-                return (T)(object)lines;
-            }
-
-            return (T)Convert.ChangeType(text, typeof(T), CultureInfo.InvariantCulture);
+            List<string> lines = new List<string>();
+            using (StringReader reader = new StringReader(text))
+                for (string line = reader.ReadLine(); line != null; line = reader.ReadLine())
+                    lines.Add(line);
+            return (T)(object)lines;
         }
     }
 }

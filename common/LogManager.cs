@@ -7,13 +7,7 @@ using System.Xml.Linq;
 
 namespace IxtaVel.Common
 {
-    /// <summary>
-    /// The client's error log: a text file in the application's isolated storage, named by the
-    /// log settings (InfoLog.xml, kept in isolated storage by InfoLogManager):
-    /// <code>&lt;InfoLog&gt;&lt;LogFile Name="ErrorLog.txt" Enabled="true"/&gt;&lt;/InfoLog&gt;</code>
-    /// Until the settings are read the log goes to ErrorLog.txt. Every entry also goes to the
-    /// standard error stream.
-    /// </summary>
+    /// <summary>The error log: an isolated storage file named by InfoLog.xml's LogFile Name/Enabled, and standard error.</summary>
     public static class LogManager
     {
         const string DefaultLogFile = "ErrorLog.txt";
@@ -25,49 +19,36 @@ namespace IxtaVel.Common
         /// <summary>True once the log settings have been read.</summary>
         public static bool bSuccess;
 
-        /// <summary>
-        /// Reads the log settings from isolated storage and sets bSuccess; without them (or
-        /// with a settings file that cannot be read) the defaults stay and bSuccess is false.
-        /// </summary>
+        /// <summary>Reads the log settings from isolated storage; without them the defaults stay and bSuccess is false.</summary>
         public static void InitiateLogParams()
         {
+            bSuccess = false;
             try
             {
+                XElement logFile;
                 using (IsolatedStorageFile store = IsolatedStorageFile.GetUserStoreForApplication())
                 {
                     if (!store.FileExists(InfoLogManager.FileName))
-                    {
-                        bSuccess = false;
                         return;
-                    }
-
-                    XDocument doc;
                     using (IsolatedStorageFileStream stream = store.OpenFile(InfoLogManager.FileName, FileMode.Open, FileAccess.Read))
-                        doc = XDocument.Load(stream);
-
-                    XElement logFile = doc.Root == null ? null : doc.Root.Element("LogFile");
-                    string name = logFile == null ? null : (string)logFile.Attribute("Name");
-                    string enabled = logFile == null ? null : (string)logFile.Attribute("Enabled");
-
-                    lock (sync)
-                    {
-                        strLogFile = string.IsNullOrWhiteSpace(name) ? DefaultLogFile : Path.GetFileName(name.Trim());
-                        bLogEnabled = enabled == null || !enabled.Trim().Equals("false", StringComparison.OrdinalIgnoreCase);
-                    }
-                    bSuccess = true;
+                        logFile = XDocument.Load(stream).Root.Element("LogFile");
                 }
+                string name = (string)logFile?.Attribute("Name");
+                string enabled = (string)logFile?.Attribute("Enabled");
+                lock (sync)
+                {
+                    strLogFile = string.IsNullOrWhiteSpace(name) ? DefaultLogFile : Path.GetFileName(name.Trim());
+                    bLogEnabled = enabled == null || !enabled.Trim().Equals("false", StringComparison.OrdinalIgnoreCase);
+                }
+                bSuccess = true;
             }
             catch (Exception ex)
             {
-                bSuccess = false;
                 WriteErrorLog("LogManager.cs", "InitiateLogParams", ex);
             }
         }
 
-        /// <summary>
-        /// Appends one line: time, file, method and the exception (type and message). Never
-        /// throws.
-        /// </summary>
+        /// <summary>Appends one line: time, file, method and the exception's type and message. Never throws.</summary>
         public static void WriteErrorLog(string strFileName, string strMethodName, Exception ex)
         {
             try
@@ -75,14 +56,12 @@ namespace IxtaVel.Common
                 string line = string.Format(CultureInfo.InvariantCulture, "{0:yyyy-MM-dd HH:mm:ss} {1} {2}: {3}",
                     DateTime.Now, strFileName, strMethodName, ex == null ? "(no exception)" : ex.GetType().FullName + ": " + ex.Message);
                 Console.Error.WriteLine("error log: " + line);
-
                 lock (sync)
                 {
                     if (!bLogEnabled)
                         return;
                     using (IsolatedStorageFile store = IsolatedStorageFile.GetUserStoreForApplication())
-                    using (IsolatedStorageFileStream stream = store.OpenFile(strLogFile, FileMode.Append, FileAccess.Write))
-                    using (StreamWriter writer = new StreamWriter(stream, new UTF8Encoding(false)))
+                    using (StreamWriter writer = new StreamWriter(store.OpenFile(strLogFile, FileMode.Append, FileAccess.Write), new UTF8Encoding(false)))
                         writer.WriteLine(line);
                 }
             }
@@ -93,10 +72,7 @@ namespace IxtaVel.Common
         }
     }
 
-    /// <summary>
-    /// The log settings file (InfoLog.xml) in isolated storage: whether it is there, and saving
-    /// the one the site serves.
-    /// </summary>
+    /// <summary>The log settings file (InfoLog.xml) in isolated storage.</summary>
     public class InfoLogManager
     {
         internal const string FileName = "InfoLog.xml";

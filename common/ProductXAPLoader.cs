@@ -10,19 +10,12 @@ using System.Xml.Linq;
 
 namespace IxtaVel.Common
 {
-    /// <summary>
-    /// Loads the trading application, BASE/ClientBin/IxtaVel.xap: every AssemblyPart of its
-    /// AppManifest.xaml, remembering the entry assembly, whose forms LoadControl creates.
-    /// </summary>
+    /// <summary>Loads the trading application, BASE/ClientBin/IxtaVel.xap, and creates its forms.</summary>
     public static class ProductXAPLoader
     {
         public delegate void DownloadCompled();
 
-        /// <summary>
-        /// Raised on the UI thread once the xap's assemblies are loaded; each load raises it for
-        /// the handlers attached until then, which are then let go. A failed load is logged and
-        /// raises nothing.
-        /// </summary>
+        /// <summary>Raised once per load for the handlers attached until then, which are then let go.</summary>
         public static event DownloadCompled evtCompleteHandler;
 
         const string XapName = "IxtaVel.xap";
@@ -53,28 +46,21 @@ namespace IxtaVel.Common
                     result.CopyTo(xap);
                 xap.Position = 0;
 
-                StreamResourceInfo package = new StreamResourceInfo(xap, null);
                 XElement deployment;
-                using (Stream manifest = Application.GetResourceStream(package, new Uri("AppManifest.xaml", UriKind.Relative)).Stream)
+                using (Stream manifest = Application.GetResourceStream(new StreamResourceInfo(xap, null), new Uri("AppManifest.xaml", UriKind.Relative)).Stream)
                     deployment = XDocument.Load(manifest).Root;
 
                 string entryName = (string)deployment.Attribute("EntryPointAssembly");
                 Assembly entry = null;
                 foreach (XElement part in deployment.Descendants().Where(element => element.Name.LocalName == "AssemblyPart"))
                 {
-                    string source = (string)part.Attribute("Source");
-                    if (string.IsNullOrEmpty(source))
-                        continue;
                     xap.Position = 0;
-                    Stream dll = Application.GetResourceStream(new StreamResourceInfo(xap, "application/binary"), new Uri(source, UriKind.Relative)).Stream;
+                    Stream dll = Application.GetResourceStream(new StreamResourceInfo(xap, "application/binary"), new Uri((string)part.Attribute("Source"), UriKind.Relative)).Stream;
                     Assembly assembly = new AssemblyPart().Load(dll);
                     if (assembly != null && (entry == null || assembly.GetName().Name == entryName))
                         entry = assembly;
                 }
-
-                if (entry == null)
-                    throw new InvalidOperationException(XapName + " holds no assembly.");
-                entryAssembly = entry;
+                entryAssembly = entry ?? throw new InvalidOperationException(XapName + " holds no assembly.");
             }
             catch (Exception ex)
             {
@@ -84,19 +70,13 @@ namespace IxtaVel.Common
 
             DownloadCompled handlers = evtCompleteHandler;
             evtCompleteHandler = null;
-            if (handlers != null)
-                handlers();
+            handlers?.Invoke();
         }
 
-        /// <summary>
-        /// A new form strApplicationName.strFormName of the loaded application (strXapIndex: the
-        /// loaded xap, there is one); null before the xap is loaded.
-        /// </summary>
+        /// <summary>A new form of the loaded application (there is one xap); null before it is loaded.</summary>
         public static UserControl LoadControl(string strXapIndex, string strApplicationName, string strFormName)
         {
-            if (entryAssembly == null)
-                return null;
-            return entryAssembly.CreateInstance(strApplicationName + "." + strFormName) as UserControl;
+            return entryAssembly?.CreateInstance(strApplicationName + "." + strFormName) as UserControl;
         }
     }
 }

@@ -3,16 +3,11 @@ using System.Collections.Generic;
 
 namespace IxtaVel.Common
 {
-    /// <summary>
-    /// The signed-in user and the session's shared details: what the login answer returned
-    /// (codes, tokens, second-factor settings) and what the introduction file described.
-    /// </summary>
+    /// <summary>The signed-in user and the session's shared details (the login answer's, the introduction file's).</summary>
     public static class User
     {
-        /// <summary>The login answer's code (10000 accepted, 10006 password changed, 10007
-        /// password expired, 10008 logged in elsewhere, ...).</summary>
+        /// <summary>The login answer's code (10000 accepted, 10006 password changed, 10007 expired, 10008 logged in elsewhere...).</summary>
         public static string AuthCode { get; set; }
-        /// <summary>The login answer's message.</summary>
         public static string AuthMsg { get; set; }
 
         /// <summary>Null until a login answer names the user.</summary>
@@ -23,7 +18,7 @@ namespace IxtaVel.Common
         public static string ManagerIP { get; set; }
         public static string OCToken { get; set; }
 
-        /// <summary>Second-factor settings: enabled for the user, and its vendor ("0" none).</summary>
+        /// <summary>Second factor: enabled for the user, and its vendor ("0" none).</summary>
         public static bool SSOEnabled { get; set; }
         public static string AuthVendorId { get; set; }
         public static string CipherRespMsg { get; set; }
@@ -46,24 +41,14 @@ namespace IxtaVel.Common
         public static List<ClientLinksDetails> ClientSSLCertificate { get; set; }
     }
 
-    /// <summary>
-    /// The header texts of the client logo and their widest width.
-    /// </summary>
+    /// <summary>The client logo's header texts and their widest width.</summary>
     public class HeaderData
     {
-        public HeaderData()
-        {
-            HeaderText = new List<IntroductionTextBoxObject>();
-        }
-
-        public List<IntroductionTextBoxObject> HeaderText { get; set; }
+        public List<IntroductionTextBoxObject> HeaderText { get; set; } = new List<IntroductionTextBoxObject>();
         public double Width { get; set; }
     }
 
-    /// <summary>
-    /// One formatted text of the introduction, header or contact area; values as written in the
-    /// introduction file (colour, font, size, margin, ... as text).
-    /// </summary>
+    /// <summary>A text of the introduction, header or contact area, with its format as written in the file.</summary>
     public class IntroductionTextBoxObject
     {
         public string Text { get; set; }
@@ -78,21 +63,15 @@ namespace IxtaVel.Common
         public string LineHeight { get; set; }
     }
 
-    /// <summary>
-    /// The broker's membership of one exchange.
-    /// </summary>
+    /// <summary>The broker's membership of one exchange.</summary>
     public class MembershipDetails
     {
         public string ExchangeName { get; set; }
         public string MemberId { get; set; }
-        /// <summary>The registration number, shown after the SName caption.</summary>
         public string SId { get; set; }
-        /// <summary>The registration caption, e.g. "SEBI Reg: ".</summary>
         public string SName { get; set; }
 
-        /// <summary>
-        /// One line for a plain {Binding}: "NSE Member ID: 12345  SEBI Reg: INB123".
-        /// </summary>
+        /// <summary>One line for a plain {Binding}: "NSE Member ID: 12345  SEBI Reg: INB123".</summary>
         public override string ToString()
         {
             string text = (ExchangeName + " Member ID: " + MemberId).Trim();
@@ -102,30 +81,19 @@ namespace IxtaVel.Common
         }
     }
 
-    /// <summary>
-    /// The logout screen's labels and contact details, read from the introduction file.
-    /// </summary>
+    /// <summary>The logout screen's labels and contact details, read from the introduction file.</summary>
     public static class LogoutTextBoxObject
     {
-        static LogoutTextBoxObject()
-        {
-            ContactNumber = new List<IntroductionTextBoxObject>();
-            FeedbackEmail = new List<ContactHyperlinkObject>();
-            Website = new List<ContactHyperlinkObject>();
-        }
-
         public static string LogOutLabel1 { get; set; }
         public static string LogOutLabel2 { get; set; }
         public static string LogOutLabel3 { get; set; }
         public static string LogOutLabel4 { get; set; }
-        public static List<IntroductionTextBoxObject> ContactNumber { get; set; }
-        public static List<ContactHyperlinkObject> FeedbackEmail { get; set; }
-        public static List<ContactHyperlinkObject> Website { get; set; }
+        public static List<IntroductionTextBoxObject> ContactNumber { get; set; } = new List<IntroductionTextBoxObject>();
+        public static List<ContactHyperlinkObject> FeedbackEmail { get; set; } = new List<ContactHyperlinkObject>();
+        public static List<ContactHyperlinkObject> Website { get; set; } = new List<ContactHyperlinkObject>();
     }
 
-    /// <summary>
-    /// A contact link (e-mail or web site) with its layout values as text.
-    /// </summary>
+    /// <summary>A contact link (e-mail or web site) with its layout values as text.</summary>
     public class ContactHyperlinkObject
     {
         public string Tag { get; set; }
@@ -137,9 +105,7 @@ namespace IxtaVel.Common
         public string HorizontalAlignment { get; set; }
     }
 
-    /// <summary>
-    /// An exchange's normal session times (a market-timings grid row).
-    /// </summary>
+    /// <summary>An exchange's normal session times (a market-timings grid row).</summary>
     public class MktTimingsNormal
     {
         public string Exchange { get; set; }
@@ -147,9 +113,7 @@ namespace IxtaVel.Common
         public string NormalClose { get; set; }
     }
 
-    /// <summary>
-    /// An exchange's after-market-order times (a market-timings grid row).
-    /// </summary>
+    /// <summary>An exchange's after-market-order times (a market-timings grid row).</summary>
     public class MktTimingsAMO
     {
         public string Exchange { get; set; }
@@ -157,9 +121,7 @@ namespace IxtaVel.Common
         public string AMOClose { get; set; }
     }
 
-    /// <summary>
-    /// A client link, help entry or certificate: its text, target and optional image.
-    /// </summary>
+    /// <summary>A client link, help entry or certificate: its text, target and optional image.</summary>
     public class ClientLinksDetails
     {
         public string DisplayText { get; set; }

@@ -3,17 +3,15 @@ using System.Collections;
 using System.Collections.Generic;
 using System.ComponentModel;
 using System.Globalization;
+using System.Linq;
+using System.Runtime.CompilerServices;
 using IxtaVel.Common.LanteTorWCF;
 using SLDataContracts;
 
 namespace IxtaVel.Common
 {
-    /// <summary>
-    /// The forgot-password form's view model: the user's details and the service's forgot-password
-    /// operations. Each operation puts the answer in ResponseMsg/ResponseStatus and raises its
-    /// event; a failed call gives a message of its own and a false status.
-    /// </summary>
-    public class UserSettings : INotifyPropertyChanged
+    /// <summary>The forgot-password form's view model: each operation sets ResponseMsg/ResponseStatus and raises its event.</summary>
+    public class UserSettings : ViewModelBase
     {
         public delegate void SecretQuestionsLoaded();
         public delegate void RequestSent();
@@ -30,80 +28,24 @@ namespace IxtaVel.Common
         public event ResetPwd evtResetPwd;
         public event UnlockAcc evtUnlockAcc;
         public event RegenCipher evtRegenCipher;
-        public event PropertyChangedEventHandler PropertyChanged;
 
-        const string ServiceFailed = "The request could not be sent: the service did not answer. Please try again.";
-
-        string groupId = string.Empty;
-        string userId = string.Empty;
-        string emailId = string.Empty;
-        string secretAnswer = string.Empty;
-        string secretQuestionCode = string.Empty;
-        int sendMode;
-        string responseMsg = string.Empty;
-        bool responseStatus;
-
-        public UserSettings()
-        {
-            BindableDataSources = new Dictionary<string, IEnumerable>();
-        }
-
-        public string GroupId
-        {
-            get { return groupId; }
-            set { SetField(ref groupId, value ?? string.Empty, "GroupId"); }
-        }
-
-        public string UserId
-        {
-            get { return userId; }
-            set { SetField(ref userId, value ?? string.Empty, "UserId"); }
-        }
-
-        public string EmailId
-        {
-            get { return emailId; }
-            set { SetField(ref emailId, value ?? string.Empty, "EmailId"); }
-        }
-
-        public string SecretAnswer
-        {
-            get { return secretAnswer; }
-            set { SetField(ref secretAnswer, value ?? string.Empty, "SecretAnswer"); }
-        }
-
-        public string SecretQuestionCode
-        {
-            get { return secretQuestionCode; }
-            set { SetField(ref secretQuestionCode, value ?? string.Empty, "SecretQuestionCode"); }
-        }
+        public string GroupId { get; set { SetField(ref field, value); } } = string.Empty;
+        public string UserId { get; set { SetField(ref field, value); } } = string.Empty;
+        public string EmailId { get; set { SetField(ref field, value); } } = string.Empty;
+        public string SecretAnswer { get; set { SetField(ref field, value); } } = string.Empty;
+        public string SecretQuestionCode { get; set { SetField(ref field, value); } } = string.Empty;
 
         /// <summary>0 password, 1 PTN, 2 both, 9 unlock the account, 99 reset the second factor.</summary>
-        public int SendMode
-        {
-            get { return sendMode; }
-            set { SetField(ref sendMode, value, "SendMode"); }
-        }
+        public int SendMode { get; set { SetField(ref field, value); } }
 
         /// <summary>The last answer's message (the cipher type for GetECipherType).</summary>
-        public string ResponseMsg
-        {
-            get { return responseMsg; }
-            set { SetField(ref responseMsg, value ?? string.Empty, "ResponseMsg"); }
-        }
-
-        public bool ResponseStatus
-        {
-            get { return responseStatus; }
-            set { SetField(ref responseStatus, value, "ResponseStatus"); }
-        }
+        public string ResponseMsg { get; set { SetField(ref field, value); } } = string.Empty;
+        public bool ResponseStatus { get; set { SetField(ref field, value); } }
 
         /// <summary>Lists for the form's combo boxes: "TBData" the secret questions.</summary>
-        public Dictionary<string, IEnumerable> BindableDataSources { get; set; }
+        public Dictionary<string, IEnumerable> BindableDataSources { get; set; } = new Dictionary<string, IEnumerable>();
 
-        /// <summary>
-        /// The site's second-factor cipher type, into ResponseMsg ("" if unknown); raises evtGetCipherType.
-        /// </summary>
+        /// <summary>The site's second-factor cipher type into ResponseMsg ("" if unknown).</summary>
         public void GetECipherType()
         {
             Send(ServiceOperations.GetCipherType, new SLDataSet(), delegate(SLResponse response)
@@ -114,41 +56,29 @@ namespace IxtaVel.Common
             });
         }
 
-        /// <summary>
-        /// The secret questions into BindableDataSources["TBData"]; raises evtSecretQuestionsLoaded
-        /// once they are there (not when the call failed).
-        /// </summary>
+        /// <summary>The secret questions into BindableDataSources["TBData"]; raises nothing when the call failed.</summary>
         public void FillSecretQuestions()
         {
             Send(ServiceOperations.GetSecretQuestions, new SLDataSet(), delegate(SLResponse response)
             {
                 if (response == null)
                     return;
-                List<SecretQuestion> questions = new List<SecretQuestion>();
-                foreach (SLDataRow row in ServiceManager.GetRows(response.ResponseSLDataSet, "0"))
+                BindableDataSources["TBData"] = ServiceManager.GetRows(response.ResponseSLDataSet, "0").Select(row => new SecretQuestion
                 {
-                    questions.Add(new SecretQuestion
-                    {
-                        sSecretQuestion = ServiceManager.GetField(row, "sSecretQuestion") ?? string.Empty,
-                        nSecretQuestCode = ServiceManager.GetField(row, "nSecretQuestCode") ?? string.Empty
-                    });
-                }
-                BindableDataSources["TBData"] = questions;
+                    sSecretQuestion = (string)row["sSecretQuestion"] ?? string.Empty,
+                    nSecretQuestCode = (string)row["nSecretQuestCode"] ?? string.Empty
+                }).ToList();
                 evtSecretQuestionsLoaded?.Invoke();
             });
         }
 
-        /// <summary>
-        /// Checks the user's details; raises evtValidateCipher (ResponseMsg empty when they match).
-        /// </summary>
+        /// <summary>Checks the user's details (ResponseMsg "" when they match).</summary>
         public void ValidateCipherForUser()
         {
-            Send(ServiceOperations.ValidateUser, CreateDetails(), delegate(SLResponse response) { evtValidateCipher?.Invoke(); });
+            Send(ServiceOperations.ValidateUser, CreateDetails(), response => evtValidateCipher?.Invoke());
         }
 
-        /// <summary>
-        /// Asks for the reset that SendMode names; raises evtRequestSent, then evtResetPwd.
-        /// </summary>
+        /// <summary>Asks for the reset SendMode names; raises evtRequestSent, then evtResetPwd.</summary>
         public void ResetPasswordForUser()
         {
             Send(ServiceOperations.ResetPassword, CreateDetails(), delegate(SLResponse response)
@@ -158,21 +88,17 @@ namespace IxtaVel.Common
             });
         }
 
-        /// <summary>Unlocks the user's account; raises evtUnlockAcc.</summary>
         public void UnlockAccount()
         {
-            Send(ServiceOperations.UnlockAccount, CreateDetails(), delegate(SLResponse response) { evtUnlockAcc?.Invoke(); });
+            Send(ServiceOperations.UnlockAccount, CreateDetails(), response => evtUnlockAcc?.Invoke());
         }
 
-        /// <summary>Has a new second-factor code issued; raises evtRegenCipher.</summary>
+        /// <summary>Has a new second-factor code issued.</summary>
         public void ResetCipher()
         {
-            Send(ServiceOperations.ResetCipher, CreateDetails(), delegate(SLResponse response) { evtRegenCipher?.Invoke(); });
+            Send(ServiceOperations.ResetCipher, CreateDetails(), response => evtRegenCipher?.Invoke());
         }
 
-        /// <summary>
-        /// Empties what the user typed and the last answer.
-        /// </summary>
         public void ClearForgotPwdDetails()
         {
             GroupId = string.Empty;
@@ -194,43 +120,51 @@ namespace IxtaVel.Common
                 "SendMode", SendMode.ToString(CultureInfo.InvariantCulture));
         }
 
-        /// <summary>
-        /// Sends an operation; the answer's message and status (or a failure message and false)
-        /// are set before completed runs with the answer (null when the call failed).
-        /// </summary>
+        /// <summary>Sends an operation; completed gets the answer, null when the call failed.</summary>
         void Send(string operationCode, SLDataSet data, Action<SLResponse> completed)
         {
-            ServiceManager.Send(operationCode, data, delegate(SLResponse response, Exception error)
+            SLResponse answer = null;
+            ServiceManager.Send(operationCode, data, "UserSettings.cs", "operation " + operationCode, delegate(SLResponse response)
+            {
+                ResponseMsg = response.ResponseMsg;
+                ResponseStatus = response.ResponseStatus;
+                answer = response;
+            }, delegate(Exception error)
             {
                 if (error != null)
                 {
-                    LogManager.WriteErrorLog("UserSettings.cs", "operation " + operationCode, error);
-                    ResponseMsg = ServiceFailed;
+                    ResponseMsg = "The request could not be sent: the service did not answer. Please try again.";
                     ResponseStatus = false;
-                    response = null;
                 }
-                else
-                {
-                    ResponseMsg = response.ResponseMsg ?? string.Empty;
-                    ResponseStatus = response.ResponseStatus;
-                }
-                completed(response);
+                completed(answer);
             });
-        }
-
-        void SetField<T>(ref T field, T value, string propertyName)
-        {
-            if (EqualityComparer<T>.Default.Equals(field, value))
-                return;
-            field = value;
-            if (PropertyChanged != null)
-                PropertyChanged(this, new PropertyChangedEventArgs(propertyName));
         }
     }
 
-    /// <summary>
-    /// A secret question as the forgot-password combo box shows it.
-    /// </summary>
+    /// <summary>The forms' view models' property changes.</summary>
+    public abstract class ViewModelBase : INotifyPropertyChanged
+    {
+        public event PropertyChangedEventHandler PropertyChanged;
+
+        /// <summary>Sets a field and tells the form when it changed; a string field never holds null.</summary>
+        protected bool SetField<T>(ref T field, T value, [CallerMemberName] string propertyName = null)
+        {
+            if (typeof(T) == typeof(string) && value == null)
+                value = (T)(object)string.Empty;
+            if (EqualityComparer<T>.Default.Equals(field, value))
+                return false;
+            field = value;
+            RaisePropertyChanged(propertyName);
+            return true;
+        }
+
+        protected void RaisePropertyChanged(string propertyName)
+        {
+            PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(propertyName));
+        }
+    }
+
+    /// <summary>A secret question as the forgot-password combo box shows it.</summary>
     public class SecretQuestion
     {
         public string sSecretQuestion { get; set; }

@@ -857,8 +857,7 @@ namespace IxtaVel
 
                 VisualStateManager.GoToState(this, "KeypadOff", true);
 
-                if (chkProxy.IsChecked.Value)
-                    VisualStateManager.GoToState(this, "ProxyOn", true);
+
 
             }
         }

@@ -3,11 +3,7 @@ using SLDataContracts;
 
 namespace IxtaVel.Common.LanteTorWCF
 {
-    /// <summary>
-    /// The LanteTorWCF service at BASE/Services/LanteTorWCF.svc (SOAP 1.1, BasicHttpBinding).
-    /// GetLinksDetail answers the footer links in ResponseSLDataSet.Tables["0"]; ProcessRequest
-    /// runs the operation that the request's module and code name (ServiceOperations).
-    /// </summary>
+    /// <summary>The LanteTorWCF service (SOAP 1.1): the footer links, and the operations of ServiceOperations.</summary>
     [ServiceContract(Namespace = "http://tempuri.org/", Name = "LanteTorWCF")]
     public interface ILanteTorWCF
     {

@@ -10,109 +10,55 @@ using SLDataContracts;
 namespace IxtaVel.Common
 {
     /// <summary>
-    /// The LanteTorWCF proxy, event-based as a Silverlight service reference makes it:
-    /// XxxAsync() runs the call on a worker thread and raises XxxCompleted on the thread that
-    /// started it (the UI thread), through an AsyncOperation so that thread's context counts the
-    /// call as outstanding until its completion has run. Reading the arguments' Result throws the
-    /// call's error.
+    /// The LanteTorWCF proxy as a Silverlight service reference: XxxCompleted comes through an AsyncOperation, so the
+    /// calling (UI) thread's context counts the call as outstanding until then.
     /// </summary>
     public class WCFClient
     {
         static readonly Dictionary<string, ChannelFactory<ILanteTorWCF>> factories = new Dictionary<string, ChannelFactory<ILanteTorWCF>>();
 
-        readonly string remoteAddress;
+        readonly string remoteAddress = CommonMethods.GetBaseUri() + "/Services/LanteTorWCF.svc";
 
         public event EventHandler<GetLinksDetailCompletedEventArgs> GetLinksDetailCompleted;
         public event EventHandler<ProcessRequestCompletedEventArgs> ProcessRequestCompleted;
 
-        /// <summary>
-        /// The service of the site the application came from: BASE/Services/LanteTorWCF.svc.
-        /// </summary>
-        public WCFClient()
-            : this(CommonMethods.GetBaseUri() + "/Services/LanteTorWCF.svc")
-        {
-        }
-
-        public WCFClient(string remoteAddress)
-        {
-            this.remoteAddress = remoteAddress;
-        }
-
         public void GetLinksDetailAsync()
         {
-            GetLinksDetailAsync(null);
-        }
-
-        public void GetLinksDetailAsync(object userState)
-        {
             InvokeAsync(service => service.GetLinksDetail(),
-                (result, error) => new GetLinksDetailCompletedEventArgs(new object[] { result }, error, false, userState),
-                args => OnCompleted(GetLinksDetailCompleted, (GetLinksDetailCompletedEventArgs)args), userState);
+                (result, error) => GetLinksDetailCompleted?.Invoke(this, new GetLinksDetailCompletedEventArgs(result, error)));
         }
 
         public void ProcessRequestAsync(SLRequest request)
         {
-            ProcessRequestAsync(request, null);
-        }
-
-        public void ProcessRequestAsync(SLRequest request, object userState)
-        {
             InvokeAsync(service => service.ProcessRequest(request),
-                (result, error) => new ProcessRequestCompletedEventArgs(new object[] { result }, error, false, userState),
-                args => OnCompleted(ProcessRequestCompleted, (ProcessRequestCompletedEventArgs)args), userState);
+                (result, error) => ProcessRequestCompleted?.Invoke(this, new ProcessRequestCompletedEventArgs(result, error)));
         }
 
-        void OnCompleted<TArgs>(EventHandler<TArgs> handler, TArgs args) where TArgs : AsyncCompletedEventArgs
+        void InvokeAsync(Func<ILanteTorWCF, SLResponse> call, Action<SLResponse, Exception> raise)
         {
-            if (handler != null)
-                handler(this, args);
-        }
-
-        /// <summary>
-        /// The operation is created here, on the calling thread; the call runs on the thread pool
-        /// and its completion is posted back through the operation.
-        /// </summary>
-        void InvokeAsync(Func<ILanteTorWCF, SLResponse> call, Func<SLResponse, Exception, AsyncCompletedEventArgs> makeArgs,
-            Action<AsyncCompletedEventArgs> raise, object userState)
-        {
-            AsyncOperation operation = AsyncOperationManager.CreateOperation(userState);
+            AsyncOperation operation = AsyncOperationManager.CreateOperation(null);
             ThreadPool.QueueUserWorkItem(delegate
             {
                 SLResponse result = null;
                 Exception error = null;
+                IClientChannel channel = null;
                 try
                 {
-                    result = Invoke(call);
+                    channel = (IClientChannel)GetFactory(remoteAddress).CreateChannel();
+                    result = call((ILanteTorWCF)channel);
+                    channel.Close();
                 }
                 catch (Exception ex)
                 {
                     error = ex;
+                    if (channel != null)
+                        channel.Abort();
                 }
-                operation.PostOperationCompleted(delegate(object args) { raise((AsyncCompletedEventArgs)args); }, makeArgs(result, error));
+                operation.PostOperationCompleted(delegate { raise(result, error); }, null);
             });
         }
 
-        SLResponse Invoke(Func<ILanteTorWCF, SLResponse> call)
-        {
-            ILanteTorWCF channel = GetFactory(remoteAddress).CreateChannel();
-            IClientChannel clientChannel = (IClientChannel)channel;
-            try
-            {
-                SLResponse response = call(channel);
-                clientChannel.Close();
-                return response;
-            }
-            catch
-            {
-                clientChannel.Abort();
-                throw;
-            }
-        }
-
-        /// <summary>
-        /// One factory per address (building one is costly): SOAP 1.1 over HTTP, or HTTPS for an
-        /// https address, with room for large answers.
-        /// </summary>
+        /// <summary>One factory per address (building one is costly).</summary>
         static ChannelFactory<ILanteTorWCF> GetFactory(string address)
         {
             lock (factories)
@@ -125,8 +71,7 @@ namespace IxtaVel.Common
                     binding.MaxReceivedMessageSize = int.MaxValue;
                     binding.MaxBufferSize = int.MaxValue;
                     binding.ReaderQuotas = XmlDictionaryReaderQuotas.Max;
-                    factory = new ChannelFactory<ILanteTorWCF>(binding, new EndpointAddress(uri));
-                    factories[address] = factory;
+                    factories[address] = factory = new ChannelFactory<ILanteTorWCF>(binding, new EndpointAddress(uri));
                 }
                 return factory;
             }
@@ -136,45 +81,40 @@ namespace IxtaVel.Common
 
 namespace IxtaVel.Common.LanteTorWCF
 {
-    public class GetLinksDetailCompletedEventArgs : AsyncCompletedEventArgs
+    /// <summary>A call's completion: Result is the answer and throws the call's error if it failed.</summary>
+    public class ResponseCompletedEventArgs : AsyncCompletedEventArgs
     {
-        readonly object[] results;
+        readonly SLResponse result;
 
-        public GetLinksDetailCompletedEventArgs(object[] results, Exception exception, bool cancelled, object userState)
-            : base(exception, cancelled, userState)
+        public ResponseCompletedEventArgs(SLResponse result, Exception error)
+            : base(error, false, null)
         {
-            this.results = results;
+            this.result = result;
         }
 
-        /// <summary>The answer; throws the call's error if it failed.</summary>
         public SLResponse Result
         {
             get
             {
                 RaiseExceptionIfNecessary();
-                return (SLResponse)results[0];
+                return result;
             }
         }
     }
 
-    public class ProcessRequestCompletedEventArgs : AsyncCompletedEventArgs
+    public class GetLinksDetailCompletedEventArgs : ResponseCompletedEventArgs
     {
-        readonly object[] results;
-
-        public ProcessRequestCompletedEventArgs(object[] results, Exception exception, bool cancelled, object userState)
-            : base(exception, cancelled, userState)
+        public GetLinksDetailCompletedEventArgs(SLResponse result, Exception error)
+            : base(result, error)
         {
-            this.results = results;
         }
+    }
 
-        /// <summary>The answer; throws the call's error if it failed.</summary>
-        public SLResponse Result
+    public class ProcessRequestCompletedEventArgs : ResponseCompletedEventArgs
+    {
+        public ProcessRequestCompletedEventArgs(SLResponse result, Exception error)
+            : base(result, error)
         {
-            get
-            {
-                RaiseExceptionIfNecessary();
-                return (SLResponse)results[0];
-            }
         }
     }
 }

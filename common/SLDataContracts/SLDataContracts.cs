@@ -2,16 +2,11 @@ using System.Collections.Generic;
 using System.Runtime.Serialization;
 using IxtaVel.Common;
 
-// SLRequest and SLResponse live in namespace SLDataContracts; the data set types they carry
-// (SLDataSet, SLDataTable, SLDataRow) live in IxtaVel.Common, because FooterLinks names SLDataSet
-// and SLDataRow while importing IxtaVel.Common only. All five keep the XML namespace of
-// SLDataContracts, so the messages on the wire are the same whichever CLR namespace holds them.
+// SLDataSet/SLDataTable/SLDataRow are in IxtaVel.Common because FooterLinks names them importing only that namespace;
+// all five contracts keep the XML namespace of SLDataContracts, so the wire is the same.
 namespace SLDataContracts
 {
-    /// <summary>
-    /// One request to the LanteTorWCF service: a module, an operation code (ServiceOperations)
-    /// and the operation's data.
-    /// </summary>
+    /// <summary>One request: a module, an operation code (ServiceOperations) and the operation's data.</summary>
     [DataContract(Namespace = DataNamespace.Value)]
     public class SLRequest
     {
@@ -23,9 +18,7 @@ namespace SLDataContracts
         public SLDataSet RequestSLDataSet { get; set; }
     }
 
-    /// <summary>
-    /// The service's answer: a code (AuthCode for a login), a message, a status and the data.
-    /// </summary>
+    /// <summary>The answer: a code (AuthCode for a login), a message, a status and the data.</summary>
     [DataContract(Namespace = DataNamespace.Value)]
     public class SLResponse
     {
@@ -42,49 +35,28 @@ namespace SLDataContracts
 
 namespace IxtaVel.Common
 {
-    /// <summary>
-    /// Tables by name ("0", "1", ...).
-    /// </summary>
+    /// <summary>Tables by name ("0", "1", ...).</summary>
     [DataContract(Namespace = DataNamespace.Value)]
     public class SLDataSet
     {
-        public SLDataSet()
-        {
-            Tables = new Dictionary<string, SLDataTable>();
-        }
-
         [DataMember]
-        public Dictionary<string, SLDataTable> Tables { get; set; }
+        public Dictionary<string, SLDataTable> Tables { get; set; } = new Dictionary<string, SLDataTable>();
     }
 
-    /// <summary>
-    /// Rows by their index in the table.
-    /// </summary>
+    /// <summary>Rows by their index in the table.</summary>
     [DataContract(Namespace = DataNamespace.Value)]
     public class SLDataTable
     {
-        public SLDataTable()
-        {
-            Rows = new Dictionary<int, SLDataRow>();
-        }
-
         [DataMember]
-        public Dictionary<int, SLDataRow> Rows { get; set; }
+        public Dictionary<int, SLDataRow> Rows { get; set; } = new Dictionary<int, SLDataRow>();
     }
 
-    /// <summary>
-    /// Field values by field name; a missing field reads as null.
-    /// </summary>
+    /// <summary>Field values by field name; a missing field reads as null.</summary>
     [DataContract(Namespace = DataNamespace.Value)]
     public class SLDataRow
     {
-        public SLDataRow()
-        {
-            Fields = new Dictionary<string, string>();
-        }
-
         [DataMember]
-        public Dictionary<string, string> Fields { get; set; }
+        public Dictionary<string, string> Fields { get; set; } = new Dictionary<string, string>();
 
         public object this[string field]
         {
@@ -93,16 +65,10 @@ namespace IxtaVel.Common
                 string value;
                 return Fields.TryGetValue(field, out value) ? value : null;
             }
-            set { Fields[field] = value == null ? null : value.ToString(); }
+            set { Fields[field] = value?.ToString(); }
         }
     }
-}
 
-namespace IxtaVel.Common
-{
-    /// <summary>
-    /// The XML namespace of every data contract of the service.
-    /// </summary>
     internal static class DataNamespace
     {
         public const string Value = "http://schemas.datacontract.org/2004/07/SLDataContracts";

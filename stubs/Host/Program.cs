@@ -19,13 +19,15 @@ namespace Host
                 else if (url == null && !args[i].StartsWith("--"))
                     url = args[i];
                 else
-                    return Usage("unknown argument " + args[i]);
+                    url = null;
             }
             if (url == null)
-                return Usage(null);
-
-            HostSession session;
+            {
+                Console.Error.WriteLine("usage: Host URL-of-the-xap [--query \"k=v&...\"] [--oob]");
+                return 2;
+            }
             Console.WriteLine("loading " + url);
+            HostSession session;
             try
             {
                 // Browser calls and screen changes are printed as they come, also during the start.
@@ -39,33 +41,26 @@ namespace Host
             using (session)
             {
                 // Out of browser, closing the main window ends the host as it ends the application.
-                session.Exited += () =>
-                {
-                    Console.WriteLine("exited");
-                    Environment.Exit(0);
-                };
+                session.Exited += () => { Console.WriteLine("exited"); Environment.Exit(0); };
                 Console.WriteLine(session.StartedIdle ? "ready" : "still busy after 30 s (type wait)");
+                // At a terminal the prompt comes before the command; from a file or pipe each command is
+                // echoed after the prompt, so the output reads as a transcript.
+                bool echo = Console.IsInputRedirected;
                 while (!session.QuitRequested)
                 {
-                    Console.Write("> ");
+                    if (!echo)
+                        Console.Write("> ");
                     string line = Console.ReadLine();
                     if (line == null)
                         break;
+                    if (echo)
+                        Console.WriteLine("> " + line);
                     string output = session.Run(line);
                     if (output.Length > 0)
                         Console.WriteLine(output);
                 }
             }
             return 0;
-        }
-
-        static int Usage(string problem)
-        {
-            if (problem != null)
-                Console.Error.WriteLine(problem);
-            Console.Error.WriteLine("usage: Host URL-of-the-xap [--query \"k=v&...\"] [--oob]");
-            Console.Error.WriteLine("commands: dump | click NAME|\"TEXT\" | type NAME TEXT | key NAME|focused KEY | select NAME VALUE|#INDEX | wait | quit");
-            return 2;
         }
     }
 }

@@ -20,7 +20,7 @@ namespace IxtaVel.Server
                     return 2;
                 }
             }
-            using (SiteServer.Running site = SiteServer.Start(port, web ?? SiteServer.DefaultWebRoot()))
+            using (SiteServer.Running site = SiteServer.Start(port, web))
             {
                 Console.WriteLine("Serving {0} at {1} (service {2}); Ctrl+C stops.", site.WebRoot, site.BaseUri,
                     new Uri(site.BaseUri, SiteServer.ServicePath.TrimStart('/')));

@@ -15,8 +15,7 @@ namespace System.Windows.Browser
         static readonly HtmlDocument _document = new HtmlDocument();
         static readonly HtmlElement _plugin = new HtmlElement();
 
-        public static bool IsEnabled => !PluginHost.IsRunningOutOfBrowser;
-        static T Check<T>(T o) => IsEnabled ? o : throw new InvalidOperationException("The DOM/scripting bridge is disabled.");
+        static T Check<T>(T o) => !PluginHost.IsRunningOutOfBrowser ? o : throw new InvalidOperationException("The DOM/scripting bridge is disabled.");
 
         public static HtmlWindow Window => Check(_window);
         public static HtmlDocument Document => Check(_document);
@@ -24,45 +23,35 @@ namespace System.Windows.Browser
         public static BrowserInformation BrowserInformation { get; } = new BrowserInformation();
     }
 
-    public abstract class ScriptObject
-    {
-        public virtual object Invoke(string name, params object[] args) => null;
-    }
-
-    public abstract class HtmlObject : ScriptObject { }
-
-    public sealed class HtmlWindow : HtmlObject
+    public sealed class HtmlWindow
     {
         internal HtmlWindow() { }
 
-        public override object Invoke(string name, params object[] args)
+        public object Invoke(string name, params object[] args)
         {
-            var parts = (args ?? new object[0]).Select(a => a == null ? "null" : Convert.ToString(a, CultureInfo.InvariantCulture));
+            var parts = args.Select(a => a == null ? "null" : Convert.ToString(a, CultureInfo.InvariantCulture));
             PluginHost.RaiseBrowserCall("page: " + name + "(" + string.Join(", ", parts) + ")");
             return null;
         }
 
-        public void Navigate(Uri navigateToUri) => Navigate(navigateToUri, "_self", "");
-        public void Navigate(Uri navigateToUri, string target) => Navigate(navigateToUri, target, "");
-        public HtmlWindow Navigate(Uri navigateToUri, string target, string targetFeatures)
-        {
-            PluginHost.RaiseBrowserCall("browser: open " + navigateToUri.OriginalString + " " + (string.IsNullOrEmpty(target) ? "_self" : target));
-            return this;
-        }
+        public void Navigate(Uri navigateToUri, string target) => PluginHost.RaiseBrowserCall("browser: open " + navigateToUri.OriginalString + " " + target);
 
-        public object Eval(string code) { PluginHost.RaiseBrowserCall("page: eval " + code); return null; }
+        public object Eval(string code)
+        {
+            PluginHost.RaiseBrowserCall("page: eval " + code);
+            return null;
+        }
     }
 
-    public sealed class HtmlDocument : HtmlObject
+    public sealed class HtmlDocument
     {
         internal HtmlDocument() { }
         /// <summary>The page address's query string (PluginHost.QueryString).</summary>
-        public IDictionary<string, string> QueryString => new Dictionary<string, string>(PluginHost.QueryString ?? new Dictionary<string, string>());
+        public IDictionary<string, string> QueryString => new Dictionary<string, string>(PluginHost.QueryString);
         public HtmlElement Body { get; } = new HtmlElement();
-        public Uri DocumentUri => PluginHost.Source;
     }
 
-    public sealed class HtmlElement : HtmlObject
+    public sealed class HtmlElement
     {
         internal HtmlElement() { }
         public void Focus() { }
@@ -72,9 +61,5 @@ namespace System.Windows.Browser
     {
         internal BrowserInformation() { }
         public string ProductName => "Stand-in browser";
-        public string ProductVersion => "1.0";
-        public string Name => "Stand-in browser";
-        public Version BrowserVersion => new Version(1, 0);
-        public string UserAgent => "Mozilla/5.0 (compatible; Stand-in browser)";
     }
 }

@@ -41,8 +41,6 @@ namespace System.Windows.Controls
         public FontWeight FontWeight { get => (FontWeight)GetValue(FontWeightProperty); set => SetValue(FontWeightProperty, value); }
         public ControlTemplate Template { get; set; }
 
-        public event DependencyPropertyChangedEventHandler IsEnabledChanged;
-
         /// <summary>Moves focus here when enabled (with its ancestors), a tab stop and shown.</summary>
         public bool Focus()
         {
@@ -56,22 +54,10 @@ namespace System.Windows.Controls
             get { foreach (UIElement u in Route()) if (u is Control c && !c.IsEnabled) return false; return true; }
         }
 
-        protected virtual void OnGotFocus(RoutedEventArgs e) { }
-        protected virtual void OnLostFocus(RoutedEventArgs e) { }
-        protected virtual void OnKeyDown(KeyEventArgs e) { }
-        protected virtual void OnKeyUp(KeyEventArgs e) { }
-        protected virtual void OnTextInputStart(TextCompositionEventArgs e) { }
-
-        internal void CallOnFocus(RoutedEventArgs e, bool got) { if (got) OnGotFocus(e); else OnLostFocus(e); }
-        internal void CallOnKey(KeyEventArgs e, bool down) { if (down) OnKeyDown(e); else OnKeyUp(e); }
-        internal void CallOnTextInputStart(TextCompositionEventArgs e) => OnTextInputStart(e);
-
         internal override void OnPropertyChangedInternal(DependencyPropertyChangedEventArgs e)
         {
             base.OnPropertyChangedInternal(e);
-            if (e.Property != IsEnabledProperty) return;
-            if (!(bool)e.NewValue && PluginHost.FocusedElement == this) PluginHost.FocusedElement = null;
-            IsEnabledChanged?.Invoke(this, e);
+            if (e.Property == IsEnabledProperty && !(bool)e.NewValue && PluginHost.FocusedElement == this) PluginHost.FocusedElement = null;
         }
     }
 

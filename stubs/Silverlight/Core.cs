@@ -17,7 +17,6 @@ using System.Windows.Threading;
 namespace System.Windows
 {
     public delegate void PropertyChangedCallback(DependencyObject d, DependencyPropertyChangedEventArgs e);
-    public delegate void DependencyPropertyChangedEventHandler(object sender, DependencyPropertyChangedEventArgs e);
 
     public sealed class DependencyPropertyChangedEventArgs : EventArgs
     {

@@ -4,7 +4,6 @@
 using System;
 using System.Windows.Automation.Provider;
 using System.Windows.Controls;
-using System.Windows.Controls.Primitives;
 
 namespace System.Windows.Input
 {
@@ -22,72 +21,52 @@ namespace System.Windows.Input
     public sealed class KeyEventArgs : RoutedEventArgs
     {
         public Key Key { get; internal set; }
-        public int PlatformKeyCode { get; internal set; }
         public bool Handled { get; set; }
     }
 
     public delegate void KeyEventHandler(object sender, KeyEventArgs e);
 
-    public sealed class TextCompositionEventArgs : RoutedEventArgs
-    {
-        public string Text { get; internal set; }
-        public bool Handled { get; set; }
-    }
+    public sealed class TextCompositionEventArgs : RoutedEventArgs { }
 
     public delegate void TextCompositionEventHandler(object sender, TextCompositionEventArgs e);
 
-    public sealed class Cursor
-    {
-        readonly string _name;
-        internal Cursor(string name) { _name = name; }
-        public override string ToString() => _name;
-    }
+    public sealed class Cursor { internal Cursor() { } }
 
     public static class Cursors
     {
-        public static Cursor Arrow { get; } = new Cursor("Arrow");
-        public static Cursor Hand { get; } = new Cursor("Hand");
-        public static Cursor Wait { get; } = new Cursor("Wait");
-        public static Cursor IBeam { get; } = new Cursor("IBeam");
+        public static Cursor Hand { get; } = new Cursor();
     }
 
-    public static class FocusManager
-    {
-        public static object GetFocusedElement() => PluginHost.FocusedElement;
-    }
-
-    /// <summary>Routing of input events: a control's On* method, then the element's handlers, up the Parent chain.</summary>
     internal static class InputRouter
     {
-        internal static bool RaiseKey(UIElement source, Key key, bool down)
+        /// <summary>Raises the event on the source and up the Parent chain until a key event is handled; true when handled.</summary>
+        static bool Bubble(UIElement source, RoutedEventArgs e, Action<UIElement> raise)
         {
-            var e = new KeyEventArgs { Key = key, PlatformKeyCode = (int)key, OriginalSource = source };
+            e.OriginalSource = source;
             foreach (UIElement u in source.Route())
             {
-                (u as Control)?.CallOnKey(e, down);
-                if (!e.Handled) u.RaiseKey(e, down);
-                if (e.Handled) break;
+                raise(u);
+                if ((e as KeyEventArgs)?.Handled == true) return true;
             }
-            return e.Handled;
+            return false;
         }
 
-        internal static bool RaiseTextInputStart(UIElement source, string text)
+        internal static bool RaiseKey(UIElement source, Key key, bool down)
         {
-            var e = new TextCompositionEventArgs { Text = text, OriginalSource = source };
-            foreach (UIElement u in source.Route())
-            {
-                (u as Control)?.CallOnTextInputStart(e);
-                if (!e.Handled) u.RaiseTextInputStart(e);
-                if (e.Handled) break;
-            }
-            return e.Handled;
+            var e = new KeyEventArgs { Key = key };
+            return Bubble(source, e, u => u.RaiseKey(e, down));
+        }
+
+        internal static void RaiseTextInputStart(UIElement source)
+        {
+            var e = new TextCompositionEventArgs();
+            Bubble(source, e, u => u.RaiseTextInputStart(e));
         }
 
         internal static void RaiseFocus(UIElement source, bool got)
         {
-            var e = new RoutedEventArgs { OriginalSource = source };
-            (source as Control)?.CallOnFocus(e, got);
-            foreach (UIElement u in source.Route()) u.RaiseFocus(e, got);
+            var e = new RoutedEventArgs();
+            Bubble(source, e, u => u.RaiseFocus(e, got));
         }
 
         internal static Key KeyOf(char ch)
@@ -102,34 +81,19 @@ namespace System.Windows.Input
 
 namespace System.Windows.Automation.Peers
 {
-    public enum PatternInterface { Invoke = 0, Selection, Value, RangeValue, Scroll, ScrollItem, ExpandCollapse, Grid, GridItem, MultipleView, Window, SelectionItem, Dock, Table, TableItem, Toggle, Transform }
-
-    public abstract class AutomationPeer : DependencyObject
-    {
-        public virtual object GetPattern(PatternInterface patternInterface) => null;
-    }
-
-    public class FrameworkElementAutomationPeer : AutomationPeer
-    {
-        public FrameworkElementAutomationPeer(FrameworkElement owner) { Owner = owner ?? throw new ArgumentNullException(nameof(owner)); }
-        public UIElement Owner { get; }
-    }
-
-    public abstract class ButtonBaseAutomationPeer : FrameworkElementAutomationPeer
-    {
-        protected ButtonBaseAutomationPeer(ButtonBase owner) : base(owner) { }
-    }
+    public enum PatternInterface { Invoke = 0 }
 
     /// <summary>Its Invoke pattern presses the button (raises Click) when it is enabled.</summary>
-    public class ButtonAutomationPeer : ButtonBaseAutomationPeer, IInvokeProvider
+    public class ButtonAutomationPeer : IInvokeProvider
     {
-        public ButtonAutomationPeer(Button owner) : base(owner) { }
-        public override object GetPattern(PatternInterface patternInterface) => patternInterface == PatternInterface.Invoke ? this : null;
+        readonly Button _owner;
+        public ButtonAutomationPeer(Button owner) { _owner = owner; }
+        public object GetPattern(PatternInterface patternInterface) => this;
+
         void IInvokeProvider.Invoke()
         {
-            var b = (Button)Owner;
-            if (!b.IsEnabledInTree) throw new InvalidOperationException("The button is not enabled.");
-            b.PerformClick();
+            if (!_owner.IsEnabledInTree) throw new InvalidOperationException("The button is not enabled.");
+            _owner.PerformClick();
         }
     }
 }

@@ -132,7 +132,7 @@ namespace System.Windows
             (e as ButtonBase)?.PerformClick();
         }
 
-        /// <summary>Focus, then per character: KeyDown, text input unless handled (TextBox/PasswordBox take it), KeyUp.</summary>
+        /// <summary>Focus, then per character: KeyDown, text input unless the key was handled (TextBox/PasswordBox take it), KeyUp.</summary>
         public static void TypeText(UIElement e, string text)
         {
             if (OnUi(() => TypeText(e, text))) return;
@@ -140,8 +140,9 @@ namespace System.Windows
             foreach (char ch in text ?? "")
             {
                 Key key = InputRouter.KeyOf(ch);
-                if (!InputRouter.RaiseKey(e, key, true) && !InputRouter.RaiseTextInputStart(e, ch.ToString()))
+                if (!InputRouter.RaiseKey(e, key, true))
                 {
+                    InputRouter.RaiseTextInputStart(e);
                     (e as TextBox)?.InsertTyped(ch.ToString());
                     (e as PasswordBox)?.InsertTyped(ch.ToString());
                 }

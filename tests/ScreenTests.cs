@@ -1,0 +1,194 @@
+using System;
+using System.IO;
+using System.IO.IsolatedStorage;
+using System.Linq;
+using System.Reflection;
+using System.Threading;
+using System.Windows;
+using System.Windows.Controls;
+using Host;
+using IxtaVel.Server;
+using Xunit;
+
+namespace Tests
+{
+    /// <summary>Jobs 12 to 20 of issue 7.</summary>
+    public class ScreenTests
+    {
+        /// <summary>
+        /// A real start gets a new plug-in, so fresh static state; in process the xap's assemblies stay loaded and keep what
+        /// earlier sessions left: the signed-in user (footer links) and Space's started flag (stars). Put back as at a first start.
+        /// </summary>
+        static Site FreshStart()
+        {
+            IxtaVel.Common.User.UserId = null;
+            AppDomain.CurrentDomain.GetAssemblies().FirstOrDefault(a => a.GetName().Name == "LoginScreen")?.GetType("IxtaVel.Space")
+                ?.GetField("_initializedAfterScreenSizeChanged", BindingFlags.NonPublic | BindingFlags.Static)?.SetValue(null, false);
+            return Site.Start();
+        }
+
+        static string Themes() =>
+            PluginHost.Invoke(() => string.Join(" ", Application.Current.Resources.MergedDictionaries.Select(d => d.Source.OriginalString)));
+
+        [Fact]
+        public void ThemeSwitchLoadsTheOtherThemeAndEnablesTheForm()
+        {
+            using (Site site = Site.Start())
+            {
+                Assert.Contains("btnLogin \"Login\"\n", site.Run("select cbTheme ThemesGreen.xap", "wait", "dump"));
+                Assert.Equal("/ThemesGreen;component/Colors.xaml /ThemesGreen;component/Brushes.xaml /ThemesGreen;component/Button.xaml /ThemesGreen;component/Slider.xaml", Themes());
+            }
+            using (Site site = Site.Start(d => d.AppParams["COLOUR_SCHEME"] = "2"))
+                Assert.Equal("/Themes;component/ColorsBlueTheme.xaml /Themes;component/BrushesBlueTheme.xaml /Themes;component/ButtonBlueTheme.xaml /Themes;component/SliderBlueTheme.xaml", Themes());
+        }
+
+        [Fact]
+        public void CultureSwitchChangesCaptionsAndIsKept()
+        {
+            using (Site site = Site.Start())
+            {
+                string dump = site.Run("select cbCulture fr-FR", "wait", "dump");
+                Assert.Contains("lblUserID \"ID utilisateur\"", dump);
+                Assert.Contains("btnLogin \"Connexion\"\n", dump);
+                site.Restart();
+                Assert.Contains("lblUserID \"ID utilisateur\"", site.Dump());
+            }
+        }
+
+        [Fact]
+        public void MarketTimingsLinkTogglesNormalAndAmo()
+        {
+            using (Site site = Site.Start())
+            {
+                string dump = site.Run("click lnkMktTimings", "dump");
+                Assert.Contains("TextBlock \"15:45\"", dump);
+                Assert.DoesNotContain("TextBlock \"09:15\"", dump);
+                Assert.Contains("lnkMktTimings \"Click to view Normal Timings\"", dump);
+                dump = site.Run("click lnkMktTimings", "dump");
+                Assert.Contains("TextBlock \"09:15\"", dump);
+                Assert.DoesNotContain("TextBlock \"15:45\"", dump);
+                Assert.Contains("lnkMktTimings \"Click to view AMO Timings\"", dump);
+            }
+        }
+
+        [Fact]
+        public void FooterShowsAnonymousLinksAndOpensThem()
+        {
+            using (Site site = FreshStart())
+            {
+                string dump = site.Dump();
+                Assert.Equal(new[] { "Contact Us", "Help & FAQ", "Open an Account", "Disclaimer" }, dump.Substring(dump.IndexOf("stkpnlFooterLinks"))
+                    .Split('\n').Skip(1).Select(l => l.Trim()).Where(l => l.StartsWith("HyperlinkButton \"")).Select(l => l.Substring(17).TrimEnd('"')));
+                site.Run("click \"Help & FAQ\"");
+                Assert.Equal("page: InvokeFooterMenusWithParams(https://www.ixtavel.example/help, HelpFAQ, width=800,height=600,scrollbars=yes, null, null)",
+                    site.Host.BrowserCalls.Last());
+                Assert.Equal("https://www.ixtavel.example/rss/markets.xml", PluginHost.Invoke(() => IsolatedStorageSettings.ApplicationSettings["RSSUrl"]));
+                site.Restart(oob: true);
+                dump = site.Run("click \"Contact Us\"", "dump");
+                Assert.Contains("window \"Contact Us\"\n  IxtaVel.Common.LanteTorAllied", dump);
+                Assert.DoesNotContain("Application Update", dump);
+            }
+        }
+
+        [Fact]
+        public void ClientLogoOpensTheBrokerSite()
+        {
+            using (Site site = Site.Start())
+            {
+                site.Run("click button");
+                Assert.Equal("browser: open https://broker.example/ _blank", site.Host.BrowserCalls.Last());
+            }
+        }
+
+        [Fact]
+        public void StorageFlagOnChecksTheQuotaAndLogsIn()
+        {
+            using (Site site = Site.Start(d => d.AppParams["ISOLATEDSTORAGEFLAG"] = "ON"))
+            {
+                string dump = site.Login("TRADER1", "Trade@123");
+                Assert.Contains("IxtaVel.MainPage", dump);
+                Assert.DoesNotContain("window", dump);
+            }
+        }
+
+        /// <summary>Writes each log line of the server to a callback.</summary>
+        class LogLines(Action<string> line) : StringWriter
+        {
+            public override void WriteLine(string value) => line(value);
+        }
+
+        [Fact]
+        public void OutOfBrowserUpdateIsFoundAndOkClosesTheWindow()
+        {
+            string root = SiteServer.DefaultWebRoot(), web = Path.Combine(Path.GetTempPath(), "web-" + Guid.NewGuid().ToString("N"));
+            foreach (string file in Directory.GetFiles(root, "*", SearchOption.AllDirectories))
+            {
+                string to = Path.Combine(web, Path.GetRelativePath(root, file));
+                Directory.CreateDirectory(Path.GetDirectoryName(to));
+                File.Copy(file, to);
+            }
+            string xap = Path.Combine(web, "ClientBin", "LoginScreen.xap");
+            Site.ClearStorage();
+            // Once the host has downloaded the xap, the site holds a newer one.
+            using (var server = SiteServer.Start(0, web, new LogLines(l => { if (l.Contains("GET /ClientBin/LoginScreen.xap")) File.AppendAllText(xap, " "); })))
+            using (HostSession host = HostSession.Start(new Uri(server.BaseUri, "ClientBin/LoginScreen.xap").AbsoluteUri, null, true))
+            {
+                Assert.Contains("window \"Application Update\"", host.Run("dump"));
+                host.Run("click \"OK\"");
+                Assert.True(host.HasExited);
+            }
+            Directory.Delete(web, true);
+        }
+
+        [Fact]
+        public void UnhandledExceptionIsReportedToThePage()
+        {
+            // Without message 11008 in the master, the unlock answer's check throws on the UI thread.
+            using (Site site = Site.Start(d => d.Messages.Remove("11008")))
+            {
+                ForgotPwdTests.Fill(site, "LOCKED1", "locked1@ixtavel.example", "Bruno", "click UA");
+                Assert.Contains(site.Host.BrowserCalls, c => c.StartsWith("page: eval throw new Error(\"Unhandled Error in Silverlight Application The given key '11008'"));
+            }
+        }
+
+        static FrameworkElement Named(DependencyObject d, string name) =>
+            d is FrameworkElement f && f.Name == name ? f : PluginHost.GetChildren(d).Select(c => Named(c, name)).FirstOrDefault(e => e != null);
+
+        [Fact]
+        public void MainPageShowsBrandLogoAndMovingStars()
+        {
+            using (Site site = FreshStart())
+            {
+                string dump = site.Login("TRADER1", "Trade@123");
+                Assert.Contains("Grid ClientLogoRoot\n                TextBlock txtClientName \"IxtaVel Securities\"", dump);
+                Assert.Contains("HoverTextboxes\n                      StackPanel\n                        TextBlock \"IxtaVel Securities Ltd.\"", dump);
+                site.Run("click button");
+                Assert.Equal("browser: open https://broker.example/ _blank", site.Host.BrowserCalls.Last());
+                Func<double> left = () => PluginHost.Invoke(() => Canvas.GetLeft(((Panel)Named(Application.Current.RootVisual, "panelStarfield")).Children[0]));
+                double x = left();
+                Thread.Sleep(300);
+                Assert.NotEqual(x, left());
+            }
+        }
+
+        [Fact]
+        public void ConfirmPasswordChecksTheEntryOnEnterAndEscapeCloses()
+        {
+            using (Site site = Site.Start())
+            {
+                site.Login("TRADER1", "Trade@123");
+                string dump = site.Run("type txtNewPassword New@1234", "click btnChangePassword", "click OKButton", "dump");
+                Assert.Contains("- \"Please confirm the new password.\"", dump);
+                dump = site.Run("type txtConfirmPwd Other@12", "key txtConfirmPwd Enter", "dump");
+                Assert.Contains("- \"New Password and Confirm Password do not match.\"", dump);
+                Assert.Contains("txtConfirmPwd password=0", dump);
+                dump = site.Run("type txtConfirmPwd New@1234", "key txtConfirmPwd Enter", "dump");
+                Assert.Contains("txtConfirmResult \"New password confirmed (8 characters).\"", dump);
+                Assert.DoesNotContain("window", dump);
+                dump = site.Run("click btnChangePassword", "key txtConfirmPwd Escape", "dump");
+                Assert.Contains("txtConfirmResult \"\"", dump);
+                Assert.DoesNotContain("window", dump);
+            }
+        }
+    }
+}
