@@ -857,7 +857,8 @@ namespace IxtaVel
 
                 VisualStateManager.GoToState(this, "KeypadOff", true);
 
-
+                if (chkProxy.IsChecked.Value)
+                    VisualStateManager.GoToState(this, "ProxyOn", true);
 
             }
         }

@@ -16,7 +16,8 @@ namespace Tests
         [Fact]
         public void GroupAndUserIdRulesEachGiveTheirMessage()
         {
-            using (Site site = Site.Start(data => data.AppParams["XPLAZA_ACTIVE_STATUS"] = "ON"))
+            // The service's refusal of an unknown user gets its own text, so only the form's own check gives "Invalid User ID.".
+            using (Site site = Site.Start(data => { data.AppParams["XPLAZA_ACTIVE_STATUS"] = "ON"; data.Messages["10002"] = "No such user."; }))
             {
                 AssertErrors(site.Run("click btnLogin", "dump"), "Please enter the Group ID.", "Please enter the User ID.", "Please enter the Password.");
                 AssertErrors(site.Run("click btnCloseValidation", "type txtGroupID G01", "type txtUserID TR_1", "type txtPassword x", "click btnLogin", "dump"),

@@ -7,7 +7,7 @@ using Xunit;
 
 namespace Tests
 {
-    static class Users
+    static class SiteUsers
     {
         public static SiteUser Get(Site site, string userId) => site.Server.Data.Users.First(u => u.UserId == userId);
     }
@@ -19,11 +19,12 @@ namespace Tests
         {
             using (Site site = Site.Start(data => data.AppParams["XPLAZA_ACTIVE_STATUS"] = "ON"))
             {
-                site.Run("type txtGroupID G02", "click rdRefresh");
-                string dump = site.Login("TRADER2", "Trade@456");
+                site.Run("type txtGroupID G0", "click rdRefresh");
+                Assert.Contains("- \"Invalid User ID.\"", site.Login("TRADER2", "Trade@456")); // TRADER2 is in G02
+                string dump = site.Run("click btnCloseValidation", "type txtGroupID 2", "type txtPassword Trade@456", "click btnLogin", "wait", "dump");
                 Assert.Contains("txtUser \"User: TRADER2 (group G02)\"", dump);
                 Assert.Contains("txtMode \"Mode: Refresh\"", dump);
-                Assert.True(Users.Get(site, "TRADER2").LoggedIn);
+                Assert.True(SiteUsers.Get(site, "TRADER2").LoggedIn);
             }
         }
 
@@ -43,7 +44,7 @@ namespace Tests
                 Assert.Contains("- \"Invalid password. 2 attempt(s) left before the account is locked.\"", dump);
                 Assert.DoesNotContain("Please enter", dump);
                 Assert.Contains("txtPassword password=0", dump);
-                Assert.False(Users.Get(site, "TRADER1").LoggedIn);
+                Assert.False(SiteUsers.Get(site, "TRADER1").LoggedIn);
             }
         }
 
@@ -93,7 +94,7 @@ namespace Tests
                 // CONST_SECONDLEVEL_AUTH_STATUS is ON: the user's 2FA code comes first.
                 dump = site.Run("type txtConfirmPwd New@12345", "click btnLogin", "type txtOTP 135790", "click btnOK", "wait", "dump");
                 Assert.Contains("txtUser \"User: EXPIRED1", dump);
-                Assert.Equal("New@12345", Users.Get(site, "EXPIRED1").Password);
+                Assert.Equal("New@12345", SiteUsers.Get(site, "EXPIRED1").Password);
             }
         }
     }
@@ -105,7 +106,7 @@ namespace Tests
         {
             using (Site site = Site.Start(data => data.Users.First(u => u.UserId == "OTP1").Preferences["Theme"] = "ThemesGreen.xap"))
             {
-                SiteUser user = Users.Get(site, "OTP1");
+                SiteUser user = SiteUsers.Get(site, "OTP1");
                 Assert.Contains("window \"Second Level Authentication\"", site.Login("OTP1", "Otp@12345"));
                 Assert.Contains("txtValidation \"Invalid 2FA code. 2 attempt(s) left.\"", site.Run("type txtOTP 000000", "click btnOK", "dump"));
 

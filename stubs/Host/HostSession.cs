@@ -1,10 +1,10 @@
-// Stand-in of the browser page with the Silverlight plug-in: downloads a xap, loads its parts as the
-// plug-in does, starts its entry point on the UI thread, and takes typed commands in place of mouse
-// and keyboard. Used by Program (standard input) and by tests in process.
+// Stand-in of the browser page with the Silverlight plug-in: downloads a xap, loads its parts and starts its entry point
+// on the UI thread, and takes typed commands in place of mouse and keyboard. Used by Program and by tests in process.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
+using System.IO.Compression;
 using System.Linq;
 using System.Net;
 using System.Net.Http;
@@ -14,8 +14,6 @@ using System.Text;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
-using System.Windows.Resources;
-using System.Windows.Threading;
 using System.Xml.Linq;
 
 namespace Host
@@ -23,41 +21,27 @@ namespace Host
     public class HostSession : IDisposable
     {
         static readonly HttpClient Http = new HttpClient();
-        static readonly TimeSpan IdleTimeout = TimeSpan.FromSeconds(30);
 
-        Dispatcher _dispatcher;
         string _lastScreen;
         List<FrameworkElement> _lastWindows = new List<FrameworkElement>();
+        Action<string> _onBrowserCall;
 
         /// <summary>The page's and the browser's calls, in the order they happened.</summary>
         public List<string> BrowserCalls { get; } = new List<string>();
-        /// <summary>Raised (on the UI thread) for each browser call as it happens.</summary>
-        public event Action<string> BrowserCallMade;
-        /// <summary>
-        /// What is shown changed: "screen: IxtaVel.Login" (the pages under the root visual), "window: \"Header\"",
-        /// "window closed: \"Header\"". Checked after Startup, once the start is idle, and after each command.
-        /// </summary>
+        /// <summary>"screen: IxtaVel.Login" (the pages under the root visual), "window: \"Header\"", "window closed: \"Header\"":
+        /// checked after Startup, once the start is idle, and after each command.</summary>
         public event Action<string> Notice;
-        /// <summary>Raised when the out-of-browser MainWindow is closed.</summary>
-        public event Action Exited;
         public bool HasExited => PluginHost.HasExited;
-        /// <summary>Set by the `quit` command.</summary>
         public bool QuitRequested { get; private set; }
-        /// <summary>Whether the start reached idle within the timeout.</summary>
         public bool StartedIdle { get; private set; }
-        /// <summary>The entry point instance (an Application subclass).</summary>
-        public Application App { get; private set; }
-
-        HostSession() { }
 
         /// <summary>Downloads the xap at xapUrl, loads its parts, starts its entry point and waits for idle.</summary>
         public static HostSession Start(string xapUrl, string query = null, bool oob = false) => Start(xapUrl, query, oob, null);
 
-        /// <summary>As Start, with handlers of BrowserCallMade and Notice subscribed before the application starts.</summary>
+        /// <summary>As Start; the handlers get each browser call and notice as it comes, also during the start.</summary>
         public static HostSession Start(string xapUrl, string query, bool oob, Action<string> onBrowserCall, Action<string> onNotice = null)
         {
-            var session = new HostSession();
-            session.BrowserCallMade += onBrowserCall;
+            var session = new HostSession { _onBrowserCall = onBrowserCall };
             session.Notice += onNotice;
             try
             {
@@ -77,80 +61,56 @@ namespace Host
             byte[] xap = Http.GetByteArrayAsync(source).GetAwaiter().GetResult();
             PluginHost.StartedXap = xap;
             PluginHost.Source = source;
-            PluginHost.QueryString = ParseQuery(query);
+            // "k=v&k2=v2" (a leading '?' is allowed), keys and values URL-decoded.
+            var pairs = new Dictionary<string, string>();
+            foreach (string[] kv in (query ?? "").TrimStart('?').Split('&', StringSplitOptions.RemoveEmptyEntries).Select(p => p.Split('=', 2)))
+                pairs[WebUtility.UrlDecode(kv[0])] = kv.Length > 1 ? WebUtility.UrlDecode(kv[1]) : "";
+            PluginHost.QueryString = pairs;
             PluginHost.IsRunningOutOfBrowser = oob;
             PluginHost.BrowserCall += OnBrowserCall;
-            PluginHost.Exited += OnExited;
-            _dispatcher = PluginHost.StartUiThread();
+            PluginHost.StartUiThread();
             PluginHost.Invoke(() =>
             {
-                // One buffered stream: the manifest and every part are read from it.
-                var xapInfo = new StreamResourceInfo(new MemoryStream(xap, false), null);
-                XElement manifest = XDocument.Load(Resource(xapInfo, "AppManifest.xaml")).Root;
-                string entryAssembly = (string)manifest.Attribute("EntryPointAssembly");
-                string entryType = (string)manifest.Attribute("EntryPointType");
-                if (string.IsNullOrEmpty(entryAssembly) || string.IsNullOrEmpty(entryType))
-                    throw new InvalidDataException("AppManifest.xaml names no EntryPointAssembly/EntryPointType");
-                Assembly entry = null;
-                Deployment.Current.Parts.Clear();
-                foreach (XElement p in manifest.Elements().Where(e => e.Name.LocalName == "Deployment.Parts").Elements()
-                                               .Where(e => e.Name.LocalName == "AssemblyPart"))
+                using var zip = new ZipArchive(new MemoryStream(xap));
+                XElement manifest = XDocument.Load(zip.GetEntry("AppManifest.xaml").Open()).Root;
+                var loaded = new Dictionary<string, Assembly>();
+                foreach (XElement p in manifest.Descendants().Where(e => e.Name.LocalName == "AssemblyPart"))
                 {
                     var part = new AssemblyPart { Source = (string)p.Attribute("Source") };
-                    Assembly assembly = part.Load(Resource(xapInfo, part.Source));
+                    Assembly assembly = part.Load(zip.GetEntry(part.Source).Open());
+                    loaded[assembly.GetName().Name] = assembly;
                     Deployment.Current.Parts.Add(part);
-                    if (assembly?.GetName().Name == entryAssembly)
-                        entry = assembly;
                 }
-                entry = entry ?? Assembly.Load(new AssemblyName(entryAssembly));
-                App = (Application)Activator.CreateInstance(entry.GetType(entryType, true));
-                PluginHost.Start(App);
+                Type entry = loaded[(string)manifest.Attribute("EntryPointAssembly")].GetType((string)manifest.Attribute("EntryPointType"), true);
+                PluginHost.Start((Application)Activator.CreateInstance(entry));
             });
             ReportChanges(); // the first screen (the busy screen while the loads run)
             StartedIdle = WaitIdle();
             ReportChanges();
         }
 
-        static Stream Resource(StreamResourceInfo xap, string name) =>
-            Application.GetResourceStream(xap, new Uri(name, UriKind.Relative))?.Stream
-            ?? throw new FileNotFoundException("the xap holds no " + name);
-
-        /// <summary>"k=v&amp;k2=v2" (a leading '?' is allowed), keys and values URL-decoded.</summary>
-        public static IDictionary<string, string> ParseQuery(string query)
-        {
-            var result = new Dictionary<string, string>();
-            foreach (string pair in (query ?? "").TrimStart('?').Split('&').Where(p => p.Length > 0))
-            {
-                int eq = pair.IndexOf('=');
-                result[WebUtility.UrlDecode(eq < 0 ? pair : pair.Substring(0, eq))] = eq < 0 ? "" : WebUtility.UrlDecode(pair.Substring(eq + 1));
-            }
-            return result;
-        }
-
         void OnBrowserCall(string call)
         {
             lock (BrowserCalls)
                 BrowserCalls.Add(call);
-            BrowserCallMade?.Invoke(call);
+            _onBrowserCall?.Invoke(call);
         }
 
-        void OnExited() => Exited?.Invoke();
-
         /// <summary>Waits until the UI thread has nothing queued or outstanding (up to 30 s).</summary>
-        public bool WaitIdle() => PluginHost.WaitIdle(IdleTimeout);
+        public bool WaitIdle() => PluginHost.WaitIdle(TimeSpan.FromSeconds(30));
 
         void ReportChanges()
         {
             List<string> changes = PluginHost.Invoke(() =>
             {
                 var lines = new List<string>();
-                string screen = string.Join(", ", Pages());
+                string screen = string.Join(", ", Pages(Application.Current?.RootVisual));
                 if (screen != _lastScreen)
                     lines.Add("screen: " + (screen.Length > 0 ? screen : "(empty)"));
                 _lastScreen = screen;
                 List<FrameworkElement> windows = PluginHost.OpenWindows.ToList();
-                lines.AddRange(_lastWindows.Where(w => !windows.Contains(w)).Select(w => "window closed: " + Header(w)));
-                lines.AddRange(windows.Where(w => !_lastWindows.Contains(w)).Select(w => "window: " + Header(w)));
+                lines.AddRange(_lastWindows.Except(windows).Select(w => "window closed: " + Header(w)));
+                lines.AddRange(windows.Except(_lastWindows).Select(w => "window: " + Header(w)));
                 _lastWindows = windows;
                 return lines;
             });
@@ -158,33 +118,20 @@ namespace Host
                 Notice?.Invoke(line);
         }
 
-        /// <summary>The outermost visible user controls under the root visual (the pages shown).</summary>
-        static List<string> Pages()
-        {
-            var pages = new List<string>();
-            var pending = new Stack<DependencyObject>();
-            if (Application.Current?.RootVisual != null)
-                pending.Push(Application.Current.RootVisual);
-            while (pending.Count > 0)
-            {
-                DependencyObject d = pending.Pop();
-                if (d is UserControl)
-                    pages.Add(d.GetType().FullName);
-                else if (!(d is UIElement u && u.Visibility == Visibility.Collapsed))
-                    foreach (DependencyObject child in PluginHost.GetChildren(d).Reverse())
-                        pending.Push(child);
-            }
-            return pages;
-        }
+        /// <summary>The outermost user controls under d that are not in a collapsed element (the pages shown).</summary>
+        static IEnumerable<string> Pages(DependencyObject d) =>
+            d is UserControl ? new[] { d.GetType().FullName }
+            : d == null || d is UIElement u && u.Visibility == Visibility.Collapsed ? Enumerable.Empty<string>()
+            : PluginHost.GetChildren(d).SelectMany(Pages);
 
         /// <summary>Runs one command line (dump, click, type, key, select, wait, quit) and returns what it prints.</summary>
         public string Run(string command)
         {
             string line = (command ?? "").TrimStart().TrimEnd('\r', '\n');
             string verb = NextWord(ref line);
-            // `type` keeps its text as typed; the other commands' arguments are trimmed.
+            // `type` keeps its text as typed, the other commands' arguments are trimmed; `click` has no second argument.
             line = verb == "type" ? line.TrimStart() : line.Trim();
-            string output = "";
+            string name = verb == "click" ? line : NextWord(ref line), output = "";
             try
             {
                 switch (verb)
@@ -194,35 +141,18 @@ namespace Host
                         output = PluginHost.Invoke(() => Dump());
                         break;
                     case "click":
-                        Act(() =>
-                        {
-                            UIElement e = line.StartsWith("\"") ? FindByText(line.Trim('"')) : FindByName(line);
-                            if (Property(e, "IsEnabled") is false)
-                                throw new InvalidOperationException(line + " is disabled");
-                            return () => PluginHost.Click(e);
-                        });
+                        Act(() => On(Enabled(name.StartsWith("\"") ? FindByText(name.Trim('"')) : FindByName(name), name), PluginHost.Click));
                         break;
                     case "type":
-                        string target = NextWord(ref line);
-                        Act(() =>
-                        {
-                            UIElement e = FindByName(target);
-                            return () => PluginHost.TypeText(e, line);
-                        });
+                        Act(() => On(FindByName(name), e => PluginHost.TypeText(e, line)));
                         break;
                     case "key":
-                        string name = NextWord(ref line);
                         if (!Enum.TryParse(line, true, out Key key) || !Enum.IsDefined(typeof(Key), key))
                             throw new ArgumentException("unknown key '" + line + "'");
-                        Act(() =>
-                        {
-                            UIElement e = name == "focused" ? null : FindByName(name);
-                            return () => PluginHost.PressKey(e, key);
-                        });
+                        Act(() => On(name == "focused" ? null : FindByName(name), e => PluginHost.PressKey(e, key)));
                         break;
                     case "select":
-                        string list = NextWord(ref line);
-                        Act(() => Selection(FindByName(list), line.Trim()));
+                        Act(() => Selection(FindByName(name), line.Trim()));
                         break;
                     case "wait":
                         return WaitIdle() ? "idle" : "timeout";
@@ -243,69 +173,71 @@ namespace Host
             return output;
         }
 
-        /// <summary>
-        /// Looks up the target on the UI thread (errors there are the host's), then queues the action itself
-        /// on the dispatcher, so an exception of the application's code goes where Silverlight sends it
-        /// (Application.UnhandledException).
-        /// </summary>
-        void Act(Func<Action> prepare) => PluginHost.Invoke(() => { _dispatcher.BeginInvoke(prepare()); });
+        /// <summary>Looks up the target on the UI thread (errors there are the host's), then queues the action, so an exception
+        /// of the application's code goes where Silverlight sends it (Application.UnhandledException).</summary>
+        void Act(Func<Action> prepare) => PluginHost.Invoke(() => { Deployment.Current.Dispatcher.BeginInvoke(prepare()); });
+
+        static Action On(UIElement e, Action<UIElement> act) => () => act(e);
+
+        static UIElement Enabled(UIElement e, string what) => Property(e, "IsEnabled") is false ? throw new InvalidOperationException(what + " is disabled") : e;
 
         /// <summary>Sets SelectedValue (or SelectedIndex for #N) by reflection: the host knows no C1 types.</summary>
         static Action Selection(UIElement e, string value)
         {
             bool byIndex = value.StartsWith("#");
-            PropertyInfo p = FindProperty(e.GetType(), byIndex ? "SelectedIndex" : "SelectedValue")
-                ?? throw new InvalidOperationException(e.GetType().Name + " has no " + (byIndex ? "SelectedIndex" : "SelectedValue"));
-            Type t = Nullable.GetUnderlyingType(p.PropertyType) ?? p.PropertyType;
-            object v = byIndex ? int.Parse(value.Substring(1), CultureInfo.InvariantCulture)
-                : t == typeof(object) || t == typeof(string) ? value : Convert.ChangeType(value, t, CultureInfo.InvariantCulture);
-            return () =>
-            {
-                try { p.SetValue(e, v); }
-                catch (TargetInvocationException x) { ExceptionDispatchInfo.Capture(x.InnerException).Throw(); }
-            };
+            string name = byIndex ? "SelectedIndex" : "SelectedValue";
+            PropertyInfo p = FindProperty(e.GetType(), name) ?? throw new InvalidOperationException(e.GetType().Name + " has no " + name);
+            object v = byIndex ? int.Parse(value.Substring(1), CultureInfo.InvariantCulture) : value;
+            return () => p.SetValue(e, v); // the dispatcher reports the setter's exception unwrapped
         }
 
-        // ---- The tree ----
-
         /// <summary>d and its descendants with their depths, leaving out Collapsed elements and their subtrees.</summary>
-        static IEnumerable<KeyValuePair<DependencyObject, int>> Visible(DependencyObject d, int depth, HashSet<DependencyObject> seen)
+        static IEnumerable<(DependencyObject Element, int Depth)> Visible(DependencyObject d, int depth, HashSet<DependencyObject> seen)
         {
             if (d == null || !seen.Add(d) || (d is UIElement u && u.Visibility == Visibility.Collapsed))
                 yield break;
-            yield return new KeyValuePair<DependencyObject, int>(d, depth);
-            foreach (DependencyObject child in PluginHost.GetChildren(d).ToList())
+            yield return (d, depth);
+            foreach (DependencyObject child in PluginHost.GetChildren(d))
                 foreach (var item in Visible(child, depth + 1, seen))
                     yield return item;
         }
 
         /// <summary>Visible elements: in open windows, topmost (last opened) first, then under the root visual.</summary>
-        static IEnumerable<DependencyObject> AllVisible()
+        static IEnumerable<UIElement> AllVisible()
         {
             var seen = new HashSet<DependencyObject>();
             var roots = PluginHost.OpenWindows.Reverse().Cast<DependencyObject>().Append(Application.Current?.RootVisual).ToList();
-            return roots.SelectMany(root => Visible(root, 0, seen)).Select(p => p.Key);
+            return roots.SelectMany(root => Visible(root, 0, seen)).Select(p => p.Element).OfType<UIElement>();
         }
 
-        static UIElement FindByName(string name) =>
-            AllVisible().OfType<FrameworkElement>().FirstOrDefault(e => e.Name == name)
-            ?? throw new InvalidOperationException("no visible element named '" + name + "'");
+        static UIElement Find(Func<UIElement, bool> match, string what) => AllVisible().FirstOrDefault(match) ?? throw new InvalidOperationException("no visible " + what);
+
+        static UIElement FindByName(string name) => Find(e => (e as FrameworkElement)?.Name == name, "element named '" + name + "'");
 
         static UIElement FindByText(string text) =>
-            AllVisible().OfType<UIElement>().FirstOrDefault(e => e.GetType().GetEvent("Click") != null && TextOf(Property(e, "Content")) == text)
-            ?? throw new InvalidOperationException("no visible button \"" + text + "\"");
+            Find(e => e.GetType().GetEvent("Click") != null && TextOf(Property(e, "Content")) == text, "button \"" + text + "\"");
 
         static string Dump()
         {
             var lines = new List<string>();
             var seen = new HashSet<DependencyObject>();
+            void Tree(DependencyObject root, int depth)
+            {
+                foreach (var item in Visible(root, depth, seen))
+                {
+                    string indent = new string(' ', 2 * item.Depth);
+                    lines.Add(indent + Describe(item.Element));
+                    if (item.Element is ValidationSummary summary)
+                        lines.AddRange(summary.Errors.Select(error => indent + "  - " + Quote(error.Message ?? "")));
+                }
+            }
             if (Application.Current?.RootVisual == null)
                 lines.Add("(no root visual)");
-            DumpTree(Application.Current?.RootVisual, 0, seen, lines);
+            Tree(Application.Current?.RootVisual, 0);
             foreach (FrameworkElement window in PluginHost.OpenWindows.ToList())
             {
                 lines.Add("window " + Header(window));
-                DumpTree(window, 1, seen, lines);
+                Tree(window, 1);
             }
             // Runs of identical lines (leaves such as the stars of a star field) are shown once with a count.
             var sb = new StringBuilder();
@@ -317,26 +249,14 @@ namespace Host
             return sb.ToString().TrimEnd('\n');
         }
 
-        static void DumpTree(DependencyObject root, int depth, HashSet<DependencyObject> seen, List<string> lines)
-        {
-            foreach (var item in Visible(root, depth, seen))
-            {
-                string indent = new string(' ', 2 * item.Value);
-                lines.Add(indent + Describe(item.Key));
-                if (item.Key is ValidationSummary summary)
-                    lines.AddRange(summary.Errors.Select(error => indent + "  - " + Quote(error.Message ?? "")));
-            }
-        }
-
         static string Describe(DependencyObject d)
         {
             var sb = new StringBuilder(TypeName(d.GetType()));
             if (d is FrameworkElement fe && !string.IsNullOrEmpty(fe.Name))
                 sb.Append(' ').Append(fe.Name);
-            if (Property(d, "Text") is string text)
-                sb.Append(' ').Append(Quote(text));
-            if (Property(d, "Content") is string content)
-                sb.Append(' ').Append(Quote(content));
+            foreach (string name in new[] { "Text", "Content" })
+                if (Property(d, name) is string text)
+                    sb.Append(' ').Append(Quote(text));
             if (Property(d, "Password") is string password)
                 sb.Append(" password=").Append(password.Length);
             if (Property(d, "SelectedValue") is object selected)
@@ -356,25 +276,19 @@ namespace Host
         /// <summary>A string itself, or the Text of an element holding text (a TextBlock as content).</summary>
         static string TextOf(object value) => value as string ?? Property(value, "Text") as string;
 
-        /// <summary>The public property's value (the most derived declaration), or null.</summary>
-        static object Property(object o, string name)
-        {
-            PropertyInfo p = o == null ? null : FindProperty(o.GetType(), name);
-            try { return p?.GetValue(o); }
-            catch (TargetInvocationException) { return null; }
-        }
+        /// <summary>The most derived public property's value, or null.</summary>
+        static object Property(object o, string name) => o == null ? null : FindProperty(o.GetType(), name)?.GetValue(o);
 
         static PropertyInfo FindProperty(Type type, string name)
         {
             for (Type t = type; t != null; t = t.BaseType)
-                if (t.GetProperty(name, BindingFlags.Public | BindingFlags.Instance | BindingFlags.DeclaredOnly) is PropertyInfo p && p.CanRead && p.GetIndexParameters().Length == 0)
+                if (t.GetProperty(name, BindingFlags.Public | BindingFlags.Instance | BindingFlags.DeclaredOnly) is PropertyInfo p && p.GetIndexParameters().Length == 0)
                     return p;
             return null;
         }
 
         static string Quote(string s) => "\"" + s.Replace("\\", "\\\\").Replace("\"", "\\\"").Replace("\r", "\\r").Replace("\n", "\\n") + "\"";
 
-        /// <summary>Takes the first space-separated word off line; the rest stays in line.</summary>
         static string NextWord(ref string line)
         {
             int space = line.IndexOf(' ');
@@ -394,7 +308,6 @@ namespace Host
         public void Dispose()
         {
             PluginHost.BrowserCall -= OnBrowserCall;
-            PluginHost.Exited -= OnExited;
             PluginHost.Reset();
         }
     }

@@ -1,6 +1,7 @@
 // Stand-in of the browser with the Silverlight plug-in: the program a user runs to start a xap
 // (`Host URL [--query "k=v&..."] [--oob]`) and drive it with typed commands on standard input.
 using System;
+using System.Windows;
 
 namespace Host
 {
@@ -16,10 +17,8 @@ namespace Host
                     query = args[++i];
                 else if (args[i] == "--oob")
                     oob = true;
-                else if (url == null && !args[i].StartsWith("--"))
-                    url = args[i];
                 else
-                    url = null;
+                    url = url == null && !args[i].StartsWith("--") ? args[i] : null;
             }
             if (url == null)
             {
@@ -30,7 +29,6 @@ namespace Host
             HostSession session;
             try
             {
-                // Browser calls and screen changes are printed as they come, also during the start.
                 session = HostSession.Start(url, query, oob, Console.WriteLine, Console.WriteLine);
             }
             catch (Exception e)
@@ -41,10 +39,9 @@ namespace Host
             using (session)
             {
                 // Out of browser, closing the main window ends the host as it ends the application.
-                session.Exited += () => { Console.WriteLine("exited"); Environment.Exit(0); };
+                PluginHost.Exited += () => { Console.WriteLine("exited"); Environment.Exit(0); };
                 Console.WriteLine(session.StartedIdle ? "ready" : "still busy after 30 s (type wait)");
-                // At a terminal the prompt comes before the command; from a file or pipe each command is
-                // echoed after the prompt, so the output reads as a transcript.
+                // Commands from a file or pipe are echoed after the prompt, so the output reads as a transcript.
                 bool echo = Console.IsInputRedirected;
                 while (!session.QuitRequested)
                 {

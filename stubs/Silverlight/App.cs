@@ -1,7 +1,6 @@
 // Stand-in of the Silverlight runtime: the application, its window, deployment and packages
 // (System.Windows Application/Window/Deployment/AssemblyPart, System.Windows.Resources, System.Windows.Interop).
-// AssemblyPart.Load(stream) returns an already loadable assembly of the same simple name, else loads the bytes;
-// an AssemblyResolve handler returns the assemblies it loaded to later Assembly.Load calls by name.
+// AssemblyPart.Load(stream) loads the bytes into the start's own load context, where later loads by name find them.
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;
@@ -10,9 +9,9 @@ using System.IO.Compression;
 using System.Net.Http;
 using System.Reflection;
 using System.Reflection.Metadata;
+using System.Runtime.Loader;
 using System.Reflection.PortableExecutable;
 using System.Runtime.CompilerServices;
-using System.Threading;
 using System.Threading.Tasks;
 using System.Windows.Interop;
 using System.Windows.Markup;
@@ -21,12 +20,7 @@ using System.Windows.Threading;
 
 namespace System.Windows
 {
-    public class StartupEventArgs : EventArgs
-    {
-        public IDictionary<string, string> InitParams { get; } = new Dictionary<string, string>();
-    }
-
-    public delegate void StartupEventHandler(object sender, StartupEventArgs e);
+    public class StartupEventArgs : EventArgs { }
 
     public class ApplicationUnhandledExceptionEventArgs : EventArgs
     {
@@ -55,16 +49,13 @@ namespace System.Windows
     public class Application
     {
         UIElement _rootVisual;
-        ResourceDictionary _resources = new ResourceDictionary();
         Window _mainWindow;
 
-        static Application() { AssemblyPart.EnsureResolver(); }
         public Application() { Current = this; }
 
-        public static Application Current { get; private set; }
-        internal static void Forget() => Current = null;
+        public static Application Current { get; internal set; }
 
-        public ResourceDictionary Resources { get => _resources; set => _resources = value ?? new ResourceDictionary(); }
+        public ResourceDictionary Resources { get; } = new ResourceDictionary();
         public SilverlightHost Host { get; } = new SilverlightHost();
         public bool IsRunningOutOfBrowser => PluginHost.IsRunningOutOfBrowser;
         public Window MainWindow => _mainWindow ??= new Window();
@@ -73,10 +64,10 @@ namespace System.Windows
         public UIElement RootVisual
         {
             get => _rootVisual;
-            set { if (_rootVisual != null || value == null) return; _rootVisual = value; Tree.GoLive(value); }
+            set { if (_rootVisual != null) return; _rootVisual = value; Tree.GoLive(value); }
         }
 
-        public event StartupEventHandler Startup;
+        public event EventHandler<StartupEventArgs> Startup;
         public event EventHandler Exit;
         public event EventHandler<ApplicationUnhandledExceptionEventArgs> UnhandledException;
         public event CheckAndDownloadUpdateCompletedEventHandler CheckAndDownloadUpdateCompleted;
@@ -88,7 +79,6 @@ namespace System.Windows
         /// <summary>Downloads the package at Host.Source again and compares it with the one started; completes on the UI thread.</summary>
         public void CheckAndDownloadUpdateAsync()
         {
-            Uri source = PluginHost.Source;
             byte[] started = PluginHost.StartedXap;
             Dispatcher ui = Dispatcher.Ui;
             ui.OperationStarted();
@@ -99,7 +89,7 @@ namespace System.Windows
                 try
                 {
                     using var client = new HttpClient();
-                    byte[] now = await client.GetByteArrayAsync(source ?? throw new InvalidOperationException("No application source.")).ConfigureAwait(false);
+                    byte[] now = await client.GetByteArrayAsync(PluginHost.Source).ConfigureAwait(false);
                     available = started == null || !now.AsSpan().SequenceEqual(started);
                 }
                 catch (Exception ex) { error = ex; }
@@ -108,69 +98,58 @@ namespace System.Windows
             });
         }
 
-        public static void LoadComponent(object component, Uri resourceLocator) =>
-            XamlLoader.LoadComponent(component ?? throw new ArgumentNullException(nameof(component)), resourceLocator ?? throw new ArgumentNullException(nameof(resourceLocator)));
+        public static void LoadComponent(object component, Uri resourceLocator) => XamlLoader.LoadComponent(component, resourceLocator);
 
         static readonly ConditionalWeakTable<Stream, byte[]> Buffered = new ConditionalWeakTable<Stream, byte[]>();
+
+        internal static byte[] ReadAll(Stream s)
+        {
+            var ms = new MemoryStream();
+            s.CopyTo(ms);
+            return ms.ToArray();
+        }
 
         /// <summary>An entry of a zip package (a .xap), null when absent. The package stream is read once and kept.</summary>
         public static StreamResourceInfo GetResourceStream(StreamResourceInfo zipPackageStreamResourceInfo, Uri uriResource)
         {
-            Stream s = zipPackageStreamResourceInfo.Stream;
-            byte[] bytes = Buffered.GetValue(s, k =>
-            {
-                var ms = new MemoryStream();
-                if (k.CanSeek) k.Position = 0;
-                k.CopyTo(ms);
-                return ms.ToArray();
-            });
-            string want = uriResource.OriginalString.Replace('\\', '/').TrimStart('/');
+            byte[] bytes = Buffered.GetValue(zipPackageStreamResourceInfo.Stream, ReadAll);
             using var archive = new ZipArchive(new MemoryStream(bytes), ZipArchiveMode.Read);
-            foreach (ZipArchiveEntry e in archive.Entries)
-            {
-                if (!string.Equals(e.FullName.Replace('\\', '/'), want, StringComparison.OrdinalIgnoreCase)) continue;
-                var ms = new MemoryStream();
-                using (Stream es = e.Open()) es.CopyTo(ms);
-                ms.Position = 0;
-                return new StreamResourceInfo(ms, zipPackageStreamResourceInfo.ContentType);
-            }
-            return null;
+            ZipArchiveEntry e = archive.GetEntry(uriResource.OriginalString);
+            return e == null ? null : new StreamResourceInfo(new MemoryStream(ReadAll(e.Open())), zipPackageStreamResourceInfo.ContentType);
         }
     }
 
     public class AssemblyPart : DependencyObject
     {
-        static readonly Dictionary<string, Assembly> Loaded = new Dictionary<string, Assembly>(StringComparer.OrdinalIgnoreCase);
-        static int _resolver;
+        /// <summary>The parts of the running start, in a load context of their own: each start begins afresh, as a page load does.</summary>
+        internal static PartContext Parts = new PartContext();
 
-        static AssemblyPart() { EnsureResolver(); }
+        internal sealed class PartContext : AssemblyLoadContext
+        {
+            internal readonly Dictionary<string, Assembly> Loaded = new Dictionary<string, Assembly>(StringComparer.OrdinalIgnoreCase);
+
+            // Later loads by name (Assembly.Load in a part) find the parts; anything else comes from the host process.
+            protected override Assembly Load(AssemblyName name)
+            {
+                lock (Loaded) return Loaded.TryGetValue(name.Name, out Assembly a) ? a : null;
+            }
+        }
 
         /// <summary>File name of the part in its package, e.g. "LoginScreen.dll".</summary>
         public string Source { get; set; }
 
-        internal static void EnsureResolver()
-        {
-            if (Interlocked.Exchange(ref _resolver, 1) == 1) return;
-            AppDomain.CurrentDomain.AssemblyResolve += (sender, args) =>
-            {
-                lock (Loaded) return Loaded.TryGetValue(new AssemblyName(args.Name).Name, out Assembly a) ? a : null;
-            };
-        }
-
         public Assembly Load(Stream assemblyStream)
         {
-            var ms = new MemoryStream();
-            if (assemblyStream.CanSeek) assemblyStream.Position = 0;
-            assemblyStream.CopyTo(ms);
-            byte[] bytes = ms.ToArray();
+            byte[] bytes = Application.ReadAll(assemblyStream);
             string name;
             using (var pe = new PEReader(new MemoryStream(bytes))) name = pe.GetMetadataReader().GetAssemblyDefinition().GetAssemblyName().Name;
-            lock (Loaded) if (Loaded.TryGetValue(name, out Assembly known)) return known;
-            Assembly asm = null;
-            try { asm = Assembly.Load(new AssemblyName(name)); } catch (Exception) { }
-            asm ??= Assembly.Load(bytes);
-            lock (Loaded) Loaded[name] = asm;
-            return asm;
+            PartContext parts = Parts;
+            lock (parts.Loaded)
+            {
+                if (!parts.Loaded.TryGetValue(name, out Assembly asm))
+                    parts.Loaded[name] = asm = name == typeof(AssemblyPart).Assembly.GetName().Name ? typeof(AssemblyPart).Assembly : parts.LoadFromStream(new MemoryStream(bytes));
+                return asm;
+            }
         }
     }
 
@@ -179,20 +158,13 @@ namespace System.Windows
         public Uri Source { get; set; }
     }
 
-    public class ExtensionPart : ExternalPart { }
-    public sealed class AssemblyPartCollection : PresentationFrameworkCollection<AssemblyPart> { }
-    public sealed class ExternalPartCollection : PresentationFrameworkCollection<ExternalPart> { }
-
     /// <summary>What the plug-in knows of the running package: its parts; Dispatcher is the UI thread's.</summary>
     public sealed class Deployment : DependencyObject
     {
         Deployment() { }
         public static Deployment Current { get; } = new Deployment();
-        public AssemblyPartCollection Parts { get; } = new AssemblyPartCollection();
-        public ExternalPartCollection ExternalParts { get; } = new ExternalPartCollection();
-        public string EntryPointAssembly { get; set; }
-        public string EntryPointType { get; set; }
-        public string RuntimeVersion { get; set; } = "5.0";
+        public PresentationFrameworkCollection<AssemblyPart> Parts { get; } = new PresentationFrameworkCollection<AssemblyPart>();
+        public PresentationFrameworkCollection<ExternalPart> ExternalParts { get; } = new PresentationFrameworkCollection<ExternalPart>();
     }
 }
 
@@ -220,6 +192,5 @@ namespace System.Windows.Interop
         internal SilverlightHost() { }
         public Uri Source => PluginHost.Source;
         public Settings Settings { get; } = new Settings();
-        public IDictionary<string, string> InitParams { get; } = new Dictionary<string, string>();
     }
 }

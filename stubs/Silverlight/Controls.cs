@@ -6,9 +6,9 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.Collections.Specialized;
+using System.Linq;
 using System.Windows.Controls.Primitives;
 using System.Windows.Documents;
-using System.Windows.Input;
 using System.Windows.Markup;
 using System.Windows.Media;
 
@@ -17,29 +17,22 @@ namespace System.Windows.Controls
     public enum Orientation { Vertical, Horizontal }
     public enum ScrollBarVisibility { Disabled, Auto, Hidden, Visible }
 
-    public sealed class ControlTemplate : FrameworkTemplate { public Type TargetType { get; set; } }
     public sealed class ItemsPanelTemplate : FrameworkTemplate { }
 
     public abstract class Control : FrameworkElement
     {
-        static DependencyProperty Reg(string n, Type t, object d = null) => DependencyProperty.Reg(n, t, typeof(Control), d);
-        public static readonly DependencyProperty IsEnabledProperty = Reg("IsEnabled", typeof(bool), true);
-        public static readonly DependencyProperty ForegroundProperty = Reg("Foreground", typeof(Brush));
-        public static readonly DependencyProperty FontSizeProperty = Reg("FontSize", typeof(double), 11.0);
-        public static readonly DependencyProperty FontWeightProperty = Reg("FontWeight", typeof(FontWeight), FontWeights.Normal);
+        public static readonly DependencyProperty IsEnabledProperty = DependencyProperty.Reg("IsEnabled", typeof(bool), typeof(Control), true);
+        public static readonly DependencyProperty ForegroundProperty = DependencyProperty.Reg("Foreground", typeof(Brush), typeof(Control));
+        public static readonly DependencyProperty FontSizeProperty = DependencyProperty.Reg("FontSize", typeof(double), typeof(Control), 11.0);
 
         public bool IsEnabled { get => (bool)GetValue(IsEnabledProperty); set => SetValue(IsEnabledProperty, value); }
         public bool IsTabStop { get; set; } = true;
         public int TabIndex { get; set; } = int.MaxValue;
         public Brush Foreground { get => (Brush)GetValue(ForegroundProperty); set => SetValue(ForegroundProperty, value); }
         public Brush Background { get; set; }
-        public Brush BorderBrush { get; set; }
         public Thickness BorderThickness { get; set; }
         public Thickness Padding { get; set; }
         public double FontSize { get => (double)GetValue(FontSizeProperty); set => SetValue(FontSizeProperty, value); }
-        public FontFamily FontFamily { get; set; }
-        public FontWeight FontWeight { get => (FontWeight)GetValue(FontWeightProperty); set => SetValue(FontWeightProperty, value); }
-        public ControlTemplate Template { get; set; }
 
         /// <summary>Moves focus here when enabled (with its ancestors), a tab stop and shown.</summary>
         public bool Focus()
@@ -49,10 +42,7 @@ namespace System.Windows.Controls
             return true;
         }
 
-        internal bool IsEnabledInTree
-        {
-            get { foreach (UIElement u in Route()) if (u is Control c && !c.IsEnabled) return false; return true; }
-        }
+        internal bool IsEnabledInTree => Route().All(u => !(u is Control c) || c.IsEnabled);
 
         internal override void OnPropertyChangedInternal(DependencyPropertyChangedEventArgs e)
         {
@@ -67,19 +57,13 @@ namespace System.Windows.Controls
         public static readonly DependencyProperty ContentProperty = DependencyProperty.Reg("Content", typeof(object), typeof(ContentControl));
 
         public object Content { get => GetValue(ContentProperty); set => SetValue(ContentProperty, value); }
-        public DataTemplate ContentTemplate { get; set; }
-
-        protected virtual void OnContentChanged(object oldContent, object newContent) { }
 
         internal override IEnumerable<DependencyObject> LogicalChildren { get { if (Content is UIElement u) yield return u; } }
 
         internal override void OnPropertyChangedInternal(DependencyPropertyChangedEventArgs e)
         {
             base.OnPropertyChangedInternal(e);
-            if (e.Property != ContentProperty) return;
-            Tree.Orphan(this, e.OldValue as UIElement);
-            Tree.Adopt(this, e.NewValue as UIElement);
-            OnContentChanged(e.OldValue, e.NewValue);
+            if (e.Property == ContentProperty) Tree.Replace(this, e);
         }
     }
 
@@ -97,9 +81,7 @@ namespace System.Windows.Controls
         internal override void OnPropertyChangedInternal(DependencyPropertyChangedEventArgs e)
         {
             base.OnPropertyChangedInternal(e);
-            if (e.Property != ContentProperty) return;
-            Tree.Orphan(this, e.OldValue as UIElement);
-            Tree.Adopt(this, e.NewValue as UIElement);
+            if (e.Property == ContentProperty) Tree.Replace(this, e);
         }
     }
 
@@ -111,7 +93,7 @@ namespace System.Windows.Controls
 
         protected override void InsertItem(int index, UIElement item)
         {
-            Tree.Adopt(_owner, item ?? throw new ArgumentNullException(nameof(item)));
+            Tree.Adopt(_owner, item);
             base.InsertItem(index, item);
         }
 
@@ -120,13 +102,6 @@ namespace System.Windows.Controls
             UIElement old = this[index];
             base.RemoveItem(index);
             Tree.Orphan(_owner, old);
-        }
-
-        protected override void SetItem(int index, UIElement item)
-        {
-            Tree.Orphan(_owner, this[index]);
-            Tree.Adopt(_owner, item ?? throw new ArgumentNullException(nameof(item)));
-            base.SetItem(index, item);
         }
 
         protected override void ClearItems()
@@ -142,7 +117,6 @@ namespace System.Windows.Controls
     {
         protected Panel() { Children = new UIElementCollection(this); }
         public UIElementCollection Children { get; }
-        public Brush Background { get; set; }
         internal override IEnumerable<DependencyObject> LogicalChildren => new List<DependencyObject>(Children);
     }
 
@@ -156,9 +130,6 @@ namespace System.Windows.Controls
         public GridLength Width { get; set; } = new GridLength(1, GridUnitType.Star);
     }
 
-    public sealed class RowDefinitionCollection : PresentationFrameworkCollection<RowDefinition> { }
-    public sealed class ColumnDefinitionCollection : PresentationFrameworkCollection<ColumnDefinition> { }
-
     public class Grid : Panel
     {
         public static readonly DependencyProperty RowProperty = DependencyProperty.RegisterAttached("Row", typeof(int), typeof(Grid), null);
@@ -166,8 +137,8 @@ namespace System.Windows.Controls
         public static readonly DependencyProperty RowSpanProperty = DependencyProperty.RegisterAttached("RowSpan", typeof(int), typeof(Grid), new PropertyMetadata(1));
         public static readonly DependencyProperty ColumnSpanProperty = DependencyProperty.RegisterAttached("ColumnSpan", typeof(int), typeof(Grid), new PropertyMetadata(1));
 
-        public RowDefinitionCollection RowDefinitions { get; } = new RowDefinitionCollection();
-        public ColumnDefinitionCollection ColumnDefinitions { get; } = new ColumnDefinitionCollection();
+        public PresentationFrameworkCollection<RowDefinition> RowDefinitions { get; } = new PresentationFrameworkCollection<RowDefinition>();
+        public PresentationFrameworkCollection<ColumnDefinition> ColumnDefinitions { get; } = new PresentationFrameworkCollection<ColumnDefinition>();
 
         public static int GetRow(FrameworkElement element) => (int)element.GetValue(RowProperty);
         public static void SetRow(FrameworkElement element, int value) => element.SetValue(RowProperty, value);
@@ -207,158 +178,59 @@ namespace System.Windows.Controls
         internal override IEnumerable<DependencyObject> LogicalChildren { get { if (_child != null) yield return _child; } }
     }
 
-    public class Border : Decorator
-    {
-        public Brush Background { get; set; }
-        public Brush BorderBrush { get; set; }
-        public Thickness BorderThickness { get; set; }
-        public CornerRadius CornerRadius { get; set; }
-    }
-
-    public class Viewbox : Decorator
-    {
-        public Stretch Stretch { get; set; } = Stretch.Uniform;
-    }
-
+    public class Border : Decorator { }
+    public class Viewbox : Decorator { }
     public class Button : ButtonBase { }
     public class CheckBox : ToggleButton { }
-
-    public class HyperlinkButton : ButtonBase
-    {
-        public Uri NavigateUri { get; set; }
-        public string TargetName { get; set; }
-
-        /// <summary>Raises Click, then opens NavigateUri (a browser call) when set.</summary>
-        protected override void OnClick()
-        {
-            base.OnClick();
-            if (NavigateUri != null) PluginHost.RaiseBrowserCall("browser: open " + NavigateUri.OriginalString + " " + (string.IsNullOrEmpty(TargetName) ? "_self" : TargetName));
-        }
-    }
+    public class HyperlinkButton : ButtonBase { }
 
     public class RadioButton : ToggleButton
     {
         public string GroupName { get; set; }
 
-        protected internal override void OnToggle() => IsChecked = true;
+        internal override void OnToggle() => IsChecked = true;
 
-        /// <summary>Unchecks the others of the group: same GroupName under the same root, or (no name) same parent.</summary>
+        /// <summary>Unchecks the others of the group: same GroupName under the same root.</summary>
         protected override void OnChecked(RoutedEventArgs e)
         {
-            var others = new List<RadioButton>();
-            if (!string.IsNullOrEmpty(GroupName))
-            {
-                UIElement root = this;
-                foreach (UIElement u in Route()) root = u;
-                Collect(root, others);
-            }
-            else if (_parent != null)
-                foreach (DependencyObject d in PluginHost.GetChildren(_parent)) if (d is RadioButton rb) others.Add(rb);
-            foreach (RadioButton rb in others)
+            foreach (RadioButton rb in Tree.Subtree(Route().Last()).OfType<RadioButton>())
                 if (rb != this && rb.GroupName == GroupName && rb.IsChecked == true) rb.IsChecked = false;
             base.OnChecked(e);
         }
-
-        static void Collect(DependencyObject d, List<RadioButton> list)
-        {
-            if (d is RadioButton rb) list.Add(rb);
-            foreach (DependencyObject c in PluginHost.GetChildren(d)) Collect(c, list);
-        }
     }
-
-    public class TextChangedEventArgs : RoutedEventArgs { }
-    public delegate void TextChangedEventHandler(object sender, TextChangedEventArgs e);
 
     public class TextBox : Control
     {
         public static readonly DependencyProperty TextProperty = DependencyProperty.Reg("Text", typeof(string), typeof(TextBox), "");
-        int _selStart, _selLen;
-
         public string Text { get => (string)GetValue(TextProperty); set => SetValue(TextProperty, value ?? ""); }
-        public int MaxLength { get; set; }
-        public bool IsReadOnly { get; set; }
-        public TextWrapping TextWrapping { get; set; } = TextWrapping.NoWrap;
-        public int SelectionStart { get => Math.Min(_selStart, Text.Length); set { _selStart = Math.Max(0, value); _selLen = 0; } }
-        public int SelectionLength { get => Math.Max(0, Math.Min(_selLen, Text.Length - SelectionStart)); set => _selLen = Math.Max(0, value); }
-        public void Select(int start, int length) { _selStart = Math.Max(0, start); _selLen = Math.Max(0, length); }
-        public void SelectAll() => Select(0, Text.Length);
-
-        public event TextChangedEventHandler TextChanged;
-
-        /// <summary>Typed text replaces the selection (else goes in at the caret, the end after a set), within MaxLength.</summary>
-        internal void InsertTyped(string s)
-        {
-            int start = SelectionStart, len = SelectionLength;
-            if (IsReadOnly || (MaxLength > 0 && Text.Length - len + s.Length > MaxLength)) return;
-            Text = Text.Substring(0, start) + s + Text.Substring(start + len);
-            _selStart = start + s.Length;
-        }
-
-        internal void Backspace()
-        {
-            int start = SelectionStart, len = SelectionLength;
-            if (IsReadOnly || (len == 0 && start == 0)) return;
-            if (len == 0) { start--; len = 1; }
-            Text = Text.Substring(0, start) + Text.Substring(start + len);
-            _selStart = start;
-        }
-
-        internal override void OnPropertyChangedInternal(DependencyPropertyChangedEventArgs e)
-        {
-            base.OnPropertyChangedInternal(e);
-            if (e.Property != TextProperty) return;
-            _selStart = ((string)e.NewValue ?? "").Length; _selLen = 0;
-            TextChanged?.Invoke(this, new TextChangedEventArgs { OriginalSource = this });
-        }
     }
 
     public sealed class PasswordBox : Control
     {
         public static readonly DependencyProperty PasswordProperty = DependencyProperty.Reg("Password", typeof(string), typeof(PasswordBox), "");
-
         public string Password { get => (string)GetValue(PasswordProperty); set => SetValue(PasswordProperty, value ?? ""); }
         public int MaxLength { get; set; }
-        public char PasswordChar { get; set; } = '\u25CF';
-        public event RoutedEventHandler PasswordChanged;
-
-        internal void InsertTyped(string s) { if (MaxLength <= 0 || Password.Length + s.Length <= MaxLength) Password += s; }
-        internal void Backspace() { if (Password.Length > 0) Password = Password.Substring(0, Password.Length - 1); }
-
-        internal override void OnPropertyChangedInternal(DependencyPropertyChangedEventArgs e)
-        {
-            base.OnPropertyChangedInternal(e);
-            if (e.Property == PasswordProperty) PasswordChanged?.Invoke(this, new RoutedEventArgs { OriginalSource = this });
-        }
     }
 
     [ContentProperty("Inlines")]
     public sealed class TextBlock : FrameworkElement
     {
-        static DependencyProperty Reg(string n, Type t, object d = null) => DependencyProperty.Reg(n, t, typeof(TextBlock), d);
-        public static readonly DependencyProperty TextProperty = Reg("Text", typeof(string), "");
-        public static readonly DependencyProperty ForegroundProperty = Reg("Foreground", typeof(Brush));
-        public static readonly DependencyProperty FontSizeProperty = Reg("FontSize", typeof(double), 11.0);
-        public static readonly DependencyProperty FontWeightProperty = Reg("FontWeight", typeof(FontWeight), FontWeights.Normal);
+        public static readonly DependencyProperty TextProperty = DependencyProperty.Reg("Text", typeof(string), typeof(TextBlock), "");
+        public static readonly DependencyProperty ForegroundProperty = DependencyProperty.Reg("Foreground", typeof(Brush), typeof(TextBlock));
+        public static readonly DependencyProperty FontSizeProperty = DependencyProperty.Reg("FontSize", typeof(double), typeof(TextBlock), 11.0);
+        public static readonly DependencyProperty FontWeightProperty = DependencyProperty.Reg("FontWeight", typeof(FontWeight), typeof(TextBlock), FontWeights.Normal);
 
         /// <summary>The text property, or the text of the Runs when the content is made of inlines.</summary>
         public string Text
         {
-            get
-            {
-                if (Inlines.Count == 0) return (string)GetValue(TextProperty);
-                var sb = new System.Text.StringBuilder();
-                foreach (Inline i in Inlines) sb.Append(i is Run r ? r.Text : i is LineBreak ? "\n" : "");
-                return sb.ToString();
-            }
+            get => Inlines.Count == 0 ? (string)GetValue(TextProperty) : string.Concat(Inlines.Select(r => r.Text));
             set => SetValue(TextProperty, value ?? "");
         }
-        public InlineCollection Inlines { get; } = new InlineCollection();
+        public PresentationFrameworkCollection<Run> Inlines { get; } = new PresentationFrameworkCollection<Run>();
         public Brush Foreground { get => (Brush)GetValue(ForegroundProperty); set => SetValue(ForegroundProperty, value); }
         public double FontSize { get => (double)GetValue(FontSizeProperty); set => SetValue(FontSizeProperty, value); }
-        public FontFamily FontFamily { get; set; }
         public FontWeight FontWeight { get => (FontWeight)GetValue(FontWeightProperty); set => SetValue(FontWeightProperty, value); }
         public TextWrapping TextWrapping { get; set; } = TextWrapping.NoWrap;
-        public TextAlignment TextAlignment { get; set; } = TextAlignment.Left;
 
         internal override void OnPropertyChangedInternal(DependencyPropertyChangedEventArgs e)
         {
@@ -376,21 +248,17 @@ namespace System.Windows.Controls
     public class ScrollViewer : ContentControl
     {
         public ScrollBarVisibility VerticalScrollBarVisibility { get; set; } = ScrollBarVisibility.Visible;
-        public ScrollBarVisibility HorizontalScrollBarVisibility { get; set; }
     }
 
-    public class ProgressBar : RangeBase
+    public class ProgressBar : Control
     {
         public bool IsIndeterminate { get; set; }
     }
 
-    /// <summary>Holds the page it shows (Source or an HTML string); nothing is rendered.</summary>
+    /// <summary>Holds the page it shows; nothing is rendered.</summary>
     public sealed class WebBrowser : FrameworkElement
     {
         public Uri Source { get; set; }
-        public string Html { get; private set; }
-        public void Navigate(Uri uri) => Source = uri;
-        public void NavigateToString(string html) => Html = html;
     }
 
     public static class ToolTipService
@@ -400,38 +268,23 @@ namespace System.Windows.Controls
         public static void SetToolTip(DependencyObject element, object value) => element.SetValue(ToolTipProperty, value);
     }
 
-    /// <summary>The items: XAML content, or a copy of ItemsSource when that is set (then read-only).</summary>
+    /// <summary>The items: XAML content, or a copy of ItemsSource when that is set.</summary>
     public sealed class ItemCollection : PresentationFrameworkCollection<object>
     {
         readonly ItemsControl _owner;
-        bool _mirroring;
         internal ItemCollection(ItemsControl owner) { _owner = owner; }
 
         internal void Mirror(IEnumerable source)
         {
-            _mirroring = true;
-            try { base.ClearItems(); if (source != null) foreach (object o in source) base.InsertItem(Count, o); }
-            finally { _mirroring = false; }
+            base.ClearItems();
+            if (source != null) foreach (object o in source) base.InsertItem(Count, o);
         }
 
-        void CheckWritable()
+        protected override void InsertItem(int index, object item)
         {
-            if (!_mirroring && _owner.ItemsSource != null) throw new InvalidOperationException("Operation not supported while ItemsSource is set.");
+            base.InsertItem(index, item);
+            _owner.Regenerate(new NotifyCollectionChangedEventArgs(NotifyCollectionChangedAction.Add, item, index));
         }
-
-        protected override void InsertItem(int index, object item) { CheckWritable(); base.InsertItem(index, item); _owner.Regenerate(new NotifyCollectionChangedEventArgs(NotifyCollectionChangedAction.Add, item, index)); }
-        protected override void RemoveItem(int index) { CheckWritable(); object old = this[index]; base.RemoveItem(index); _owner.Regenerate(new NotifyCollectionChangedEventArgs(NotifyCollectionChangedAction.Remove, old, index)); }
-        protected override void SetItem(int index, object item) { CheckWritable(); object old = this[index]; base.SetItem(index, item); _owner.Regenerate(new NotifyCollectionChangedEventArgs(NotifyCollectionChangedAction.Replace, item, old, index)); }
-        protected override void ClearItems() { CheckWritable(); base.ClearItems(); _owner.Regenerate(new NotifyCollectionChangedEventArgs(NotifyCollectionChangedAction.Reset)); }
-    }
-
-    public sealed class ItemContainerGenerator
-    {
-        readonly ItemsControl _owner;
-        internal ItemContainerGenerator(ItemsControl owner) { _owner = owner; }
-        public DependencyObject ContainerFromIndex(int index) => index >= 0 && index < _owner._containers.Count ? _owner._containers[index] : null;
-        public DependencyObject ContainerFromItem(object item) => ContainerFromIndex(_owner.Items.IndexOf(item));
-        public int IndexFromContainer(DependencyObject container) => _owner._containers.IndexOf(container);
     }
 
     [ContentProperty("Items")]
@@ -442,36 +295,26 @@ namespace System.Windows.Controls
         public static readonly DependencyProperty ItemsPanelProperty = DependencyProperty.Reg("ItemsPanel", typeof(ItemsPanelTemplate), typeof(ItemsControl));
         public static readonly DependencyProperty DisplayMemberPathProperty = DependencyProperty.Reg("DisplayMemberPath", typeof(string), typeof(ItemsControl));
 
-        internal readonly List<DependencyObject> _containers = new List<DependencyObject>();
+        readonly List<DependencyObject> _containers = new List<DependencyObject>();
         Panel _host;
         INotifyCollectionChanged _watched;
 
-        public ItemsControl() { Items = new ItemCollection(this); ItemContainerGenerator = new ItemContainerGenerator(this); }
+        public ItemsControl() { Items = new ItemCollection(this); }
 
         public IEnumerable ItemsSource { get => (IEnumerable)GetValue(ItemsSourceProperty); set => SetValue(ItemsSourceProperty, value); }
         public DataTemplate ItemTemplate { get => (DataTemplate)GetValue(ItemTemplateProperty); set => SetValue(ItemTemplateProperty, value); }
         public ItemsPanelTemplate ItemsPanel { get => (ItemsPanelTemplate)GetValue(ItemsPanelProperty); set => SetValue(ItemsPanelProperty, value); }
         public string DisplayMemberPath { get => (string)GetValue(DisplayMemberPathProperty); set => SetValue(DisplayMemberPathProperty, value); }
         public ItemCollection Items { get; }
-        public ItemContainerGenerator ItemContainerGenerator { get; }
 
         /// <summary>Stand-in: a container other than the template's content; null (the default) means none.</summary>
         protected virtual DependencyObject GetContainerForItemOverride() => null;
-        protected virtual bool IsItemItsOwnContainerOverride(object item) => item is UIElement;
         protected virtual void PrepareContainerForItemOverride(DependencyObject element, object item)
         {
-            if (!(element is FrameworkElement fe) || ReferenceEquals(element, item)) return;
-            fe.DataContext = item;
-            if (element is ContentControl cc && cc.Content == null && !(item is UIElement))
-            {
-                cc.ContentTemplate = ItemTemplate;
-                cc.Content = ItemTemplate == null ? DisplayText(item) : item;
-            }
+            if (element is FrameworkElement fe && element != item) fe.DataContext = item;
         }
         protected virtual void ClearContainerForItemOverride(DependencyObject element, object item) { }
         protected virtual void OnItemsChanged(NotifyCollectionChangedEventArgs e) { }
-
-        internal string DisplayText(object item) => Convert.ToString(Reflect.Path(item, DisplayMemberPath)) ?? "";
 
         internal override IEnumerable<DependencyObject> LogicalChildren { get { if (_host != null) yield return _host; } }
 
@@ -483,8 +326,7 @@ namespace System.Windows.Controls
                 if (_watched != null) _watched.CollectionChanged -= OnSourceChanged;
                 _watched = e.NewValue as INotifyCollectionChanged;
                 if (_watched != null) _watched.CollectionChanged += OnSourceChanged;
-                Items.Mirror(e.NewValue as IEnumerable);
-                Regenerate(new NotifyCollectionChangedEventArgs(NotifyCollectionChangedAction.Reset));
+                OnSourceChanged(null, new NotifyCollectionChangedEventArgs(NotifyCollectionChangedAction.Reset));
             }
             else if (e.Property == ItemsPanelProperty)
             {
@@ -509,8 +351,8 @@ namespace System.Windows.Controls
             _containers.Clear();
             foreach (object item in Items)
             {
-                DependencyObject c = IsItemItsOwnContainerOverride(item) ? item as DependencyObject
-                    : GetContainerForItemOverride() ?? ItemTemplate?.LoadContent() ?? new TextBlock { Text = DisplayText(item) };
+                DependencyObject c = item as UIElement ?? GetContainerForItemOverride() ?? ItemTemplate?.LoadContent()
+                    ?? new TextBlock { Text = Convert.ToString(Reflect.Path(item, DisplayMemberPath)) ?? "" };
                 PrepareContainerForItemOverride(c, item);
                 _containers.Add(c);
                 if (c is UIElement u && u._parent == null) _host.Children.Add(u);
@@ -525,9 +367,8 @@ namespace System.Windows.Controls.Primitives
     public abstract class ButtonBase : ContentControl
     {
         public event RoutedEventHandler Click;
-        protected virtual void OnClick() => Click?.Invoke(this, new RoutedEventArgs { OriginalSource = this });
         /// <summary>A press of the button (toggle buttons toggle first).</summary>
-        internal void PerformClick() => OnClick();
+        internal virtual void OnClick() => Click?.Invoke(this, new RoutedEventArgs { OriginalSource = this });
     }
 
     public class ToggleButton : ButtonBase
@@ -535,30 +376,17 @@ namespace System.Windows.Controls.Primitives
         public static readonly DependencyProperty IsCheckedProperty = DependencyProperty.Reg("IsChecked", typeof(bool?), typeof(ToggleButton), false);
 
         public bool? IsChecked { get => (bool?)GetValue(IsCheckedProperty); set => SetValue(IsCheckedProperty, value); }
-        public bool IsThreeState { get; set; }
 
-        public event RoutedEventHandler Checked, Unchecked, Indeterminate;
+        public event RoutedEventHandler Checked;
 
-        protected override void OnClick() { OnToggle(); base.OnClick(); }
-        protected internal virtual void OnToggle() => IsChecked = IsChecked == true ? (IsThreeState ? (bool?)null : false) : IsChecked == null ? false : true;
+        internal override void OnClick() { OnToggle(); base.OnClick(); }
+        internal virtual void OnToggle() => IsChecked = IsChecked == false;
         protected virtual void OnChecked(RoutedEventArgs e) => Checked?.Invoke(this, e);
-        protected virtual void OnUnchecked(RoutedEventArgs e) => Unchecked?.Invoke(this, e);
-        protected virtual void OnIndeterminate(RoutedEventArgs e) => Indeterminate?.Invoke(this, e);
 
         internal override void OnPropertyChangedInternal(DependencyPropertyChangedEventArgs e)
         {
             base.OnPropertyChangedInternal(e);
-            if (e.Property != IsCheckedProperty) return;
-            var args = new RoutedEventArgs { OriginalSource = this };
-            var v = (bool?)e.NewValue;
-            if (v == true) OnChecked(args); else if (v == false) OnUnchecked(args); else OnIndeterminate(args);
+            if (e.Property == IsCheckedProperty && (bool?)e.NewValue == true) OnChecked(new RoutedEventArgs { OriginalSource = this });
         }
-    }
-
-    public abstract class RangeBase : Control
-    {
-        public double Value { get; set; }
-        public double Minimum { get; set; }
-        public double Maximum { get; set; } = 100;
     }
 }

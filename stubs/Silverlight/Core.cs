@@ -5,6 +5,7 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
+using System.Linq;
 using System.Reflection;
 using System.Runtime.CompilerServices;
 using System.Windows.Controls;
@@ -29,7 +30,6 @@ namespace System.Windows
     public class PropertyMetadata
     {
         public PropertyMetadata(object defaultValue) { DefaultValue = defaultValue; }
-        public PropertyMetadata(PropertyChangedCallback propertyChangedCallback) { PropertyChangedCallback = propertyChangedCallback; }
         public PropertyMetadata(object defaultValue, PropertyChangedCallback propertyChangedCallback) { DefaultValue = defaultValue; PropertyChangedCallback = propertyChangedCallback; }
         public object DefaultValue { get; }
         public PropertyChangedCallback PropertyChangedCallback { get; }
@@ -64,8 +64,6 @@ namespace System.Windows
 
         internal static DependencyProperty Reg(string name, Type type, Type owner, object def = null)
             => Register(name, type, owner, def == null ? null : new PropertyMetadata(def));
-
-        public PropertyMetadata GetMetadata(Type forType) => Metadata;
 
         /// <summary>Stand-in hook: the registered property named so on the type or its bases, else one that
         /// reads/writes the public CLR property by reflection, else null.</summary>
@@ -126,7 +124,6 @@ namespace System.Windows
         internal IDictionary<string, object> _nameScope;
 
         public Dispatcher Dispatcher => Dispatcher.Ui;
-        public bool CheckAccess() => Dispatcher.Ui.CheckAccess();
 
         public object GetValue(DependencyProperty dp)
         {
@@ -139,12 +136,9 @@ namespace System.Windows
             return dp.DefaultValue;
         }
 
-        public object ReadLocalValue(DependencyProperty dp) => _local != null && _local.TryGetValue(dp, out object v) ? v : DependencyProperty.UnsetValue;
-
         /// <summary>Sets the local value; a OneWay binding on the property is removed, a TwoWay one pushes it.</summary>
         public void SetValue(DependencyProperty dp, object value)
         {
-            if (dp.ClrProperty != null) { dp.ClrProperty.SetValue(this, ValueCoercion.ConvertTo(value, dp.PropertyType)); return; }
             BindingExpression be = GetBindingCore(dp);
             if (be != null && be.ParentBinding.Mode != BindingMode.TwoWay) { be.Detach(); _bindings.Remove(dp); }
             SetLocal(dp, value, null);
@@ -177,7 +171,6 @@ namespace System.Windows
 
         internal void SetAnimated(DependencyProperty dp, object value, bool clear)
         {
-            if (dp.ClrProperty != null) { if (!clear) dp.ClrProperty.SetValue(this, value); return; }
             if (clear) { if (_animated != null && _animated.ContainsKey(dp)) Change(dp, () => _animated.Remove(dp)); }
             else Change(dp, () => (_animated ??= new Dictionary<DependencyProperty, object>())[dp] = value);
         }
@@ -210,11 +203,9 @@ namespace System.Windows
         internal virtual DependencyObject InheritanceParent => null;
         internal List<BindingExpression> Bindings => _bindings == null ? new List<BindingExpression>() : new List<BindingExpression>(_bindings.Values);
 
-        internal BindingExpression SetBindingCore(DependencyProperty dp, Binding binding)
+        internal BindingExpression SetBindingCore(DependencyProperty dp, BindingExpression be)
         {
-            if (binding == null) throw new ArgumentNullException(nameof(binding));
             GetBindingCore(dp)?.Detach();
-            var be = new BindingExpression(this, dp, binding);
             (_bindings ??= new Dictionary<DependencyProperty, BindingExpression>())[dp] = be;
             be.Attach();
             return be;
@@ -237,12 +228,7 @@ namespace System.Windows
 
     public delegate void RoutedEventHandler(object sender, RoutedEventArgs e);
 
-    public class SizeChangedEventArgs : RoutedEventArgs
-    {
-        internal SizeChangedEventArgs(Size now) { NewSize = now; }
-        public Size PreviousSize { get; }
-        public Size NewSize { get; }
-    }
+    public class SizeChangedEventArgs : RoutedEventArgs { }
 
     public delegate void SizeChangedEventHandler(object sender, SizeChangedEventArgs e);
 
@@ -250,7 +236,6 @@ namespace System.Windows
     public enum HorizontalAlignment { Left, Center, Right, Stretch }
     public enum VerticalAlignment { Top, Center, Bottom, Stretch }
     public enum TextWrapping { Wrap = 1, NoWrap = 2 }
-    public enum TextAlignment { Center, Left, Right, Justify }
     public enum GridUnitType { Auto, Pixel, Star }
     public enum MessageBoxResult { None = 0, OK = 1, Cancel = 2, Yes = 6, No = 7 }
     public enum WindowState { Normal, Minimized, Maximized }
@@ -263,7 +248,6 @@ namespace System.Windows
         public double Top { get; set; }
         public double Right { get; set; }
         public double Bottom { get; set; }
-        public override string ToString() => Left + "," + Top + "," + Right + "," + Bottom;
     }
 
     public struct CornerRadius
@@ -278,15 +262,10 @@ namespace System.Windows
 
     public struct GridLength
     {
-        public GridLength(double pixels) : this(pixels, GridUnitType.Pixel) { }
         public GridLength(double value, GridUnitType type) { Value = type == GridUnitType.Auto ? 1.0 : value; GridUnitType = type; }
         public static GridLength Auto => new GridLength(1.0, GridUnitType.Auto);
         public double Value { get; }
         public GridUnitType GridUnitType { get; }
-        public bool IsAuto => GridUnitType == GridUnitType.Auto;
-        public bool IsStar => GridUnitType == GridUnitType.Star;
-        public bool IsAbsolute => GridUnitType == GridUnitType.Pixel;
-        public override string ToString() => IsAuto ? "Auto" : IsStar ? Value + "*" : Value.ToString();
     }
 
     public struct Point
@@ -305,15 +284,8 @@ namespace System.Windows
 
     public struct Duration
     {
-        readonly TimeSpan? _ts;
-        readonly bool _forever;
-        public Duration(TimeSpan timeSpan) { _ts = timeSpan; _forever = false; }
-        public static Duration Automatic => new Duration();
-        public static Duration Forever => new Duration(null, true);
-        Duration(TimeSpan? ts, bool forever) { _ts = ts; _forever = forever; }
-        public bool HasTimeSpan => _ts.HasValue;
-        public TimeSpan TimeSpan => _ts ?? throw new InvalidOperationException("No time span.");
-        public static implicit operator Duration(TimeSpan timeSpan) => new Duration(timeSpan);
+        public Duration(TimeSpan timeSpan) { TimeSpan = timeSpan; }
+        public TimeSpan TimeSpan { get; }
     }
 
     public struct FontWeight
@@ -352,43 +324,30 @@ namespace System.Windows
 
     public class PropertyPath : DependencyObject
     {
-        public PropertyPath(string path, params object[] pathParameters) { Path = path; }
-        public PropertyPath(DependencyProperty dependencyProperty) { Path = dependencyProperty.Name; Property = dependencyProperty; }
+        public PropertyPath(string path) { Path = path; }
         public string Path { get; }
-        internal DependencyProperty Property;
     }
 
     /// <summary>Collection base of the Silverlight element collections.</summary>
     public class PresentationFrameworkCollection<T> : Collection<T> { }
 
-    public class SetterBase : DependencyObject { }
-
-    public sealed class Setter : SetterBase
+    public sealed class Setter : DependencyObject
     {
-        public Setter() { }
-        public Setter(DependencyProperty property, object value) { Property = property; Value = value; }
         public DependencyProperty Property { get; set; }
         public object Value { get; set; }
     }
 
-    public sealed class SetterBaseCollection : PresentationFrameworkCollection<SetterBase> { }
-
     [ContentProperty("Setters")]
     public sealed class Style : DependencyObject
     {
-        public Style() { }
-        public Style(Type targetType) { TargetType = targetType; }
         public Type TargetType { get; set; }
-        public Style BasedOn { get; set; }
-        public SetterBaseCollection Setters { get; } = new SetterBaseCollection();
+        public PresentationFrameworkCollection<Setter> Setters { get; } = new PresentationFrameworkCollection<Setter>();
 
         internal Dictionary<DependencyProperty, object> Values()
         {
             var d = new Dictionary<DependencyProperty, object>();
-            if (BasedOn != null && BasedOn != this) foreach (var kv in BasedOn.Values()) d[kv.Key] = kv.Value;
-            foreach (SetterBase sb in Setters)
-                if (sb is Setter s && s.Property != null)
-                    try { d[s.Property] = ValueCoercion.ConvertTo(s.Value, s.Property.PropertyType); } catch (Exception) { }
+            foreach (Setter s in Setters)
+                try { d[s.Property] = ValueCoercion.ConvertTo(s.Value, s.Property.PropertyType); } catch (Exception) { }
             return d;
         }
     }
@@ -403,60 +362,35 @@ namespace System.Windows
     public class DataTemplate : FrameworkTemplate { }
 
     /// <summary>Resources by key; lookups fall back to MergedDictionaries, last added first. Setting Source loads XAML into it.</summary>
-    public class ResourceDictionary : DependencyObject, IDictionary<object, object>, IDictionary
+    public class ResourceDictionary : DependencyObject
     {
         readonly Dictionary<object, object> _items = new Dictionary<object, object>();
         Uri _source;
-        internal FrameworkElement Owner;
 
         public PresentationFrameworkCollection<ResourceDictionary> MergedDictionaries { get; } = new PresentationFrameworkCollection<ResourceDictionary>();
 
         public Uri Source
         {
             get => _source;
-            set { _source = value; if (value != null) XamlLoader.LoadInto(this, value); }
+            set { _source = value; XamlLoader.LoadInto(this, value); }
         }
 
         public object this[object key]
         {
             get => TryGetValue(key, out object v) ? v : null;
-            set { _items[key] = value; Adopt(value); }
+            set => _items[key] = value;
         }
 
-        void Adopt(object value) { if (value is Storyboard sb) sb.Resources = this; }
-
-        public bool TryGetValue(object key, out object value)
+        bool TryGetValue(object key, out object value)
         {
-            if (key != null && _items.TryGetValue(key, out value)) return true;
+            if (_items.TryGetValue(key, out value)) return true;
             for (int i = MergedDictionaries.Count - 1; i >= 0; i--) if (MergedDictionaries[i].TryGetValue(key, out value)) return true;
-            value = null;
             return false;
         }
 
         public bool Contains(object key) => TryGetValue(key, out _);
-        public bool ContainsKey(object key) => Contains(key);
-        public void Add(object key, object value) { _items.Add(key, value); Adopt(value); }
-        public bool Remove(object key) => _items.Remove(key);
-        public void Clear() => _items.Clear();
-        public int Count => _items.Count;
+        public void Add(object key, object value) => _items.Add(key, value);
         public ICollection<object> Keys => _items.Keys;
-        public ICollection<object> Values => _items.Values;
-        public bool IsReadOnly => false;
-        void ICollection<KeyValuePair<object, object>>.Add(KeyValuePair<object, object> item) => Add(item.Key, item.Value);
-        bool ICollection<KeyValuePair<object, object>>.Contains(KeyValuePair<object, object> item) => ((ICollection<KeyValuePair<object, object>>)_items).Contains(item);
-        void ICollection<KeyValuePair<object, object>>.CopyTo(KeyValuePair<object, object>[] a, int i) => ((ICollection<KeyValuePair<object, object>>)_items).CopyTo(a, i);
-        bool ICollection<KeyValuePair<object, object>>.Remove(KeyValuePair<object, object> item) => _items.Remove(item.Key);
-        public IEnumerator<KeyValuePair<object, object>> GetEnumerator() => _items.GetEnumerator();
-        IEnumerator IEnumerable.GetEnumerator() => _items.GetEnumerator();
-        bool IDictionary.IsFixedSize => false;
-        ICollection IDictionary.Keys => _items.Keys;
-        ICollection IDictionary.Values => _items.Values;
-        void IDictionary.Add(object key, object value) => Add(key, value);
-        void IDictionary.Remove(object key) => Remove(key);
-        IDictionaryEnumerator IDictionary.GetEnumerator() => _items.GetEnumerator();
-        void ICollection.CopyTo(Array array, int index) => ((ICollection)_items).CopyTo(array, index);
-        bool ICollection.IsSynchronized => false;
-        object ICollection.SyncRoot => _items;
     }
 
     public abstract class UIElement : DependencyObject
@@ -495,7 +429,6 @@ namespace System.Windows
         public static readonly DependencyProperty DataContextProperty = DependencyProperty.Register("DataContext", typeof(object), typeof(FrameworkElement), new PropertyMetadata(null) { Inherits = true });
         public static readonly DependencyProperty StyleProperty = DependencyProperty.Reg("Style", typeof(Style), typeof(FrameworkElement));
 
-        ResourceDictionary _resources;
         internal PresentationFrameworkCollection<VisualStateGroup> _vsGroups;
 
         public string Name { get; set; } = "";
@@ -510,12 +443,7 @@ namespace System.Windows
         public VerticalAlignment VerticalAlignment { get; set; } = VerticalAlignment.Stretch;
         public Cursor Cursor { get; set; }
         public DependencyObject Parent => _parent;
-
-        public ResourceDictionary Resources
-        {
-            get => _resources ??= new ResourceDictionary { Owner = this };
-            set { _resources = value; if (value != null) value.Owner = this; }
-        }
+        public ResourceDictionary Resources { get; set; } = new ResourceDictionary();
 
         /// <summary>Own Width/Height when set, else the parent's; a root shown in the plug-in has the window's size.</summary>
         public double ActualWidth => !double.IsNaN(Width) ? Width : _parent is FrameworkElement p ? p.ActualWidth : _live ? PluginHost.WindowWidth : 0;
@@ -532,9 +460,8 @@ namespace System.Windows
             return null;
         }
 
-        public BindingExpression SetBinding(DependencyProperty dp, Binding binding) => SetBindingCore(dp, binding);
+        public BindingExpression SetBinding(DependencyProperty dp, Binding binding) => SetBindingCore(dp, new BindingExpression(this, dp, binding));
         public BindingExpression GetBindingExpression(DependencyProperty dp) => GetBindingCore(dp);
-        public virtual void OnApplyTemplate() { }
 
         internal override void OnPropertyChangedInternal(DependencyPropertyChangedEventArgs e)
         {
@@ -546,7 +473,7 @@ namespace System.Windows
         }
 
         internal void RaiseLoaded(bool loaded) => (loaded ? Loaded : Unloaded)?.Invoke(this, new RoutedEventArgs { OriginalSource = this });
-        internal void RaiseSizeChanged() => SizeChanged?.Invoke(this, new SizeChangedEventArgs(new Size(ActualWidth, ActualHeight)) { OriginalSource = this });
+        internal void RaiseSizeChanged() => SizeChanged?.Invoke(this, new SizeChangedEventArgs { OriginalSource = this });
     }
 
     /// <summary>Joining and leaving the element tree: parent, inherited DataContext, Loaded/Unloaded.</summary>
@@ -555,7 +482,6 @@ namespace System.Windows
         internal static void Adopt(DependencyObject parent, UIElement child)
         {
             if (child == null || child._parent == parent) return;
-            if (child._parent != null) throw new InvalidOperationException("Element is already the child of another element.");
             Reparent(child, parent);
             if (parent is UIElement p && p._live) GoLive(child);
         }
@@ -567,6 +493,13 @@ namespace System.Windows
             Reparent(child, null);
         }
 
+        /// <summary>A content property changed: the old value leaves the tree, the new one joins it.</summary>
+        internal static void Replace(DependencyObject parent, DependencyPropertyChangedEventArgs e)
+        {
+            Orphan(parent, e.OldValue as UIElement);
+            Adopt(parent, e.NewValue as UIElement);
+        }
+
         static void Reparent(UIElement child, DependencyObject parent)
         {
             var dc = FrameworkElement.DataContextProperty;
@@ -576,17 +509,18 @@ namespace System.Windows
             if (!child.HasOwnValue(dc) && !Equals(old, nw)) child.RaiseChanged(dc, old, nw);
         }
 
-        static void Collect(UIElement e, List<UIElement> list, bool live)
+        /// <summary>The element and its logical descendants, parents first.</summary>
+        internal static IEnumerable<UIElement> Subtree(UIElement e)
         {
-            if (e._live != live) list.Add(e);
-            foreach (DependencyObject c in e.LogicalChildren) if (c is UIElement u) Collect(u, list, live);
+            yield return e;
+            foreach (DependencyObject c in e.LogicalChildren)
+                if (c is UIElement u) foreach (UIElement d in Subtree(u)) yield return d;
         }
 
         /// <summary>The subtree is shown: Loaded (then SizeChanged, once per element) is raised from the UI queue.</summary>
         internal static void GoLive(UIElement root)
         {
-            var list = new List<UIElement>();
-            Collect(root, list, true);
+            var list = Subtree(root).Where(e => !e._live).ToList();
             foreach (UIElement e in list) e._live = true;
             Action raise = () =>
             {
@@ -599,8 +533,7 @@ namespace System.Windows
 
         internal static void GoDead(UIElement root)
         {
-            var list = new List<UIElement>();
-            Collect(root, list, false);
+            var list = Subtree(root).Where(e => e._live).ToList();
             foreach (UIElement e in list) e._live = false;
             foreach (UIElement e in list)
             {
@@ -609,30 +542,15 @@ namespace System.Windows
             }
         }
 
-        internal static bool IsShown(UIElement e)
-        {
-            foreach (UIElement u in e.Route()) if (u.Visibility != Visibility.Visible) return false;
-            return true;
-        }
+        internal static bool IsShown(UIElement e) => e.Route().All(u => u.Visibility == Visibility.Visible);
     }
 
     [ContentProperty("States")]
     public sealed class VisualStateGroup : DependencyObject
     {
-        readonly Collection<VisualState> _states = new Collection<VisualState>();
+        internal VisualState CurrentState;
         public string Name { get; set; }
-        public IList States => _states;
-        public VisualState CurrentState { get; private set; }
-
-        /// <summary>Stops the current state's storyboard (undoing it), then begins the new one's.</summary>
-        internal void GoTo(VisualState state, FrameworkElement scope)
-        {
-            CurrentState?.Storyboard?.Stop();
-            CurrentState = state;
-            state.Storyboard?.BeginIn(scope);
-        }
-
-        internal VisualState Find(string name) { foreach (VisualState s in _states) if (s?.Name == name) return s; return null; }
+        public PresentationFrameworkCollection<VisualState> States { get; } = new PresentationFrameworkCollection<VisualState>();
     }
 
     [ContentProperty("Storyboard")]
@@ -646,20 +564,21 @@ namespace System.Windows
     {
         public static IList GetVisualStateGroups(FrameworkElement obj) => obj._vsGroups ??= new PresentationFrameworkCollection<VisualStateGroup>();
 
-        /// <summary>Looks for the state in the groups of the control, then of its content root.</summary>
+        /// <summary>Looks for the state in the groups of the control's content root; the current state's storyboard is
+        /// stopped (undoing it), then the new one's begun.</summary>
         public static bool GoToState(Control control, string stateName, bool useTransitions)
         {
-            var places = new List<FrameworkElement> { control };
-            if (control is UserControl uc && uc.Content is FrameworkElement ucRoot) places.Add(ucRoot);
-            if (control is ContentControl cc && cc.Content is FrameworkElement ccRoot) places.Add(ccRoot);
-            foreach (FrameworkElement fe in places)
-                foreach (VisualStateGroup g in fe._vsGroups ?? new PresentationFrameworkCollection<VisualStateGroup>())
-                {
-                    VisualState s = g.Find(stateName);
-                    if (s == null) continue;
-                    if (g.CurrentState != s) g.GoTo(s, fe);
-                    return true;
-                }
+            var root = (control as UserControl)?.Content as FrameworkElement;
+            foreach (VisualStateGroup g in root?._vsGroups ?? new PresentationFrameworkCollection<VisualStateGroup>())
+            {
+                VisualState s = g.States.FirstOrDefault(x => x.Name == stateName);
+                if (s == null) continue;
+                if (g.CurrentState == s) return true;
+                g.CurrentState?.Storyboard?.Stop();
+                g.CurrentState = s;
+                s.Storyboard?.BeginIn(root);
+                return true;
+            }
             return false;
         }
     }

@@ -3,91 +3,52 @@
 // System.Windows.Controls Label/ValidationSummary/WrapPanel) and of Silverlight's IsolatedStorageSettings
 // (kept as a small file in .NET's IsolatedStorageFile.GetUserStoreForApplication()).
 using System;
-using System.Collections;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Linq;
-using System.IO;
-using System.IO.IsolatedStorage;
 using System.Runtime.Serialization;
-using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Markup;
-using System.Windows.Media;
 using System.Xml;
 using System.Xml.Linq;
 
 namespace System.Windows.Interactivity
 {
-    public interface IAttachedObject
+    public abstract class Behavior : DependencyObject
     {
-        DependencyObject AssociatedObject { get; }
-        void Attach(DependencyObject dependencyObject);
-        void Detach();
-    }
-
-    public abstract class Behavior : DependencyObject, IAttachedObject
-    {
-        readonly Type _type;
-        DependencyObject _associated;
-
-        internal Behavior(Type associatedType) { _type = associatedType; }
-
-        protected Type AssociatedType { get { return _type; } }
-        protected DependencyObject AssociatedObject { get { return _associated; } }
-        DependencyObject IAttachedObject.AssociatedObject { get { return _associated; } }
+        protected DependencyObject AssociatedObject { get; private set; }
 
         protected virtual void OnAttached() { }
         protected virtual void OnDetaching() { }
 
         public void Attach(DependencyObject dependencyObject)
         {
-            if (dependencyObject == _associated) return;
-            if (_associated != null) throw new InvalidOperationException("The behavior is already attached.");
-            if (dependencyObject != null && !_type.IsInstanceOfType(dependencyObject))
-                throw new InvalidOperationException("The behavior cannot be attached to " + dependencyObject.GetType().Name + ".");
-            _associated = dependencyObject;
-            if (dependencyObject != null) OnAttached();
+            AssociatedObject = dependencyObject;
+            OnAttached();
         }
 
         public void Detach()
         {
-            if (_associated == null) return;
             OnDetaching();
-            _associated = null;
+            AssociatedObject = null;
         }
     }
 
     public abstract class Behavior<T> : Behavior where T : DependencyObject
     {
-        protected Behavior() : base(typeof(T)) { }
-        protected new T AssociatedObject { get { return (T)base.AssociatedObject; } }
+        protected new T AssociatedObject => (T)base.AssociatedObject;
     }
 
-    /// <summary>Behaviors of one element: adding attaches, removing detaches.</summary>
+    /// <summary>Behaviors of one element: adding attaches.</summary>
     public sealed class BehaviorCollection : PresentationFrameworkCollection<Behavior>
     {
-        internal BehaviorCollection(DependencyObject owner) { AssociatedObject = owner; }
-        public DependencyObject AssociatedObject { get; private set; }
+        readonly DependencyObject _owner;
+        internal BehaviorCollection(DependencyObject owner) { _owner = owner; }
 
         protected override void InsertItem(int index, Behavior item)
         {
             base.InsertItem(index, item);
-            item.Attach(AssociatedObject);
-        }
-
-        protected override void RemoveItem(int index)
-        {
-            Behavior old = this[index];
-            base.RemoveItem(index);
-            old.Detach();
-        }
-
-        protected override void ClearItems()
-        {
-            var old = new List<Behavior>(this);
-            base.ClearItems();
-            foreach (Behavior b in old) b.Detach();
+            item.Attach(_owner);
         }
     }
 
@@ -97,32 +58,20 @@ namespace System.Windows.Interactivity
 
         public static BehaviorCollection GetBehaviors(DependencyObject obj)
         {
-            if (obj == null) throw new ArgumentNullException("obj");
             var c = (BehaviorCollection)obj.GetValue(BehaviorsProperty);
-            if (c == null) { c = new BehaviorCollection(obj); obj.SetValue(BehaviorsProperty, c); }
+            if (c == null) obj.SetValue(BehaviorsProperty, c = new BehaviorCollection(obj));
             return c;
         }
     }
 }
 
-namespace Microsoft.Expression.Media
-{
-    public enum CalloutStyle { Rectangle = 0, RoundedRectangle = 1, Oval = 2, Cloud = 3 }
-}
-
 namespace Microsoft.Expression.Controls
 {
-    using Microsoft.Expression.Media;
-
     /// <summary>A speech-bubble shape with content.</summary>
     [ContentProperty("Content")]
     public sealed class Callout : ContentControl
     {
         public Callout() { IsTabStop = false; }
-        public Point AnchorPoint { get; set; }
-        public CalloutStyle CalloutStyle { get; set; }
-        public Brush Fill { get; set; }
-        public Brush Stroke { get; set; }
     }
 }
 
@@ -132,17 +81,11 @@ namespace System.Windows.Controls
     public class Label : ContentControl
     {
         public Label() { IsTabStop = false; }
-        public FrameworkElement Target { get; set; }
     }
 
     public class ValidationSummaryItem
     {
-        public ValidationSummaryItem() { }
-        public ValidationSummaryItem(string message) { Message = message; }
         public string Message { get; set; }
-        public string MessageHeader { get; set; }
-        public object Context { get; set; }
-        public override string ToString() => Message;
     }
 
     /// <summary>SDK ValidationSummary: a list of error items (filled by the code).</summary>
@@ -150,20 +93,15 @@ namespace System.Windows.Controls
     {
         public ValidationSummary() { IsTabStop = false; }
         public ObservableCollection<ValidationSummaryItem> Errors { get; } = new ObservableCollection<ValidationSummaryItem>();
-        public bool HasErrors => Errors.Count > 0;
-        public object Header { get; set; }
     }
 
     /// <summary>Toolkit WrapPanel.</summary>
-    public class WrapPanel : Panel
-    {
-        public Orientation Orientation { get; set; } = Orientation.Horizontal;
-    }
+    public class WrapPanel : Panel { }
 }
 
 namespace System.IO.IsolatedStorage
 {
-    public sealed class IsolatedStorageSettings : IEnumerable<KeyValuePair<string, object>>
+    public sealed class IsolatedStorageSettings
     {
         const string FileName = "__ApplicationSettings.xml";
         static readonly object Sync = new object();
@@ -215,21 +153,5 @@ namespace System.IO.IsolatedStorage
             get => _values.TryGetValue(key, out object v) ? v : throw new KeyNotFoundException(key);
             set { _values[key] = value; Save(); }
         }
-
-        public void Add(string key, object value) { _values.Add(key, value); Save(); }
-        public bool Contains(string key) => _values.ContainsKey(key);
-        public bool Remove(string key) { bool r = _values.Remove(key); if (r) Save(); return r; }
-        public void Clear() { _values.Clear(); Save(); }
-        public bool TryGetValue<T>(string key, out T value)
-        {
-            bool ok = _values.TryGetValue(key, out object v) && v is T;
-            value = ok ? (T)v : default(T);
-            return ok;
-        }
-        public int Count => _values.Count;
-        public ICollection<string> Keys => _values.Keys;
-        public ICollection<object> Values => _values.Values;
-        public IEnumerator<KeyValuePair<string, object>> GetEnumerator() => _values.GetEnumerator();
-        IEnumerator IEnumerable.GetEnumerator() => _values.GetEnumerator();
     }
 }

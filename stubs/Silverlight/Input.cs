@@ -93,7 +93,7 @@ namespace System.Windows.Automation.Peers
         void IInvokeProvider.Invoke()
         {
             if (!_owner.IsEnabledInTree) throw new InvalidOperationException("The button is not enabled.");
-            _owner.PerformClick();
+            _owner.OnClick();
         }
     }
 }

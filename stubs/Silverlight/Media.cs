@@ -1,11 +1,12 @@
 // Stand-in of the Silverlight runtime: brushes, images, shapes, runs and storyboards
 // (System.Windows.Media, .Animation, .Imaging, .Effects, System.Windows.Shapes, .Documents, .Ink).
-// Storyboards do not run over time: Begin applies each animation's final value to its target (above local
-// values, as animations are), Stop removes it again; Completed is raised from the UI queue.
+// Storyboards do not run over time: beginning one applies each animation's final value to its target (above local
+// values, as animations are), Stop removes it again.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
+using System.Linq;
 using System.Reflection;
 using System.Windows.Data;
 using System.Windows.Markup;
@@ -37,26 +38,15 @@ namespace System.Windows.Media
         }
     }
 
-    public sealed class Colors
+    public static class Colors
     {
-        Colors() { }
         public static Color Black => Color.FromArgb(255, 0, 0, 0);
         public static Color White => Color.FromArgb(255, 255, 255, 255);
         public static Color Transparent => Color.FromArgb(0, 255, 255, 255);
         public static Color Red => Color.FromArgb(255, 255, 0, 0);
-        public static Color Green => Color.FromArgb(255, 0, 128, 0);
-        public static Color Blue => Color.FromArgb(255, 0, 0, 255);
-        public static Color Gray => Color.FromArgb(255, 128, 128, 128);
-        public static Color LightGray => Color.FromArgb(255, 211, 211, 211);
-        public static Color DarkGray => Color.FromArgb(255, 169, 169, 169);
-        public static Color Yellow => Color.FromArgb(255, 255, 255, 0);
-        public static Color Orange => Color.FromArgb(255, 255, 165, 0);
     }
 
-    public abstract class Brush : DependencyObject
-    {
-        public double Opacity { get; set; } = 1.0;
-    }
+    public abstract class Brush : DependencyObject { }
 
     public sealed class SolidColorBrush : Brush
     {
@@ -70,12 +60,9 @@ namespace System.Windows.Media
     {
         public FontFamily(string familyName) { Source = familyName; }
         public string Source { get; }
-        public override string ToString() => Source;
     }
 
-    public abstract class ImageSource : DependencyObject { internal ImageSource() { } }
-    public abstract class Transform : DependencyObject { }
-    public abstract class Geometry : DependencyObject { }
+    public abstract class ImageSource : DependencyObject { }
 }
 
 namespace System.Windows.Media.Effects
@@ -85,26 +72,20 @@ namespace System.Windows.Media.Effects
 
 namespace System.Windows.Media.Imaging
 {
-    public abstract class BitmapSource : ImageSource
-    {
-        /// <summary>Keeps the bytes of the image stream.</summary>
-        public void SetSource(Stream streamSource)
-        {
-            var ms = new MemoryStream();
-            if (streamSource.CanSeek) streamSource.Position = 0;
-            streamSource.CopyTo(ms);
-            Bytes = ms.ToArray();
-        }
-        internal byte[] Bytes { get; private set; }
-    }
-
-    /// <summary>An image by address (UriSource) or by stream (SetSource); nothing is decoded.</summary>
-    public sealed class BitmapImage : BitmapSource
+    /// <summary>An image by address (UriSource) or by stream (SetSource keeps its bytes); nothing is decoded.</summary>
+    public sealed class BitmapImage : ImageSource
     {
         public BitmapImage() { }
         public BitmapImage(Uri uriSource) { UriSource = uriSource; }
         public Uri UriSource { get; set; }
-        public override string ToString() => UriSource?.OriginalString ?? "(stream)";
+        internal byte[] Bytes;
+
+        public void SetSource(Stream streamSource)
+        {
+            var ms = new MemoryStream();
+            streamSource.CopyTo(ms);
+            Bytes = ms.ToArray();
+        }
     }
 }
 
@@ -114,75 +95,52 @@ namespace System.Windows.Media.Animation
     {
         public static KeyTime FromTimeSpan(TimeSpan timeSpan) => new KeyTime { TimeSpan = timeSpan };
         public TimeSpan TimeSpan { get; private set; }
-        public static implicit operator KeyTime(TimeSpan timeSpan) => FromTimeSpan(timeSpan);
     }
 
     public abstract class Timeline : DependencyObject
     {
         public Duration Duration { get; set; }
-        public TimeSpan? BeginTime { get; set; }
         public bool AutoReverse { get; set; }
-        public event EventHandler Completed;
-        internal void RaiseCompleted() => Completed?.Invoke(this, EventArgs.Empty);
         /// <summary>The value the animation ends on (UnsetValue when none).</summary>
         internal virtual object FinalValue => DependencyProperty.UnsetValue;
     }
-
-    public sealed class TimelineCollection : PresentationFrameworkCollection<Timeline> { }
 
     [ContentProperty("Children")]
     public sealed class Storyboard : Timeline
     {
         public static readonly DependencyProperty TargetNameProperty = DependencyProperty.RegisterAttached("TargetName", typeof(string), typeof(Storyboard), null);
         public static readonly DependencyProperty TargetPropertyProperty = DependencyProperty.RegisterAttached("TargetProperty", typeof(PropertyPath), typeof(Storyboard), null);
-        static readonly DependencyProperty TargetProperty = DependencyProperty.RegisterAttached("Target", typeof(DependencyObject), typeof(Storyboard), null);
 
         readonly List<KeyValuePair<DependencyObject, DependencyProperty>> _applied = new List<KeyValuePair<DependencyObject, DependencyProperty>>();
-        internal ResourceDictionary Resources;
-        bool _active;
 
-        public TimelineCollection Children { get; } = new TimelineCollection();
+        public PresentationFrameworkCollection<Timeline> Children { get; } = new PresentationFrameworkCollection<Timeline>();
 
         public static string GetTargetName(Timeline element) => (string)element.GetValue(TargetNameProperty);
         public static void SetTargetName(Timeline element, string name) => element.SetValue(TargetNameProperty, name);
         public static PropertyPath GetTargetProperty(Timeline element) => (PropertyPath)element.GetValue(TargetPropertyProperty);
         public static void SetTargetProperty(Timeline element, PropertyPath path) => element.SetValue(TargetPropertyProperty, path);
-        public static void SetTarget(Timeline timeline, DependencyObject target) => timeline.SetValue(TargetProperty, target);
 
-        public void Begin() => BeginIn(Resources?.Owner);
-
-        /// <summary>Applies each child's final value; TargetName is looked up from <paramref name="scope"/>
-        /// (the element holding the visual states, or the one owning the resources holding this storyboard).</summary>
+        /// <summary>Applies each child's final value to the element its TargetName names in <paramref name="scope"/>'s namescope.</summary>
         internal void BeginIn(FrameworkElement scope)
         {
             Stop();
             foreach (Timeline t in Children)
             {
                 object v = t.FinalValue;
-                var target = (DependencyObject)t.GetValue(TargetProperty) ?? (DependencyObject)GetValue(TargetProperty)
-                    ?? scope?.FindName(GetTargetName(t) ?? GetTargetName(this) ?? "") as DependencyObject;
-                string path = (GetTargetProperty(t) ?? GetTargetProperty(this))?.Path?.Trim();
-                if (v == DependencyProperty.UnsetValue || target == null || string.IsNullOrEmpty(path) || path.Contains(").(")) continue;
-                path = path.Trim('(', ')');
-                DependencyProperty dp = DependencyProperty.FromName(target.GetType(), path.Substring(path.LastIndexOf('.') + 1));
-                if (dp == null) continue;
+                var target = scope.FindName(GetTargetName(t)) as DependencyObject;
+                string path = GetTargetProperty(t).Path.Trim('(', ')');
+                DependencyProperty dp = target == null ? null : DependencyProperty.FromName(target.GetType(), path.Substring(path.LastIndexOf('.') + 1));
+                if (dp == null || v == DependencyProperty.UnsetValue) continue;
                 target.SetAnimated(dp, ValueCoercion.ConvertTo(v, dp.PropertyType), false);
                 _applied.Add(new KeyValuePair<DependencyObject, DependencyProperty>(target, dp));
             }
-            _active = true;
-            var ui = System.Windows.Threading.Dispatcher.Ui;
-            if (ui.IsRunning) ui.Enqueue(() => { if (_active) RaiseCompleted(); }, true);
         }
 
         public void Stop()
         {
             foreach (var kv in _applied) kv.Key.SetAnimated(kv.Value, null, true);
             _applied.Clear();
-            _active = false;
         }
-
-        public void Pause() { }
-        public void Resume() { }
     }
 
     public abstract class ObjectKeyFrame : DependencyObject
@@ -192,29 +150,19 @@ namespace System.Windows.Media.Animation
     }
 
     public sealed class DiscreteObjectKeyFrame : ObjectKeyFrame { }
-    public sealed class ObjectKeyFrameCollection : PresentationFrameworkCollection<ObjectKeyFrame> { }
 
     [ContentProperty("KeyFrames")]
     public sealed class ObjectAnimationUsingKeyFrames : Timeline
     {
-        public ObjectKeyFrameCollection KeyFrames { get; } = new ObjectKeyFrameCollection();
-        internal override object FinalValue
-        {
-            get
-            {
-                ObjectKeyFrame last = null;
-                foreach (ObjectKeyFrame k in KeyFrames) if (last == null || k.KeyTime.TimeSpan >= last.KeyTime.TimeSpan) last = k;
-                return last == null ? DependencyProperty.UnsetValue : last.Value;
-            }
-        }
+        public PresentationFrameworkCollection<ObjectKeyFrame> KeyFrames { get; } = new PresentationFrameworkCollection<ObjectKeyFrame>();
+        internal override object FinalValue => KeyFrames.Count == 0 ? DependencyProperty.UnsetValue : KeyFrames.OrderBy(k => k.KeyTime.TimeSpan).Last().Value;
     }
 
     public sealed class DoubleAnimation : Timeline
     {
         public double? From { get; set; }
         public double? To { get; set; }
-        public double? By { get; set; }
-        internal override object FinalValue => AutoReverse ? From ?? DependencyProperty.UnsetValue : To ?? (From.HasValue ? From + (By ?? 0) : null) ?? DependencyProperty.UnsetValue;
+        internal override object FinalValue => (object)(AutoReverse ? From : To) ?? DependencyProperty.UnsetValue;
     }
 }
 
@@ -226,36 +174,21 @@ namespace System.Windows.Shapes
         public static readonly DependencyProperty StrokeProperty = DependencyProperty.Reg("Stroke", typeof(Brush), typeof(Shape));
         public Brush Fill { get => (Brush)GetValue(FillProperty); set => SetValue(FillProperty, value); }
         public Brush Stroke { get => (Brush)GetValue(StrokeProperty); set => SetValue(StrokeProperty, value); }
-        public double StrokeThickness { get; set; } = 1.0;
-        public Stretch Stretch { get; set; }
     }
 
     public sealed class Ellipse : Shape { }
     public sealed class Rectangle : Shape { }
-    public sealed class Path : Shape { public Geometry Data { get; set; } }
+    public sealed class Path : Shape { }
 }
 
 namespace System.Windows.Documents
 {
-    public abstract class TextElement : DependencyObject
-    {
-        public string Name { get; set; }
-        public Brush Foreground { get; set; }
-        public double FontSize { get; set; } = 11.0;
-        public FontWeight FontWeight { get; set; } = FontWeights.Normal;
-    }
-
-    public abstract class Inline : TextElement { }
-
     [ContentProperty("Text")]
-    public sealed class Run : Inline
+    public sealed class Run : DependencyObject
     {
         public static readonly DependencyProperty TextProperty = DependencyProperty.Reg("Text", typeof(string), typeof(Run), "");
         public string Text { get => (string)GetValue(TextProperty); set => SetValue(TextProperty, value ?? ""); }
     }
-
-    public sealed class LineBreak : Inline { }
-    public sealed class InlineCollection : PresentationFrameworkCollection<Inline> { }
 }
 
 namespace System.Windows.Ink

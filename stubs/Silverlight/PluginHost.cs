@@ -16,8 +16,6 @@ namespace System.Windows
     {
         static readonly List<FrameworkElement> _windows = new List<FrameworkElement>();
 
-        static PluginHost() { AssemblyPart.EnsureResolver(); }
-
         /// <summary>Address of the started package (Application.Current.Host.Source).</summary>
         public static Uri Source { get; set; }
         public static bool IsRunningOutOfBrowser { get; set; }
@@ -93,7 +91,7 @@ namespace System.Windows
         /// <summary>Forgets the application, windows, focus, settings cache, timers, package parts and the exit flag.</summary>
         public static void Reset()
         {
-            Application.Forget();
+            Application.Current = null;
             _windows.Clear();
             FocusedElement = null;
             IsolatedStorageSettings.DropCache();
@@ -101,6 +99,8 @@ namespace System.Windows
             DispatcherTimer.StopAll();
             Deployment.Current.Parts.Clear();
             Deployment.Current.ExternalParts.Clear();
+            AssemblyPart.Parts = new AssemblyPart.PartContext();
+            System.Windows.Markup.XamlBuilder.Types.Clear();
         }
 
         public static UIElement FocusedElement { get; internal set; }
@@ -111,7 +111,7 @@ namespace System.Windows
             UIElement old = FocusedElement;
             if (old == target) return;
             FocusedElement = target;
-            if (old is TextBox tb && tb.GetBindingExpression(TextBox.TextProperty) is var be && be != null && be.PushesOnLostFocus) be.UpdateSource();
+            (old as TextBox)?.GetBindingExpression(TextBox.TextProperty)?.UpdateSource();
             if (old != null) InputRouter.RaiseFocus(old, false);
             if (FocusedElement == target) InputRouter.RaiseFocus(target, true);
         }
@@ -129,7 +129,7 @@ namespace System.Windows
             if (OnUi(() => Click(e))) return;
             if (e is Control c && !c.IsEnabledInTree) return;
             (e as Control)?.Focus();
-            (e as ButtonBase)?.PerformClick();
+            (e as ButtonBase)?.OnClick();
         }
 
         /// <summary>Focus, then per character: KeyDown, text input unless the key was handled (TextBox/PasswordBox take it), KeyUp.</summary>
@@ -143,8 +143,7 @@ namespace System.Windows
                 if (!InputRouter.RaiseKey(e, key, true))
                 {
                     InputRouter.RaiseTextInputStart(e);
-                    (e as TextBox)?.InsertTyped(ch.ToString());
-                    (e as PasswordBox)?.InsertTyped(ch.ToString());
+                    Edit(e, s => s + ch);
                 }
                 InputRouter.RaiseKey(e, key, false);
             }
@@ -159,10 +158,19 @@ namespace System.Windows
             if (source == null) return;
             if (!InputRouter.RaiseKey(source, key, true))
             {
-                if (key == Key.Back) { (source as TextBox)?.Backspace(); (source as PasswordBox)?.Backspace(); }
-                else if ((key == Key.Enter || key == Key.Space) && source is ButtonBase b && b.IsEnabledInTree) b.PerformClick();
+                if (key == Key.Back) Edit(source, s => s.Substring(0, Math.Max(0, s.Length - 1)));
+                else if ((key == Key.Enter || key == Key.Space) && source is ButtonBase b && b.IsEnabledInTree) b.OnClick();
             }
             InputRouter.RaiseKey(source, key, false);
+        }
+
+        /// <summary>Typing edits the end of a TextBox's Text or a PasswordBox's Password (within its MaxLength).</summary>
+        static void Edit(UIElement e, Func<string, string> change)
+        {
+            DependencyProperty dp = e is TextBox ? TextBox.TextProperty : e is PasswordBox ? PasswordBox.PasswordProperty : null;
+            if (dp == null) return;
+            string old = (string)e.GetValue(dp), now = change(old);
+            if (now != old && (!(e is PasswordBox p) || p.MaxLength <= 0 || now.Length <= p.MaxLength)) e.SetValue(dp, now);
         }
 
         /// <summary>Children for tree walks: panel children, content, child, the items panel of an ItemsControl.</summary>

@@ -25,8 +25,7 @@ namespace System.Windows.Threading
         Dispatcher() { }
 
         public bool CheckAccess() => _thread != null && Thread.CurrentThread == _thread;
-        public DispatcherOperation BeginInvoke(Action a) { Enqueue(a ?? throw new ArgumentNullException(nameof(a)), true); return new DispatcherOperation(); }
-        public DispatcherOperation BeginInvoke(Delegate d, params object[] args) { Enqueue(() => d.DynamicInvoke(args), true); return new DispatcherOperation(); }
+        public DispatcherOperation BeginInvoke(Action a) { Enqueue(a, true); return new DispatcherOperation(); }
 
         internal bool IsRunning => _thread != null;
 
@@ -113,7 +112,6 @@ namespace System.Windows.Threading
         int _pending;
 
         public TimeSpan Interval { get; set; }
-        public bool IsEnabled => _timer != null;
         public event EventHandler Tick;
 
         public void Start()

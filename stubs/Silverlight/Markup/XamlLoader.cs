@@ -1,4 +1,5 @@
-// XAML reader of the Silverlight runtime stand-in: builds object trees from XAML (LoadComponent, XamlReader.Load, templates, resource dictionaries).
+// XAML reader of the Silverlight runtime stand-in: builds object trees from XAML (LoadComponent, XamlReader.Load, templates,
+// resource dictionaries); also System.Windows.Markup.XamlReader, XamlParseException and ContentPropertyAttribute.
 using System;
 using System.Collections;
 using System.Collections.Concurrent;
@@ -6,8 +7,8 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Reflection;
+using System.Runtime.Loader;
 using System.Runtime.ExceptionServices;
-using System.Text;
 using System.Text.RegularExpressions;
 using System.Windows.Data;
 using System.Windows.Documents;
@@ -16,65 +17,56 @@ using System.Xml.Linq;
 
 namespace System.Windows.Markup
 {
+    /// <summary>Names the property that a XAML element's child content goes into.</summary>
+    [AttributeUsage(AttributeTargets.Class, Inherited = true)]
+    public sealed class ContentPropertyAttribute : Attribute
+    {
+        public ContentPropertyAttribute(string name) { Name = name; }
+        public string Name { get; }
+    }
+
+    /// <summary>Builds an object tree from loose XAML text (no code-behind: event attributes are refused).</summary>
+    public static class XamlReader
+    {
+        public static object Load(string xaml) => new XamlBuilder(null, null, null, null).Build(XDocument.Parse(xaml, LoadOptions.SetLineInfo).Root, null);
+    }
+
+    /// <summary>Thrown when XAML cannot be read or built; the message names the line.</summary>
+    public class XamlParseException : Exception
+    {
+        public XamlParseException(string message, int lineNumber = 0, Exception innerException = null) : base(message, innerException) { LineNumber = lineNumber; }
+        public int LineNumber { get; }
+    }
+
     internal static class XamlLoader
     {
-        /// <summary>The document being read on this thread: relative URIs resolve against its assembly and folder.</summary>
-        [ThreadStatic] internal static XamlBuilder Current;
-
         /// <summary>Fills the existing <paramref name="component"/> from the XAML at <paramref name="uri"/>.</summary>
-        internal static void LoadComponent(object component, Uri uri)
-        {
-            string text = ReadResource(uri, component.GetType().Assembly, out Assembly asm, out string path);
-            new XamlBuilder(component, asm, path, null).Run(XDocument.Parse(text, LoadOptions.SetLineInfo).Root, component);
-        }
+        internal static void LoadComponent(object component, Uri uri) => Fill(uri, component, component);
 
         /// <summary>Reads the ResourceDictionary XAML at <paramref name="uri"/> into <paramref name="dict"/>.</summary>
-        internal static void LoadInto(ResourceDictionary dict, Uri uri)
-        {
-            string text = ReadResource(uri, null, out Assembly asm, out string path);
-            new XamlBuilder(null, asm, path, null).Run(XDocument.Parse(text, LoadOptions.SetLineInfo).Root, dict);
-        }
+        internal static void LoadInto(ResourceDictionary dict, Uri uri) => Fill(uri, dict, null);
 
-        internal static object Load(string xaml)
+        /// <summary>"/Asm;component/path.xaml": the manifest resource "path.xaml" of the loaded assembly Asm.</summary>
+        static void Fill(Uri uri, object target, object component)
         {
-            return new XamlBuilder(null, null, null, null).Run(XDocument.Parse(xaml, LoadOptions.SetLineInfo).Root, null);
-        }
-
-        /// <summary>
-        /// "/Asm;component/path.xaml": manifest resource "path.xaml" of the loaded assembly Asm. Without an assembly:
-        /// the document being read (its folder first), else <paramref name="fallback"/>, else the application's assembly.
-        /// </summary>
-        internal static string ReadResource(Uri uri, Assembly fallback, out Assembly asm, out string path)
-        {
-            string s = uri.OriginalString.Replace('\\', '/');
+            string s = uri.OriginalString;
             int comp = s.IndexOf(";component/", StringComparison.OrdinalIgnoreCase);
-            var candidates = new List<string>();
-            if (s.StartsWith("/") && comp > 0)
-            {
-                asm = FindAssembly(s.Substring(1, comp - 1)) ?? throw new FileNotFoundException("Assembly not loaded: " + s);
-                candidates.Add(s.Substring(comp + ";component/".Length));
-            }
-            else
-            {
-                asm = Current?.Asm ?? fallback ?? Application.Current?.GetType().Assembly ?? Assembly.GetEntryAssembly();
-                string dir = Path.GetDirectoryName(Current?.Path ?? "")?.Replace('\\', '/');
-                if (!s.StartsWith("/") && !string.IsNullOrEmpty(dir)) candidates.Add(dir + "/" + s);
-                candidates.Add(s.TrimStart('/'));
-            }
-            string[] names = asm.GetManifestResourceNames();
-            foreach (string c in candidates)
-            {
-                path = names.FirstOrDefault(n => string.Equals(n.Replace('\\', '/'), c, StringComparison.OrdinalIgnoreCase));
-                if (path == null) continue;
-                using (var r = new StreamReader(asm.GetManifestResourceStream(path), Encoding.UTF8, true)) return r.ReadToEnd();
-            }
-            throw new FileNotFoundException("No XAML resource " + candidates.Last() + " in assembly " + asm.GetName().Name + " (" + s + ").");
+            Assembly asm = FindAssembly(s.Substring(1, comp - 1)) ?? throw new FileNotFoundException("Assembly not loaded: " + s);
+            string want = s.Substring(comp + ";component/".Length);
+            string path = asm.GetManifestResourceNames().FirstOrDefault(n => string.Equals(n, want, StringComparison.OrdinalIgnoreCase))
+                ?? throw new FileNotFoundException("No XAML resource " + want + " in assembly " + asm.GetName().Name + ".");
+            XElement root;
+            using (Stream stream = asm.GetManifestResourceStream(path)) root = XDocument.Load(stream, LoadOptions.SetLineInfo).Root;
+            new XamlBuilder(component, asm, path, null).Build(root, target);
         }
+
+        /// <summary>The assemblies of the running start, then those of the host process.</summary>
+        internal static IEnumerable<Assembly> Visible => AssemblyPart.Parts.Assemblies.Concat(AssemblyLoadContext.Default.Assemblies);
 
         /// <summary>A loaded assembly of that simple name, else one .NET (or the runtime's AssemblyResolve) can load.</summary>
         internal static Assembly FindAssembly(string simpleName)
         {
-            foreach (Assembly a in AppDomain.CurrentDomain.GetAssemblies())
+            foreach (Assembly a in Visible)
                 if (string.Equals(a.GetName().Name, simpleName, StringComparison.OrdinalIgnoreCase)) return a;
             try { return Assembly.Load(new AssemblyName(simpleName)); }
             catch (Exception) { return null; }
@@ -91,18 +83,13 @@ namespace System.Windows.Markup
             "System.Windows.Documents", "System.Windows.Media", "System.Windows.Media.Animation",
             "System.Windows.Media.Imaging", "System.Windows.Interactivity", "Microsoft.Expression.Controls",
         };
-        static readonly string[] DesignNamespaces =
-        {
-            "http://schemas.microsoft.com/expression/blend/2008", "http://schemas.openxmlformats.org/markup-compatibility/2006",
-        };
         static readonly Assembly Runtime = typeof(DependencyObject).Assembly;
-        static readonly ConcurrentDictionary<string, Type> Types = new ConcurrentDictionary<string, Type>();
+        internal static readonly ConcurrentDictionary<string, Type> Types = new ConcurrentDictionary<string, Type>();
         static readonly ConcurrentDictionary<Type, PropertyInfo> ContentProps = new ConcurrentDictionary<Type, PropertyInfo>();
 
-        static readonly object NoValue = new object();
         readonly object component;
-        internal readonly Assembly Asm;
-        internal readonly string Path;
+        readonly Assembly Asm;
+        readonly string Path;
         readonly List<object> chain;
         readonly Dictionary<string, object> names = new Dictionary<string, object>();
         bool rootSeen;
@@ -115,20 +102,13 @@ namespace System.Windows.Markup
             chain = outer == null ? new List<object>() : new List<object>(outer);
         }
 
-        public object Run(XElement root, object existingRoot)
-        {
-            XamlBuilder saved = XamlLoader.Current;
-            XamlLoader.Current = this;
-            try { return Build(root, existingRoot); }
-            finally { XamlLoader.Current = saved; }
-        }
-
-        object Build(XElement e, object existing)
+        internal object Build(XElement e, object existing)
         {
             try
             {
                 Type type = existing != null ? existing.GetType() : ResolveType(e.Name);
-                if (existing == null && IsTextValue(type, e)) return Convert(type, e.Value, e);
+                // sys:Double and the like: the element's text is the value.
+                if (existing == null && (type == typeof(string) || type.IsValueType)) return Convert(type, e.Value, e);
                 object obj = existing ?? Activator.CreateInstance(type);
                 if (!rootSeen)
                 {
@@ -165,17 +145,10 @@ namespace System.Windows.Markup
             {
                 Exception inner = ex is TargetInvocationException && ex.InnerException != null ? ex.InnerException : ex;
                 if (inner is XamlParseException xpe && xpe.LineNumber > 0) ExceptionDispatchInfo.Capture(inner).Throw();
-                var li = (IXmlLineInfo)e;
-                throw new XamlParseException(inner.Message + " [" + (Path ?? "XAML") + " line " + li.LineNumber + ", <" + e.Name.LocalName + ">]",
-                    li.LineNumber, li.LinePosition, inner is XamlParseException ? inner.InnerException : inner);
+                int line = ((IXmlLineInfo)e).LineNumber;
+                throw new XamlParseException(inner.Message + " [" + (Path ?? "XAML") + " line " + line + ", <" + e.Name.LocalName + ">]",
+                    line, inner is XamlParseException ? inner.InnerException : inner);
             }
-        }
-
-        /// <summary>sys:Double, sys:String, a Color with text...: the element's text is the value.</summary>
-        static bool IsTextValue(Type t, XElement e)
-        {
-            if (t == typeof(string) || t.IsPrimitive || t.IsEnum || t == typeof(decimal) || t == typeof(TimeSpan)) return true;
-            return t.IsValueType && !e.HasElements && e.Value.Trim().Length > 0;
         }
 
         /// <summary>A template builds its one content element anew on each call: new namescope, same component and resources.</summary>
@@ -183,16 +156,12 @@ namespace System.Windows.Markup
         {
             XElement content = e.Elements().FirstOrDefault(c => !c.Name.LocalName.Contains('.'));
             object[] outer = chain.ToArray();
-            object comp = component;
-            Assembly asm = Asm;
-            string path = Path;
-            return () => content == null ? null : new XamlBuilder(comp, asm, path, outer).Run(content, null) as DependencyObject;
+            return () => content == null ? null : new XamlBuilder(component, Asm, Path, outer).Build(content, null) as DependencyObject;
         }
 
         void SetAttributes(XElement e, object obj)
         {
-            // Setter.Property and Style.TargetType first: other values convert by them.
-            foreach (XAttribute a in e.Attributes().OrderBy(a => a.Name.LocalName == "Property" || a.Name.LocalName == "TargetType" ? 0 : 1))
+            foreach (XAttribute a in e.Attributes())
             {
                 string ns = a.Name.NamespaceName, name = a.Name.LocalName;
                 if (a.IsNamespaceDeclaration) continue;
@@ -202,7 +171,6 @@ namespace System.Windows.Markup
                     continue; // x:Key is read by the dictionary, x:Class by the build
                 }
                 int dot = name.IndexOf('.');
-                if (ns.Length > 0 && (dot < 0 || DesignNamespaces.Contains(ns))) continue; // d:, mc:
                 if (dot < 0) { SetMember(obj, name, a.Value, e); continue; }
                 Type owner = ResolveType(XName.Get(name.Substring(0, dot), ns.Length > 0 ? ns : e.GetDefaultNamespace().NamespaceName));
                 SetAttached(owner, name.Substring(dot + 1), obj, a.Value, e);
@@ -211,31 +179,19 @@ namespace System.Windows.Markup
 
         void RegisterName(string name, object obj)
         {
-            if (!names.ContainsKey(name)) names[name] = obj;
-            PropertyInfo p = FindProperty(obj.GetType(), "Name");
+            names.TryAdd(name, obj);
+            PropertyInfo p = Reflect.Property(obj.GetType(), "Name");
             if (p != null && p.PropertyType == typeof(string) && p.GetSetMethod(true) != null) p.SetValue(obj, name);
         }
 
         void SetMember(object obj, string name, string value, XElement e)
         {
             Type t = obj.GetType();
-            PropertyInfo p = FindProperty(t, name);
-            if (p == null)
-            {
-                EventInfo ev = t.GetEvent(name) ?? throw new XamlParseException(t.Name + " has no property or event \"" + name + "\".");
-                WireEvent(obj, ev, value);
-            }
-            else if (name == "Name" && p.PropertyType == typeof(string)) RegisterName(value, obj);
-            else if (IsExt(value))
-                Assign(obj, value, ValueType(obj, p), () => DependencyProperty.FromName(t, name), v => p.SetValue(obj, v), e);
-            else if (p.PropertyType == typeof(DependencyProperty)) p.SetValue(obj, SetterProperty(value, e));
-            else p.SetValue(obj, Convert(ValueType(obj, p), Unescape(value), e));
-        }
-
-        /// <summary>Setter.Value converts to the type of the Setter's property.</summary>
-        static Type ValueType(object obj, PropertyInfo p)
-        {
-            return obj is Setter s && p.Name == "Value" && s.Property != null ? s.Property.PropertyType : p.PropertyType;
+            PropertyInfo p = Reflect.Property(t, name);
+            if (p == null) WireEvent(obj, t.GetEvent(name) ?? throw new XamlParseException(t.Name + " has no property or event \"" + name + "\"."), value);
+            else if (IsExt(value)) Assign(obj, value, p.PropertyType, () => DependencyProperty.FromName(t, name), v => p.SetValue(obj, v), e);
+            else if (p.PropertyType == typeof(DependencyProperty)) p.SetValue(obj, SetterProperty(value));
+            else p.SetValue(obj, Convert(p.PropertyType, value, e));
         }
 
         void SetAttached(Type owner, string name, object obj, string value, XElement e)
@@ -244,7 +200,7 @@ namespace System.Windows.Markup
             Type pt = set.GetParameters()[1].ParameterType;
             if (IsExt(value))
                 Assign(obj, value, pt, () => DependencyProperty.FromName(owner, name), v => set.Invoke(null, new[] { obj, v }), e);
-            else set.Invoke(null, new[] { obj, Convert(pt, Unescape(value), e) });
+            else set.Invoke(null, new[] { obj, Convert(pt, value, e) });
         }
 
         /// <summary>A markup-extension value: a Binding is set on the target's property, anything else is assigned.</summary>
@@ -252,30 +208,22 @@ namespace System.Windows.Markup
         {
             int i = 0;
             object v = Eval(ParseExt(text, ref i), e);
-            if (v == NoValue) return;
             if (!(v is Binding b)) set(Coerce(v, valueType, e));
             else if (obj is FrameworkElement fe) fe.SetBinding(dp() ?? throw new XamlParseException("No property to bind."), b);
             else throw new XamlParseException("{Binding} needs a FrameworkElement target, not " + obj.GetType().Name + ".");
         }
 
-        object Coerce(object v, Type type, XElement e)
-        {
-            return v is string s && !type.IsInstanceOfType(v) ? Convert(type, s, e) : v;
-        }
+        object Coerce(object v, Type type, XElement e) => v is string s && !type.IsInstanceOfType(v) ? Convert(type, s, e) : v;
 
-        object Convert(Type type, string s, XElement e)
-        {
-            return XamlValue.Convert(type, s, n => ResolveTypeName(n, e));
-        }
+        /// <summary>An attribute string as a value of the type: a Type by its XAML name ("Button", "c1:C1ComboBox"), else as bindings convert.</summary>
+        object Convert(Type type, string s, XElement e) => type == typeof(Type) ? ResolveTypeName(s, e) : ValueCoercion.FromString(s, type);
 
-        static bool IsExt(string v) { return v.StartsWith("{") && !v.StartsWith("{}"); }
-        static string Unescape(string v) { return v.StartsWith("{}") ? v.Substring(2) : v; }
+        static bool IsExt(string v) => v.StartsWith("{");
 
         object Eval(object arg, XElement e)
         {
             if (!(arg is Ext x)) return arg;
-            string name = x.Name.Substring(x.Name.IndexOf(':') + 1);
-            if (name == "Binding")
+            if (x.Name == "Binding")
             {
                 var b = new Binding();
                 foreach (KeyValuePair<string, object> kv in x.Args)
@@ -285,11 +233,7 @@ namespace System.Windows.Markup
                 }
                 return b;
             }
-            string first = x.Args.Count > 0 ? Eval(x.Args[0].Value, e) as string : null;
-            if (name == "Null") return null;
-            if (name == "StaticResource") return FindResource(first);
-            if (name == "Type") return ResolveTypeName(first, e);
-            if (name == "TemplateBinding") return NoValue; // templates are not applied by the stand-in
+            if (x.Name == "StaticResource") return FindResource(Eval(x.Args[0].Value, e));
             throw new XamlParseException("Unsupported markup extension {" + x.Name + "}.");
         }
 
@@ -306,14 +250,11 @@ namespace System.Windows.Markup
             throw new XamlParseException("Cannot find a Resource with the Name/Key " + key + ".");
         }
 
-        /// <summary>Setter Property="X": X of the enclosing Style's TargetType; "Owner.X" names an attached property.</summary>
-        DependencyProperty SetterProperty(string value, XElement e)
+        /// <summary>Setter Property="X": X of the enclosing Style's TargetType.</summary>
+        DependencyProperty SetterProperty(string name)
         {
-            string name = value.Trim().Trim('(', ')');
-            int dot = name.LastIndexOf('.');
-            Type owner = dot > 0 ? ResolveTypeName(name.Substring(0, dot), e) : chain.OfType<Style>().LastOrDefault()?.TargetType;
-            if (owner == null) throw new XamlParseException("Setter Property=\"" + value + "\" outside a Style with a TargetType.");
-            return DependencyProperty.FromName(owner, name.Substring(dot + 1)) ?? throw new XamlParseException(owner.Name + " has no property " + name + ".");
+            Type owner = chain.OfType<Style>().Last().TargetType;
+            return DependencyProperty.FromName(owner, name) ?? throw new XamlParseException(owner.Name + " has no property " + name + ".");
         }
 
         void WireEvent(object obj, EventInfo ev, string handler)
@@ -327,85 +268,53 @@ namespace System.Windows.Markup
             ev.AddEventHandler(obj, d);
         }
 
-        /// <summary>&lt;Owner.Prop&gt;: a property of the object (set, or added to its collection), or an attached one.</summary>
+        /// <summary>&lt;Owner.Prop&gt;: a property of the object (set, or added to its collection), or an attached collection (Owner.GetProp).</summary>
         void ReadPropertyElement(XElement pe, object obj)
         {
             string ln = pe.Name.LocalName;
             int dot = ln.IndexOf('.');
             Type owner = ResolveType(XName.Get(ln.Substring(0, dot), pe.Name.NamespaceName));
             string name = ln.Substring(dot + 1);
-            PropertyInfo p = owner.IsInstanceOfType(obj) ? FindProperty(obj.GetType(), name) : null;
-            MethodInfo get = p == null ? FindStatic(owner, "Get" + name, 1) : null;
-            MethodInfo set = p == null ? FindStatic(owner, "Set" + name, 2) : null;
-            if (p == null && get == null && set == null) throw new XamlParseException(owner.Name + " has no property \"" + name + "\".");
-            foreach (XNode n in pe.Nodes())
+            PropertyInfo p = owner.IsInstanceOfType(obj) ? Reflect.Property(obj.GetType(), name) : null;
+            object attached = p != null ? null : (FindStatic(owner, "Get" + name, 1) ?? throw new XamlParseException(owner.Name + " has no property \"" + name + "\"."))
+                .Invoke(null, new[] { obj });
+            foreach (XElement c in pe.Elements())
             {
-                if (n is XText t && t.Value.Trim().Length > 0)
-                {
-                    if (p != null) SetMember(obj, p.Name, t.Value.Trim(), pe);
-                    else SetAttached(owner, name, obj, t.Value.Trim(), pe);
-                }
-                if (!(n is XElement c)) continue;
                 object item = Build(c, null);
-                if (p != null) { Put(obj, p, item, c); continue; }
-                object cur = get?.Invoke(null, new[] { obj });
-                bool fits = set != null && (item == null || set.GetParameters()[1].ParameterType.IsInstanceOfType(item));
-                if (!fits && IsCollection(cur)) AddItem(cur, item, c);
-                else if (set != null) set.Invoke(null, new[] { obj, item });
-                else throw new XamlParseException(owner.Name + "." + name + " cannot take " + item?.GetType().Name + ".");
+                if (p != null) Put(obj, p, item, c);
+                else AddItem(attached, item, c);
             }
         }
 
         /// <summary>Sets the property to the item when it fits, else adds the item to the property's collection.</summary>
         void Put(object obj, PropertyInfo p, object item, XElement itemElement)
         {
-            bool settable = p.GetSetMethod() != null;
-            Type pt = p.PropertyType;
-            if (settable && (item == null || pt.IsInstanceOfType(item))) { p.SetValue(obj, item); return; }
-            object cur = p.GetValue(obj);
-            if (cur == null && settable && pt != typeof(object) && !pt.IsAbstract && pt.GetConstructor(Type.EmptyTypes) != null)
-                p.SetValue(obj, cur = Activator.CreateInstance(pt));
-            if (!IsCollection(cur)) throw new XamlParseException(obj.GetType().Name + "." + p.Name + " cannot take " + item?.GetType().Name + ".");
-            AddItem(cur, item, itemElement);
+            if (p.GetSetMethod() != null && (item == null || p.PropertyType.IsInstanceOfType(item))) p.SetValue(obj, item);
+            else AddItem(p.GetValue(obj), item, itemElement);
         }
 
         void AddContent(object obj, object item, XElement itemElement)
         {
-            PropertyInfo p = obj is IDictionary ? null : ContentProperty(obj.GetType());
+            PropertyInfo p = ContentProperty(obj.GetType());
             if (p != null) Put(obj, p, item, itemElement);
-            else if (IsCollection(obj)) AddItem(obj, item, itemElement);
-            else throw new XamlParseException(obj.GetType().Name + " has no content property.");
+            else AddItem(obj, item, itemElement);
         }
 
-        /// <summary>Text content: a string (or object) content property gets it, TextBlock's Inlines a Run, a list the string.</summary>
+        /// <summary>Text content goes to the content property (as a Run into a TextBlock's Inlines).</summary>
         void AddText(object obj, string text, XElement e)
         {
-            PropertyInfo p = ContentProperty(obj.GetType());
-            object cur = p?.GetValue(obj);
-            if (p != null && p.GetSetMethod() != null && (p.PropertyType == typeof(object) || !IsCollection(cur))) SetMember(obj, p.Name, text, e);
-            else if (p?.Name == "Inlines") AddItem(cur, new Run { Text = text }, null);
-            else if (IsCollection(cur ?? obj)) AddItem(cur ?? obj, text, null);
-            else throw new XamlParseException(obj.GetType().Name + " does not take text content.");
+            PropertyInfo p = ContentProperty(obj.GetType()) ?? throw new XamlParseException(obj.GetType().Name + " does not take text content.");
+            if (p.Name == "Inlines") ((IList)p.GetValue(obj)).Add(new Run { Text = text });
+            else SetMember(obj, p.Name, text, e);
         }
 
-        void AddItem(object collection, object item, XElement itemElement)
+        /// <summary>A resource dictionary takes the item by x:Key, else by x:Name; a list adds it.</summary>
+        static void AddItem(object collection, object item, XElement itemElement)
         {
-            if (collection is IDictionary d) d.Add(KeyOf(itemElement, item), item);
-            else if (collection is IList l) l.Add(item);
-            else (AddMethod(collection.GetType()) ?? throw new XamlParseException(collection.GetType().Name + " is not a collection."))
-                .Invoke(collection, new[] { item });
-        }
-
-        /// <summary>x:Key, else x:Name, else a Style's TargetType.</summary>
-        object KeyOf(XElement el, object item)
-        {
-            string key = el?.Attribute(XName.Get("Key", XNs))?.Value;
-            int i = 0;
-            if (key != null) return IsExt(key) ? Eval(ParseExt(key, ref i), el) : key;
-            string name = el?.Attribute(XName.Get("Name", XNs))?.Value;
-            if (name != null) return name;
-            if (item is Style s && s.TargetType != null) return s.TargetType;
-            throw new XamlParseException("A resource of type " + item?.GetType().Name + " has no x:Key.");
+            if (collection is ResourceDictionary d)
+                d.Add(itemElement.Attribute(XName.Get("Key", XNs))?.Value ?? itemElement.Attribute(XName.Get("Name", XNs))?.Value
+                    ?? throw new XamlParseException("A resource of type " + item?.GetType().Name + " has no x:Key."), item);
+            else ((IList)collection).Add(item);
         }
 
         Type ResolveTypeName(string qualified, XElement e)
@@ -418,9 +327,8 @@ namespace System.Windows.Markup
         }
 
         /// <summary>
-        /// Presentation, sdk, toolkit, Blend and ed namespaces: the runtime's namespaces. clr-namespace:N;assembly=A: N.T in A,
-        /// else in the runtime, else in any loaded assembly, else in the assemblies this document's assembly references.
-        /// x:String, x:Double...: System types.
+        /// Presentation, sdk, toolkit, Blend and ed namespaces: the runtime's namespaces. clr-namespace:N;assembly=A: N.T in A
+        /// (this document's assembly without one), else in the runtime, else in any loaded assembly. x:String, x:Double...: System types.
         /// </summary>
         Type ResolveType(XName n)
         {
@@ -434,10 +342,8 @@ namespace System.Windows.Markup
             {
                 string full = ns.Split(';')[0].Substring("clr-namespace:".Length).Trim() + "." + name;
                 string asmName = ns.Split(';').Select(s => s.Trim()).FirstOrDefault(s => s.StartsWith("assembly="))?.Substring(9);
-                Assembly home = Asm ?? Application.Current?.GetType().Assembly ?? Assembly.GetEntryAssembly();
                 IEnumerable<Func<Assembly>> places = new Func<Assembly>[] { () => asmName != null ? XamlLoader.FindAssembly(asmName) : Asm, () => Runtime }
-                    .Concat(AppDomain.CurrentDomain.GetAssemblies().Select(a => (Func<Assembly>)(() => a)))
-                    .Concat((home?.GetReferencedAssemblies() ?? new AssemblyName[0]).Select(r => (Func<Assembly>)(() => XamlLoader.FindAssembly(r.Name))));
+                    .Concat(XamlLoader.Visible.Select(a => (Func<Assembly>)(() => a)));
                 foreach (Func<Assembly> place in places)
                 {
                     try { t = place()?.GetType(full); }
@@ -449,42 +355,14 @@ namespace System.Windows.Markup
             return Types[key] = t;
         }
 
-        /// <summary>The most derived public instance property of that name (a "new" property hides the base one).</summary>
-        static PropertyInfo FindProperty(Type t, string name)
-        {
-            for (; t != null; t = t.BaseType)
-            {
-                PropertyInfo p = t.GetProperties(BindingFlags.Public | BindingFlags.Instance | BindingFlags.DeclaredOnly)
-                    .FirstOrDefault(x => x.Name == name && x.GetIndexParameters().Length == 0);
-                if (p != null) return p;
-            }
-            return null;
-        }
+        static MethodInfo FindStatic(Type owner, string name, int parameters) =>
+            owner.GetMethods(BindingFlags.Public | BindingFlags.Static | BindingFlags.FlattenHierarchy).FirstOrDefault(m => m.Name == name && m.GetParameters().Length == parameters);
 
-        static MethodInfo FindStatic(Type owner, string name, int parameters)
+        static PropertyInfo ContentProperty(Type type) => ContentProps.GetOrAdd(type, t =>
         {
-            return owner.GetMethods(BindingFlags.Public | BindingFlags.Static | BindingFlags.FlattenHierarchy)
-                .FirstOrDefault(m => m.Name == name && m.GetParameters().Length == parameters);
-        }
-
-        static MethodInfo AddMethod(Type t)
-        {
-            return t.GetMethods(BindingFlags.Public | BindingFlags.Instance).FirstOrDefault(m => m.Name == "Add" && m.GetParameters().Length == 1);
-        }
-
-        static bool IsCollection(object o)
-        {
-            return o != null && !(o is string) && (o is IList || o is IDictionary || AddMethod(o.GetType()) != null);
-        }
-
-        static PropertyInfo ContentProperty(Type type)
-        {
-            return ContentProps.GetOrAdd(type, t =>
-            {
-                var a = (ContentPropertyAttribute)Attribute.GetCustomAttribute(t, typeof(ContentPropertyAttribute), true);
-                return a == null ? null : FindProperty(t, a.Name);
-            });
-        }
+            var a = (ContentPropertyAttribute)Attribute.GetCustomAttribute(t, typeof(ContentPropertyAttribute), true);
+            return a == null ? null : Reflect.Property(t, a.Name);
+        });
 
         /// <summary>A parsed markup extension: its name and arguments (key null = positional; value a string or an Ext).</summary>
         sealed class Ext
@@ -519,18 +397,9 @@ namespace System.Windows.Markup
 
         static string ReadToken(string s, ref int i)
         {
-            var sb = new StringBuilder();
-            char quote = '\0';
-            for (; i < s.Length; i++)
-            {
-                char c = s[i];
-                if (quote != '\0') { if (c == quote) quote = '\0'; else sb.Append(c); }
-                else if (c == '\'' || c == '"') quote = c;
-                else if (c == '\\' && i + 1 < s.Length) sb.Append(s[++i]);
-                else if (c == ',' || c == '}' || c == '=') break;
-                else sb.Append(c);
-            }
-            return sb.ToString().Trim();
+            int start = i;
+            while (i < s.Length && s[i] != ',' && s[i] != '}' && s[i] != '=') i++;
+            return s.Substring(start, i - start).Trim();
         }
     }
 }
