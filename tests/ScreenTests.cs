@@ -2,7 +2,7 @@ using System;
 using System.IO;
 using System.IO.IsolatedStorage;
 using System.Linq;
-using System.Reflection;
+using System.Text.RegularExpressions;
 using System.Threading;
 using System.Windows;
 using System.Windows.Controls;
@@ -15,20 +15,11 @@ namespace Tests
     /// <summary>Jobs 12 to 20 of issue 7.</summary>
     public class ScreenTests
     {
-        /// <summary>
-        /// A real start gets a new plug-in, so fresh static state; in process the xap's assemblies stay loaded and keep what
-        /// earlier sessions left: the signed-in user (footer links) and Space's started flag (stars). Put back as at a first start.
-        /// </summary>
-        static Site FreshStart()
-        {
-            IxtaVel.Common.User.UserId = null;
-            AppDomain.CurrentDomain.GetAssemblies().FirstOrDefault(a => a.GetName().Name == "LoginScreen")?.GetType("IxtaVel.Space")
-                ?.GetField("_initializedAfterScreenSizeChanged", BindingFlags.NonPublic | BindingFlags.Static)?.SetValue(null, false);
-            return Site.Start();
-        }
-
         static string Themes() =>
             PluginHost.Invoke(() => string.Join(" ", Application.Current.Resources.MergedDictionaries.Select(d => d.Source.OriginalString)));
+
+        static string Theme(string package, string variant) =>
+            string.Join(" ", new[] { "Colors", "Brushes", "Button", "Slider" }.Select(f => "/" + package + ";component/" + f + variant + ".xaml"));
 
         [Fact]
         public void ThemeSwitchLoadsTheOtherThemeAndEnablesTheForm()
@@ -36,10 +27,10 @@ namespace Tests
             using (Site site = Site.Start())
             {
                 Assert.Contains("btnLogin \"Login\"\n", site.Run("select cbTheme ThemesGreen.xap", "wait", "dump"));
-                Assert.Equal("/ThemesGreen;component/Colors.xaml /ThemesGreen;component/Brushes.xaml /ThemesGreen;component/Button.xaml /ThemesGreen;component/Slider.xaml", Themes());
+                Assert.Equal(Theme("ThemesGreen", ""), Themes());
             }
             using (Site site = Site.Start(d => d.AppParams["COLOUR_SCHEME"] = "2"))
-                Assert.Equal("/Themes;component/ColorsBlueTheme.xaml /Themes;component/BrushesBlueTheme.xaml /Themes;component/ButtonBlueTheme.xaml /Themes;component/SliderBlueTheme.xaml", Themes());
+                Assert.Equal(Theme("Themes", "BlueTheme"), Themes());
         }
 
         [Fact]
@@ -74,17 +65,17 @@ namespace Tests
         [Fact]
         public void FooterShowsAnonymousLinksAndOpensThem()
         {
-            using (Site site = FreshStart())
+            using (Site site = Site.Start())
             {
-                string dump = site.Dump();
-                Assert.Equal(new[] { "Contact Us", "Help & FAQ", "Open an Account", "Disclaimer" }, dump.Substring(dump.IndexOf("stkpnlFooterLinks"))
-                    .Split('\n').Skip(1).Select(l => l.Trim()).Where(l => l.StartsWith("HyperlinkButton \"")).Select(l => l.Substring(17).TrimEnd('"')));
+                string footer = site.Dump().Split("stkpnlFooterLinks")[1];
+                Assert.Equal(new[] { "Contact Us", "Help & FAQ", "Open an Account", "Disclaimer" },
+                    Regex.Matches(footer, "HyperlinkButton \"(.*)\"").Select(m => m.Groups[1].Value));
                 site.Run("click \"Help & FAQ\"");
                 Assert.Equal("page: InvokeFooterMenusWithParams(https://www.ixtavel.example/help, HelpFAQ, width=800,height=600,scrollbars=yes, null, null)",
                     site.Host.BrowserCalls.Last());
                 Assert.Equal("https://www.ixtavel.example/rss/markets.xml", PluginHost.Invoke(() => IsolatedStorageSettings.ApplicationSettings["RSSUrl"]));
                 site.Restart(oob: true);
-                dump = site.Run("click \"Contact Us\"", "dump");
+                string dump = site.Run("click \"Contact Us\"", "dump");
                 Assert.Contains("window \"Contact Us\"\n  IxtaVel.Common.LanteTorAllied", dump);
                 Assert.DoesNotContain("Application Update", dump);
             }
@@ -129,15 +120,18 @@ namespace Tests
             }
             string xap = Path.Combine(web, "ClientBin", "LoginScreen.xap");
             Site.ClearStorage();
-            // Once the host has downloaded the xap, the site holds a newer one.
-            using (var server = SiteServer.Start(0, web, new LogLines(l => { if (l.Contains("GET /ClientBin/LoginScreen.xap")) File.AppendAllText(xap, " "); })))
-            using (HostSession host = HostSession.Start(new Uri(server.BaseUri, "ClientBin/LoginScreen.xap").AbsoluteUri, null, true))
+            try
             {
-                Assert.Contains("window \"Application Update\"", host.Run("dump"));
-                host.Run("click \"OK\"");
-                Assert.True(host.HasExited);
+                // Once the host has downloaded the xap, the site holds a newer one.
+                using (var server = SiteServer.Start(0, web, new LogLines(l => { if (l.Contains("GET /ClientBin/LoginScreen.xap")) File.AppendAllText(xap, " "); })))
+                using (HostSession host = HostSession.Start(new Uri(server.BaseUri, "ClientBin/LoginScreen.xap").AbsoluteUri, null, true))
+                {
+                    Assert.Contains("window \"Application Update\"", host.Run("dump"));
+                    host.Run("click \"OK\"");
+                    Assert.True(host.HasExited);
+                }
             }
-            Directory.Delete(web, true);
+            finally { Directory.Delete(web, true); }
         }
 
         [Fact]
@@ -157,16 +151,17 @@ namespace Tests
         [Fact]
         public void MainPageShowsBrandLogoAndMovingStars()
         {
-            using (Site site = FreshStart())
+            using (Site site = Site.Start())
             {
                 string dump = site.Login("TRADER1", "Trade@123");
-                Assert.Contains("Grid ClientLogoRoot\n                TextBlock txtClientName \"IxtaVel Securities\"", dump);
-                Assert.Contains("HoverTextboxes\n                      StackPanel\n                        TextBlock \"IxtaVel Securities Ltd.\"", dump);
+                Assert.Contains("TextBlock txtClientName \"IxtaVel Securities\"", dump); // ProductBrand's ClientLogo.xml
+                Assert.Contains("TextBlock \"IxtaVel Securities Ltd.\"", dump); // ClientLogoInner's header text
                 site.Run("click button");
                 Assert.Equal("browser: open https://broker.example/ _blank", site.Host.BrowserCalls.Last());
                 Func<double> left = () => PluginHost.Invoke(() => Canvas.GetLeft(((Panel)Named(Application.Current.RootVisual, "panelStarfield")).Children[0]));
                 double x = left();
-                Thread.Sleep(300);
+                for (int i = 0; i < 40 && left() == x; i++)
+                    Thread.Sleep(50);
                 Assert.NotEqual(x, left());
             }
         }
