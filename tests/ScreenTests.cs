@@ -92,13 +92,24 @@ namespace Tests
         }
 
         [Fact]
-        public void StorageFlagOnChecksTheQuotaAndLogsIn()
+        public void StorageFlagOnAsksForQuotaOnceAndLogsIn()
         {
             using (Site site = Site.Start(d => d.AppParams["ISOLATEDSTORAGEFLAG"] = "ON"))
             {
                 string dump = site.Login("TRADER1", "Trade@123");
+                Assert.Contains("window \"Can we use a bit more disk space?\"", dump);
+                Assert.Contains("lblRequestedQuotaVal \"100 MB\"", dump);
+                dump = site.Run("click btnProceed", "wait", "dump");
+                Assert.StartsWith("plugin: storage quota raised to 1048", site.Host.BrowserCalls.Last());
+                Assert.Contains("IxtaVel.MainPage", dump);
+                site.Restart();
+                dump = site.Login("TRADER1", "Trade@123");
                 Assert.Contains("IxtaVel.MainPage", dump);
                 Assert.DoesNotContain("window", dump);
+                Site.ClearStorage();
+                site.Restart();
+                site.Login("TRADER1", "Trade@123");
+                Assert.Contains("IxtaVel.MainPage", site.Run("click btnDontProceed", "wait", "dump"));
             }
         }
 
@@ -169,7 +180,7 @@ namespace Tests
         [Fact]
         public void ConfirmPasswordChecksTheEntryOnEnterAndEscapeCloses()
         {
-            using (Site site = Site.Start())
+            using (Site site = Site.Start(d => d.AppParams["VK_ACTIVE_STATUS"] = "N"))
             {
                 site.Login("TRADER1", "Trade@123");
                 string dump = site.Run("type txtNewPassword New@1234", "click btnChangePassword", "click OKButton", "dump");
@@ -183,6 +194,11 @@ namespace Tests
                 dump = site.Run("click btnChangePassword", "key txtConfirmPwd Escape", "dump");
                 Assert.Contains("txtConfirmResult \"\"", dump);
                 Assert.DoesNotContain("window", dump);
+                site.Server.Data.AppParams["VK_ACTIVE_STATUS"] = "Y";
+                site.Restart();
+                site.Login("TRADER1", "Trade@123");
+                dump = site.Run("type txtNewPassword A1", "click btnChangePassword", "click \"Caps\"", "click \"A\"", "click \"1\"", "click \"Back\"", "dump");
+                Assert.Contains("txtConfirmPwd password=1", dump);
             }
         }
     }

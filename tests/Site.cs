@@ -55,10 +55,7 @@ namespace Tests
         public static void ClearStorage()
         {
             using (IsolatedStorageFile store = IsolatedStorageFile.GetUserStoreForApplication())
-            {
-                foreach (string file in store.GetFileNames("*"))
-                    store.DeleteFile(file);
-            }
+                store.Remove();
         }
 
         public void Dispose()

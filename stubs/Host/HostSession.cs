@@ -26,7 +26,7 @@ namespace Host
         List<FrameworkElement> _lastWindows = new List<FrameworkElement>();
         Action<string> _onBrowserCall;
 
-        /// <summary>The page's and the browser's calls, in the order they happened.</summary>
+        /// <summary>The page's, the browser's and the plug-in's calls, in the order they happened.</summary>
         public List<string> BrowserCalls { get; } = new List<string>();
         /// <summary>"screen: IxtaVel.Login" (the pages under the root visual), "window: \"Header\"", "window closed: \"Header\"":
         /// checked after Startup, once the start is idle, and after each command.</summary>

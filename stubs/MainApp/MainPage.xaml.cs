@@ -10,7 +10,8 @@ namespace IxtaVel
     /// <summary>
     /// Shows who signed in and how (User.LoginMode 2 = Streaming, 1 = Refresh), and holds one of
     /// each control made for the application: ProductBrand, ClientLogoInner, Space and a
-    /// ConfirmPassword opened for the typed new password.
+    /// ConfirmPassword opened for the typed new password, with its
+    /// keypad when the site's VK_ACTIVE_STATUS is "Y".
     /// </summary>
     public partial class MainPage : UserControl
     {
@@ -41,7 +42,7 @@ namespace IxtaVel
                 return;
             }
             txtConfirmResult.Text = string.Empty;
-            ConfirmPassword confirm = new ConfirmPassword(txtNewPassword.Password, false);
+            ConfirmPassword confirm = new ConfirmPassword(txtNewPassword.Password, ConfigManager.VK_ACTIVE_STATUS == "Y");
             confirm.evCnfPwdClose += confirm_evCnfPwdClose;
             confirm.Position(Anchor.Center, LayoutRoot, Anchor.Center);
             confirm.ShowModal();

@@ -1,7 +1,7 @@
 // Stand-in of the Blend SDK, Blend drawing, Silverlight SDK and Toolkit pieces the code uses
 // (System.Windows.Interactivity Behavior/Interaction, Microsoft.Expression.Controls.Callout,
 // System.Windows.Controls Label/ValidationSummary/WrapPanel) and of Silverlight's IsolatedStorageSettings
-// (kept as a small file in .NET's IsolatedStorageFile.GetUserStoreForApplication()).
+// (kept as a small file in the application's store, Storage.cs).
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;

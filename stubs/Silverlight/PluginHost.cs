@@ -26,7 +26,7 @@ namespace System.Windows
         /// <summary>Size of the plug-in's window.</summary>
         public static double WindowWidth = 1280, WindowHeight = 1024;
 
-        /// <summary>Calls to the page's script and to the browser, as text (see Browser.cs).</summary>
+        /// <summary>Calls to the page's script, to the browser and the plug-in's questions, as text (see Browser.cs, Storage.cs).</summary>
         public static event Action<string> BrowserCall;
         internal static void RaiseBrowserCall(string text) => BrowserCall?.Invoke(text);
 
