@@ -2,9 +2,7 @@
 // IsolatedStorageFileStream): the application's files in one folder under the user's local data folder,
 // with the plug-in's quota (1 MB in the browser, 25 MB out of browser, raised by IncreaseQuotaTo and kept
 // with the store).
-using System;
 using System.Globalization;
-using System.IO;
 using System.Linq;
 using System.Windows;
 
@@ -45,8 +43,6 @@ namespace System.IO.IsolatedStorage
         public bool FileExists(string path) => File.Exists(Path.Combine(Files, path));
 
         public void DeleteFile(string file) => File.Delete(Path.Combine(Files, file));
-
-        public string[] GetFileNames(string searchPattern) => Directory.GetFiles(Files, searchPattern).Select(Path.GetFileName).ToArray();
 
         public IsolatedStorageFileStream OpenFile(string path, FileMode mode, FileAccess access) =>
             new IsolatedStorageFileStream(Path.Combine(Files, path), mode, access);
