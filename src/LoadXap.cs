@@ -43,13 +43,17 @@ namespace IxtaVel
         }
 
         /// <summary>
-        /// Each call replaces the file list and user state; lists of loaded assemblies keep growing
-        /// across calls on the same instance.
+        /// Each call replaces the file list and user state and starts its lists of loaded
+        /// assemblies and parts afresh.
         /// </summary>
         public void LoadXapAsync(List<string> xapFiles, bool isLoadingTheme = false, object userState = null)
         {
             _xapFiles = xapFiles;
             _userState = userState;
+            _assemblies = new List<Assembly>();
+            _assemblyNames = new List<string>();
+            _externalParts = new List<string>();
+            _loadedExternalParts = new List<string>();
             // First stage: when every xap is in, move on to external parts.
             DownloadComplete = new DownloadCompleted(_xapDownloaded);
 
@@ -60,27 +64,29 @@ namespace IxtaVel
         void _downloadSource(string source, string type,bool isLoadingTheme = false)
         {
             var client = new System.Net.WebClient();
-            // Runs per file; a failure in any one raises LoadXapCompleted with Error set, while
-            // other downloads keep going.
+            // Runs per file; the first failure raises LoadXapCompleted with Error set and ends the
+            // load, so downloads that finish later raise nothing.
             client.OpenReadCompleted +=
               (senderClient, rc) =>
               {
                   try
                   {
                       _processStream(rc.Result, source, type);
-                      if (_checkStatus(type))
+                      if (_checkStatus(type) && DownloadComplete != null)
                           DownloadComplete();
                   }
                   catch (Exception e)
                   {
-                      if (LoadXapCompleted != null)
+                      if (LoadXapCompleted != null && DownloadComplete != null)
                           LoadXapCompleted(this,
                                 new LoadXapCompletedEventArgs()
                                 {
                                     Assemblies = _assemblies,
+                                    AssemblyNames = _assemblyNames,
                                     UserState = _userState,
                                     Error = e
                                 });
+                      DownloadComplete = null;
                   }
               };
             // Theme packages live under ClientBin/ThemesXAP, others directly under ClientBin.
@@ -114,7 +120,7 @@ namespace IxtaVel
             else
             {
                 // An extension zip holds a dll of the same name, e.g. Foo.zip holds Foo.dll.
-                _processStreamResource(stream, source.Replace("zip", "dll"), "application/x-zip-compressed");
+                _processStreamResource(stream, Path.ChangeExtension(source, "dll"), "application/x-zip-compressed");
                 _loadedExternalParts.Add(source);
             }
         }
@@ -123,7 +129,7 @@ namespace IxtaVel
             // Drops parts the host already has, as extension or assembly part, and duplicates
             // named by several xaps.
             _externalParts = _externalParts.Where(source => !Deployment.Current.ExternalParts.Any(ex => ex.Source.ToString() == source) &&
-                                                                 !Deployment.Current.Parts.Any(ex => ex.Source.ToString() == source.Replace("zip", "dll"))).Distinct().ToList();
+                                                                 !Deployment.Current.Parts.Any(ex => ex.Source.ToString() == Path.ChangeExtension(source, "dll"))).Distinct().ToList();
 
             DownloadComplete = new DownloadCompleted(_externalPartsDownloaded);
             // With nothing left to fetch, completion fires straight away.
@@ -154,7 +160,7 @@ namespace IxtaVel
             {
                 // Only a package's main assembly, Foo.dll for Foo.xap, counts toward the xap
                 // total; referenced dlls are only named.
-                if (_xapFiles.Any(xap => source == xap.Replace("xap", "dll")))
+                if (_xapFiles.Any(xap => source == Path.ChangeExtension(xap, "dll")))
                     _assemblies.Add(assembly);
                 _assemblyNames.Add(assembly.FullName);
             }

@@ -1217,6 +1217,7 @@ namespace IxtaVel
 
         void ResourceManager_evtResourceDictionaryLoaded(bool evtLoaded)
         {
+            IxtaVel.Common.ResourceManager.evtResourceDictionaryLoaded -= new IxtaVel.Common.ResourceManager.LoadResourceDictionaryHandler(ResourceManager_evtResourceDictionaryLoaded);
             objLogin.InvokeRaisePropertyChanged("ResourceManager");
 
             objLogin.AssignCaptions();

@@ -34,11 +34,13 @@ namespace IxtaVel
         }
         FrameworkElement rootObject = null;
         /// <summary>
-        /// The downloaded text is parsed as XAML. If the download failed, reading e.Result throws.
+        /// The downloaded text is parsed as XAML; a failed download adds nothing.
         /// Index 1 places the result after the logo grid, so it draws above it.
         /// </summary>
         void xmlClient_DownloadStringCompleted(object sender, DownloadStringCompletedEventArgs e)
         {
+            if (e.Error != null)
+                return;
             rootObject = System.Windows.Markup.XamlReader.Load(e.Result) as FrameworkElement;
             this.grid2.Children.Insert(1, rootObject);
         }

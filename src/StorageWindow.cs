@@ -29,9 +29,9 @@ namespace IxtaVel
                 InitializeComponent();
                 IsolatedStorageFile isoStorageFile = IsolatedStorageFile.GetUserStoreForApplication();
                 
-                // Long division truncates: 5,242,880 bytes / 1000 = 5242, then / 1024 = 5, shown
-                // as "5 MB".
-                lblCurrentQuotaVal.Content = (isoStorageFile.UsedSize / 1000) / 1024 + " MB";
+                // Long division truncates: a 5,767,168-byte quota / 1024 = 5632, then / 1024 = 5,
+                // shown as "5 MB".
+                lblCurrentQuotaVal.Content = (isoStorageFile.Quota / 1024) / 1024 + " MB";
                 // Keep in step with sizeNeeded in IsEnoughSize and newQuota in IncreaseQuota
                 // (104857600 = 100 × 1048576).
                 lblRequestedQuotaVal.Content = 100 + " MB";
@@ -146,10 +146,9 @@ namespace IxtaVel
                 // Quota is used plus free, so the target is used + 100 MB, leaving 100 MB free.
                 // Example: a 1 MB quota with 0.6 MB free asks for 100.4 MB.
                 long increment = newQuota - isoStorageFile.AvailableFreeSpace;
-                isoStorageFile.IncreaseQuotaTo(isoStorageFile.Quota + increment);
-
-                res = true;
-                ConfigManager.ISOLATEDSTORAGEFLAG = "ON";
+                // The user may refuse the plug-in's question; then the flag goes OFF as with Not Now.
+                res = isoStorageFile.IncreaseQuotaTo(isoStorageFile.Quota + increment);
+                ConfigManager.ISOLATEDSTORAGEFLAG = res ? "ON" : "OFF";
 
             }
             catch (Exception ex)

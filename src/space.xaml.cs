@@ -28,13 +28,13 @@ namespace IxtaVel
 				_timer = null;
 				_starField.ClearStars();
 				_starField = null;
+				_initializedAfterScreenSizeChanged = false;
 			}
 		}
 
 		private void InitIfNeededAfterScreenSizeIsKnown()
 		{
-			// The flag is static, so only the first Space ever starts a starfield; later instances
-			// skip setup.
+			// Each Space starts its starfield once, and again after an Unloaded has stopped it.
 			if (_initializedAfterScreenSizeChanged)
 				return;
 			_initializedAfterScreenSizeChanged = true;
@@ -55,7 +55,7 @@ namespace IxtaVel
 				_starField.UpdateStars(50);
 		}
 
-		static bool _initializedAfterScreenSizeChanged = false;
+		bool _initializedAfterScreenSizeChanged = false;
 
 		/// <summary>
 		/// Star positions depend on the real size, so setup waits for the first SizeChanged.

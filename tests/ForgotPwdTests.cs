@@ -73,6 +73,9 @@ namespace Tests
                 Assert.NotEqual("222333", code);
                 Assert.Equal("Your new 2FA code is " + code, Assert.Single(site.Server.Data.Mails).Body);
                 Assert.Contains("lblResponseMsg \"A new 2FA code has been sent to your registered e-mail address.\"", dump);
+                // A second submit in the same window resets the code once more.
+                site.Run("click btnSubmit", "wait");
+                Assert.Equal(2, site.Server.Data.Mails.Count);
             }
             using (Site site = Site.Start(d => { d.AppParams["CIPHER_TYPE"] = "2"; d.AppParams["UNLOCK_ACCOUNT"] = "OFF"; }))
             {

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Text;
+using System.Text.RegularExpressions;
 using IxtaVel.Server;
 using Xunit;
 
@@ -91,8 +92,13 @@ namespace Tests
                 Assert.Contains("passwordMeter", dump);
                 Assert.Contains("TextBlock \"Strong\"", dump);
 
-                // CONST_SECONDLEVEL_AUTH_STATUS is ON: the user's 2FA code comes first.
-                dump = site.Run("type txtConfirmPwd New@12345", "click btnLogin", "type txtOTP 135790", "click btnOK", "wait", "dump");
+                // A confirmation that does not match is refused by the form; the boxes are typed again.
+                Assert.Contains("- \"New Password and Confirm Password do not match.\"", site.Run("type txtConfirmPwd Other@123", "click btnLogin", "dump"));
+                site.Run("click btnCloseValidation", "type txtPassword Old@1234", "type txtNewPassword New@12345");
+
+                // CONST_SECONDLEVEL_AUTH_STATUS is ON: the user's 2FA code comes first, in one window.
+                Assert.Single(Regex.Matches(site.Run("type txtConfirmPwd New@12345", "click btnLogin", "wait", "dump"), "window \"Second Level Authentication\""));
+                dump = site.Run("type txtOTP 135790", "click btnOK", "wait", "dump");
                 Assert.Contains("txtUser \"User: EXPIRED1", dump);
                 Assert.Equal("New@12345", SiteUsers.Get(site, "EXPIRED1").Password);
             }

@@ -1,7 +1,10 @@
 using System;
 using System.IO;
 using System.IO.IsolatedStorage;
+using System.Collections.Generic;
 using System.Linq;
+using System.Reflection;
+using System.Runtime.Loader;
 using System.Text.RegularExpressions;
 using System.Threading;
 using System.Windows;
@@ -28,6 +31,24 @@ namespace Tests
             {
                 Assert.Contains("btnLogin \"Login\"\n", site.Run("select cbTheme ThemesGreen.xap", "wait", "dump"));
                 Assert.Equal(Theme("ThemesGreen", ""), Themes());
+
+                // One LoadXap loads a package, then another.
+                var loaded = new List<string>();
+                object loadXap = null;
+                PluginHost.Invoke(() =>
+                {
+                    Type type = Application.Current.GetType().Assembly.GetType("IxtaVel.LoadXap");
+                    loadXap = Activator.CreateInstance(type);
+                    EventInfo completed = type.GetEvent("LoadXapCompleted");
+                    Action<object, EventArgs> done = (s, e) => loaded.Add(((List<Assembly>)e.GetType().GetProperty("Assemblies").GetValue(e))[0].GetName().Name);
+                    completed.AddEventHandler(loadXap, Delegate.CreateDelegate(completed.EventHandlerType, done.Target, done.Method));
+                });
+                foreach (string xap in new[] { "ThemesGreen.xap", "Themes.xap" })
+                {
+                    PluginHost.Invoke(() => loadXap.GetType().GetMethod("LoadXapAsync").Invoke(loadXap, new object[] { new List<string> { xap }, true, null }));
+                    site.Host.WaitIdle();
+                }
+                Assert.Equal(new[] { "ThemesGreen", "Themes" }, loaded);
             }
             using (Site site = Site.Start(d => d.AppParams["COLOUR_SCHEME"] = "2"))
                 Assert.Equal(Theme("Themes", "BlueTheme"), Themes());
@@ -91,6 +112,9 @@ namespace Tests
             }
         }
 
+        static string Setting(string name) => PluginHost.Invoke(() => (string)AssemblyLoadContext.GetLoadContext(Application.Current.GetType().Assembly)
+            .Assemblies.Single(a => a.GetName().Name == "IxtaVelCommon").GetType("IxtaVel.Common.ConfigManager").GetField(name).GetValue(null));
+
         [Fact]
         public void StorageFlagOnAsksForQuotaOnceAndLogsIn()
         {
@@ -110,6 +134,13 @@ namespace Tests
                 site.Restart();
                 site.Login("TRADER1", "Trade@123");
                 Assert.Contains("IxtaVel.MainPage", site.Run("click btnDontProceed", "wait", "dump"));
+
+                // The user refuses the plug-in's question: no storage, as with Not Now.
+                site.Restart();
+                PluginHost.DeclinesQuota = true;
+                site.Login("TRADER1", "Trade@123");
+                Assert.Contains("IxtaVel.MainPage", site.Run("click btnProceed", "wait", "dump"));
+                Assert.Equal("OFF", Setting("ISOLATEDSTORAGEFLAG"));
             }
         }
 
@@ -122,13 +153,7 @@ namespace Tests
         [Fact]
         public void OutOfBrowserUpdateIsFoundAndOkClosesTheWindow()
         {
-            string root = SiteServer.DefaultWebRoot(), web = Path.Combine(Path.GetTempPath(), "web-" + Guid.NewGuid().ToString("N"));
-            foreach (string file in Directory.GetFiles(root, "*", SearchOption.AllDirectories))
-            {
-                string to = Path.Combine(web, Path.GetRelativePath(root, file));
-                Directory.CreateDirectory(Path.GetDirectoryName(to));
-                File.Copy(file, to);
-            }
+            string web = Site.CopyWeb();
             string xap = Path.Combine(web, "ClientBin", "LoginScreen.xap");
             Site.ClearStorage();
             try
@@ -174,6 +199,22 @@ namespace Tests
                 for (int i = 0; i < 40 && left() == x; i++)
                     Thread.Sleep(50);
                 Assert.NotEqual(x, left());
+
+                // A second Space has stars of its own.
+                FrameworkElement second = PluginHost.Invoke(() =>
+                {
+                    var space = (FrameworkElement)Activator.CreateInstance(Application.Current.GetType().Assembly.GetType("IxtaVel.Space"));
+                    ((Panel)Application.Current.RootVisual).Children.Add(space);
+                    return space;
+                });
+                site.Host.WaitIdle();
+                Assert.NotEqual(0, PluginHost.Invoke(() => ((Panel)Named(second, "panelStarfield")).Children.Count));
+            }
+            // Without the site's ClientLogo.xml the brand shows no description, and nothing fails.
+            using (Site site = Site.Start(changeWeb: web => File.Delete(Path.Combine(web, "ClientBin", "Files", "ClientLogo.xml"))))
+            {
+                Assert.Contains("IxtaVel.MainPage", site.Login("TRADER1", "Trade@123"));
+                Assert.DoesNotContain(site.Host.BrowserCalls, c => c.StartsWith("page: eval"));
             }
         }
 

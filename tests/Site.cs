@@ -18,13 +18,19 @@ namespace Tests
     {
         public SiteServer.Running Server { get; private set; }
         public HostSession Host { get; private set; }
+        /// <summary>What the server printed: each request and service answer.</summary>
+        public StringWriter Log { get; } = new StringWriter();
+        string _web;
 
-        public static Site Start(Action<SiteData> setup = null, string query = null, bool oob = false, bool clearStorage = true)
+        /// <summary><paramref name="changeWeb"/>, when given, changes a copy of web/ that this site serves.</summary>
+        public static Site Start(Action<SiteData> setup = null, string query = null, bool oob = false, bool clearStorage = true, Action<string> changeWeb = null)
         {
             if (clearStorage)
                 ClearStorage();
             var site = new Site();
-            site.Server = SiteServer.Start(0, SiteServer.DefaultWebRoot(), TextWriter.Null, null);
+            if (changeWeb != null)
+                changeWeb(site._web = CopyWeb());
+            site.Server = SiteServer.Start(0, site._web ?? SiteServer.DefaultWebRoot(), TextWriter.Synchronized(site.Log), null);
             setup?.Invoke(site.Server.Data);
             site.Host = HostSession.Start(new Uri(site.Server.BaseUri, "ClientBin/LoginScreen.xap").AbsoluteUri, query, oob);
             return site;
@@ -52,6 +58,19 @@ namespace Tests
         public string Login(string userId, string password) =>
             Run("type txtUserID " + userId, "type txtPassword " + password, "click btnLogin", "wait", "dump");
 
+        /// <summary>A copy of web/ in a new temporary folder.</summary>
+        public static string CopyWeb()
+        {
+            string root = SiteServer.DefaultWebRoot(), web = Path.Combine(Path.GetTempPath(), "web-" + Guid.NewGuid().ToString("N"));
+            foreach (string file in Directory.GetFiles(root, "*", SearchOption.AllDirectories))
+            {
+                string to = Path.Combine(web, Path.GetRelativePath(root, file));
+                Directory.CreateDirectory(Path.GetDirectoryName(to));
+                File.Copy(file, to);
+            }
+            return web;
+        }
+
         public static void ClearStorage()
         {
             using (IsolatedStorageFile store = IsolatedStorageFile.GetUserStoreForApplication())
@@ -62,6 +81,8 @@ namespace Tests
         {
             Host?.Dispose();
             Server?.Dispose();
+            if (_web != null)
+                Directory.Delete(_web, true);
         }
     }
 }

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Text.RegularExpressions;
 using Host;
 using IxtaVel.Server;
 using Xunit;
@@ -23,6 +24,13 @@ namespace Tests
                     "labelMarketTimings \"Market Timings\"", "TextBlock \"IxtaVel Securities Ltd.\"", "HeaderLeftText \"IxtaVel\"",
                     "cbTheme selected=\"Themes.xap\"", "TextBlock \"Green\"", "cbCulture selected=\"en-US\"", "TextBlock \"Français\"" })
                     Assert.Contains(shown, dump);
+            }
+
+            // A product name image that is not base64 changes nothing: the theme is loaded once.
+            using (Site site = Site.Start(changeWeb: web => File.WriteAllText(Path.Combine(web, "ClientBin", "Files", "ProductNameImage.txt"), "not an image")))
+            {
+                Assert.Contains("TextBlock \"Welcome to IxtaVel\"", site.Dump());
+                Assert.Single(Regex.Matches(site.Log.ToString(), "GET /ClientBin/ThemesXAP/"));
             }
 
             // A parameter that does not fit its field makes LoadAppParams fail.

@@ -25,6 +25,8 @@ namespace System.Windows
         public static byte[] StartedXap { get; set; }
         /// <summary>Size of the plug-in's window.</summary>
         public static double WindowWidth = 1280, WindowHeight = 1024;
+        /// <summary>The user answers No to the plug-in's quota question (only a test sets it; Yes otherwise).</summary>
+        public static bool DeclinesQuota { get; set; }
 
         /// <summary>Calls to the page's script, to the browser and the plug-in's questions, as text (see Browser.cs, Storage.cs).</summary>
         public static event Action<string> BrowserCall;
@@ -96,6 +98,7 @@ namespace System.Windows
             FocusedElement = null;
             IsolatedStorageSettings.DropCache();
             HasExited = false;
+            DeclinesQuota = false;
             DispatcherTimer.StopAll();
             Deployment.Current.Parts.Clear();
             Deployment.Current.ExternalParts.Clear();

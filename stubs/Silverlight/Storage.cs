@@ -30,10 +30,10 @@ namespace System.IO.IsolatedStorage
 
         public long AvailableFreeSpace => Quota - UsedSize;
 
-        /// <summary>The plug-in asks the user, who answers Yes; a size not above the quota changes nothing.</summary>
+        /// <summary>The plug-in asks the user, who answers Yes unless DeclinesQuota; a size not above the quota changes nothing.</summary>
         public bool IncreaseQuotaTo(long newQuotaSize)
         {
-            if (newQuotaSize <= Quota)
+            if (newQuotaSize <= Quota || PluginHost.DeclinesQuota)
                 return false;
             File.WriteAllText(QuotaFile, newQuotaSize.ToString(CultureInfo.InvariantCulture));
             PluginHost.RaiseBrowserCall("plugin: storage quota raised to " + newQuotaSize + " bytes");
