@@ -188,8 +188,7 @@ namespace IxtaVel
 
         private static void SetFrameRate()
         {
-            var siloverlhost = Application.Current.Host;
-            Settings settings = siloverlhost.Settings;
+            Settings settings = Application.Current.Host.Settings;
             // Only a positive value is applied. Zero or a negative value leaves the host's
             // frame-rate limit unchanged.
             if (ConfigManager.MAX_FRAME_RATE > 0)
@@ -200,8 +199,7 @@ namespace IxtaVel
 
         private static void EnableFrameRateCounter()
         {
-            SilverlightHost siloverlhost = Application.Current.Host;
-            Settings settings = siloverlhost.Settings;
+            Settings settings = Application.Current.Host.Settings;
             // Any value other than "ON" turns the counter off.
             if (ConfigManager.ENABLE_FRAME_RATE_COUNTER == "ON")
             {
@@ -221,7 +219,7 @@ namespace IxtaVel
         private void loadxap_LoadXapCompleted(object sender, LoadXapCompletedEventArgs e)
         {
             // This expects at least one assembly in the loaded package.
-            object anInstance = e.Assemblies[0].CreateInstance("Themes.ThemesCollection");
+            e.Assemblies[0].CreateInstance("Themes.ThemesCollection");
             // The themes flag must be set before ResetColourScheme, because that method checks it.
             _loadThemesCompleted = true;
             ResetColourScheme();
@@ -339,7 +337,7 @@ namespace IxtaVel
         {
             WebClient client = new WebClient();
             string uri;
-            uri = uri = Application.Current.Host.Source.AbsoluteUri;
+            uri = Application.Current.Host.Source.AbsoluteUri;
             // The same rule applies here: the source must contain "/ClientBin", or Substring
             // throws.
             uri = uri.Substring(0, uri.IndexOf("/ClientBin"));
@@ -349,7 +347,7 @@ namespace IxtaVel
             {
                 try
                 {
-                    if (((AsyncCompletedEventArgs)rc).Error == null && rc.Result != null)
+                    if (rc.Error == null && rc.Result != null)
                     {
                         TextReader reader = new StreamReader(rc.Result);
 
@@ -702,7 +700,7 @@ namespace IxtaVel
                 }
             };
             string uri;
-            uri = uri = Application.Current.Host.Source.AbsoluteUri;
+            uri = Application.Current.Host.Source.AbsoluteUri;
             // The host source must contain "/ClientBin". Otherwise IndexOf returns -1 and
             // Substring throws. For a source of ".../ClientBin/LoginScreen.xap", everything before
             // "/ClientBin" is kept and the file path is appended to it.

@@ -213,9 +213,8 @@ namespace IxtaVel
             string strKey = e.UserState as string;
             if (strKey.Length == 1)
             {
-                // Keeps the keypad within the same 12-character limit that MaxLength sets for
-                // typing.
-                if (txtConfirmPwd.Password.Length < 12)
+                // Keeps the keypad within the limit that MaxLength sets for typing.
+                if (txtConfirmPwd.Password.Length < txtConfirmPwd.MaxLength)
                     txtConfirmPwd.Password += strKey;
             }
             else if (!string.IsNullOrEmpty(txtConfirmPwd.Password))

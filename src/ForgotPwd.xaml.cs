@@ -15,10 +15,10 @@ namespace IxtaVel
     public partial class ForgotPwd : C1.Silverlight.C1Window
     {
         UserSettings objUserSettings;
-        String k;
+        String _cipherType;
         public String CipherType
         {
-            get { return k; } set { k = value; }
+            get { return _cipherType; } set { _cipherType = value; }
         }
         
         public ForgotPwd()

@@ -113,12 +113,12 @@ namespace IxtaVel
         {
             view = sender as FrameworkElement;
             // Matches only windows whose direct base type is named C1Window.
-            if (view != null && (view.GetType().BaseType).Name == "C1Window")
+            if (view != null && view.GetType().BaseType.Name == "C1Window")
             {
-                C1.Silverlight.C1Window viewModel = (view) as C1.Silverlight.C1Window;
-                if (viewModel != null)
+                C1Window window = view as C1Window;
+                if (window != null)
                 {
-                    viewModel.Close();
+                    window.Close();
                     ClearElements();
                 }
             }

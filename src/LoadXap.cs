@@ -101,8 +101,8 @@ namespace IxtaVel
             {
                 //Load the AppManifest.xaml
                 Stream s = Application.GetResourceStream(new StreamResourceInfo(stream, null), new Uri("AppManifest.xaml", UriKind.Relative)).Stream;
-                string reader = new StreamReader(s).ReadToEnd();
-                XElement xmlDoc = XDocument.Parse(reader).Root;
+                string manifest = new StreamReader(s).ReadToEnd();
+                XElement xmlDoc = XDocument.Parse(manifest).Root;
                 // Two levels down reaches the manifest's part entries, such as AssemblyPart and
                 // ExtensionPart.
                 var manifestElements = xmlDoc.Elements().Elements().ToList();
@@ -152,10 +152,10 @@ namespace IxtaVel
         void _processStreamResource(Stream stream, string source, string streamtype)
         {
             //Load the actual assembly
-            var streamResourceInfo = Application.GetResourceStream(new StreamResourceInfo(stream, streamtype), new Uri(source, UriKind.Relative)).Stream;
+            var assemblyStream = Application.GetResourceStream(new StreamResourceInfo(stream, streamtype), new Uri(source, UriKind.Relative)).Stream;
 
             var assemblyPart = new AssemblyPart();
-            var assembly = assemblyPart.Load(streamResourceInfo);
+            var assembly = assemblyPart.Load(assemblyStream);
             if (assembly != null)
             {
                 // Only a package's main assembly, Foo.dll for Foo.xap, counts toward the xap

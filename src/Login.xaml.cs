@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Windows;
 using System.Windows.Controls;
 using IxtaVel.Common;
+using IxtaVel.Common.LanteTorWCF;
 using C1.Silverlight;
 using SLDataContracts;
 using System.Windows.Browser;
@@ -276,7 +277,7 @@ namespace IxtaVel
             EnableDisableControls(true);
 
             // Preferences are sent before navigating away from the login screen.
-            ServiceManager.InvokeOperation("1", "130", objLogin.objDtPreferences);
+            ServiceManager.InvokeOperation(ServiceOperations.Module, ServiceOperations.SavePreferences, objLogin.objDtPreferences);
 
             UINavigator.Navigate(ProductXAPLoader.LoadControl("0",
                 _applicationName, _FormName));
@@ -1204,7 +1205,7 @@ namespace IxtaVel
             /***********************************************************
              * Reload the Theme Dict into memory
              ***********************************************************/
-           var resource =  asm.CreateInstance("Themes.ThemesCollection");
+           asm.CreateInstance("Themes.ThemesCollection");
 
            // Raising a change on ThemeManager makes bound styles re-read the new resources.
            objLogin.InvokeRaisePropertyChanged("ThemeManager");
@@ -1266,7 +1267,7 @@ namespace IxtaVel
         {
             clientLogo.path1.Fill = Application.Current.Resources["PathFill10"] as Brush;
             clientLogo.rectangle3.Fill = Application.Current.Resources["Login_MainNav_Pressed"] as Brush;
-            clientLogo.rectangle3.Stroke = Application.Current.Resources["RectFill05"] as SolidColorBrush; ;
+            clientLogo.rectangle3.Stroke = Application.Current.Resources["RectFill05"] as SolidColorBrush;
             
             (clientLogo.HoverTextboxes.ItemTemplate.LoadContent() as TextBlock).Foreground = Application.Current.Resources["TextBlockForeground01"] as Brush;
             clientLogo.rectangle2.Fill = Application.Current.Resources["RectangleFill01"] as Brush;

@@ -111,15 +111,15 @@ namespace IxtaVel
         /// </summary>
         public bool IsEnoughSize()
         {
-            bool isWinowClosed = false;
+            bool hasEnoughSpace = false;
             try
             {
                 IsolatedStorageFile isoStorageFile = IsolatedStorageFile.GetUserStoreForApplication();
                 int sizeNeeded = 100;
                 // Whole megabytes only: a 104,857,599-byte quota gives 99 and fails the check.
-                isWinowClosed = ((isoStorageFile.AvailableFreeSpace + isoStorageFile.UsedSize) / 1048576) >= sizeNeeded;
+                hasEnoughSpace = ((isoStorageFile.AvailableFreeSpace + isoStorageFile.UsedSize) / 1048576) >= sizeNeeded;
 
-                if (isWinowClosed)
+                if (hasEnoughSpace)
                     ConfigManager.ISOLATEDSTORAGEFLAG = "ON";
 
             }
@@ -128,7 +128,7 @@ namespace IxtaVel
                 LogManager.WriteErrorLog("StorageWindow.cs", "IsEnoughSize", ex);
             }
 
-            return isWinowClosed;
+            return hasEnoughSpace;
         }
         /// <summary>
         /// IncreaseQuotaTo only prompts the user from a user-initiated event, which is why this

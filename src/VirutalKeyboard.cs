@@ -41,9 +41,9 @@ namespace IxtaVel
             {
                 if (VirtualKeypadTextChanged != null)
                 {
-                    var virtualKeyboard = new LoadXapCompletedEventArgs();
-                    virtualKeyboard.UserState = button.Content;
-                    VirtualKeypadTextChanged(null, virtualKeyboard);
+                    var keyArgs = new LoadXapCompletedEventArgs();
+                    keyArgs.UserState = button.Content;
+                    VirtualKeypadTextChanged(null, keyArgs);
                 }
             }
         }
@@ -65,9 +65,9 @@ namespace IxtaVel
         {
             if (VirtualKeypadTextChanged != null)
             {
-                var virtualKeyboard = new LoadXapCompletedEventArgs();
-                virtualKeyboard.UserState = "Back";
-                VirtualKeypadTextChanged(null, virtualKeyboard);
+                var keyArgs = new LoadXapCompletedEventArgs();
+                keyArgs.UserState = "Back";
+                VirtualKeypadTextChanged(null, keyArgs);
             }
         }
 
