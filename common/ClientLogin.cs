@@ -69,12 +69,12 @@ namespace IxtaVel.Common
         {
             get
             {
-                string p = NewPassword;
-                if (p.Length == 0)
+                string password = NewPassword;
+                if (password.Length == 0)
                     return 0;
-                int score = (p.Any(char.IsLower) ? 1 : 0) + (p.Any(char.IsUpper) ? 1 : 0) + (p.Any(char.IsDigit) ? 1 : 0)
-                    + (p.Any(c => !char.IsLetterOrDigit(c)) ? 1 : 0) - 1 + (p.Length >= 10 ? 1 : 0);
-                return Math.Max(0, Math.Min(p.Length < 6 ? 1 : p.Length < 8 ? 2 : 4, score));
+                int score = (password.Any(char.IsLower) ? 1 : 0) + (password.Any(char.IsUpper) ? 1 : 0) + (password.Any(char.IsDigit) ? 1 : 0)
+                    + (password.Any(c => !char.IsLetterOrDigit(c)) ? 1 : 0) - 1 + (password.Length >= 10 ? 1 : 0);
+                return Math.Max(0, Math.Min(password.Length < 6 ? 1 : password.Length < 8 ? 2 : 4, score));
             }
         }
 

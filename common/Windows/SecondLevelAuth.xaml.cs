@@ -1,7 +1,6 @@
 // The second-level authentication window: the one-time code box, OK/Cancel and code regeneration.
 using System;
 using System.Windows;
-using System.Windows.Controls;
 using System.Windows.Input;
 using C1.Silverlight;
 using IxtaVel.Common.LanteTorWCF;
