@@ -53,9 +53,8 @@ namespace C1.Silverlight
         protected override void OnItemsChanged(NotifyCollectionChangedEventArgs e)
         {
             base.OnItemsChanged(e);
-            List<object> items = ItemList();
             if (SelectedValue != null) OnSelectedValueChanged();
-            else if (_item != null && !items.Contains(_item)) Select(-1);
+            else if (_item != null && !ItemList().Contains(_item)) Select(-1);
         }
 
         List<object> ItemList()
@@ -91,7 +90,7 @@ namespace C1.Silverlight
             if (!Equals(oldItem, _item) && SelectedItemChanged != null) SelectedItemChanged(this, new PropertyChangedEventArgs<object>(oldItem, _item));
         }
 
-        // DisplayMemberPath / SelectedValuePath: a public property of the item, else its string indexer.
+        // SelectedValuePath: a public property of the item, else its string indexer.
         internal static object Read(object item, string path)
         {
             if (item == null || string.IsNullOrEmpty(path)) return item;

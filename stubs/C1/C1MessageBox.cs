@@ -28,11 +28,10 @@ namespace C1.Silverlight
             foreach (MessageBoxResult result in Answers(button))
             {
                 var b = new Button { Name = result.ToString(), Content = result.ToString() };
-                MessageBoxResult answer = result;
                 b.Click += delegate
                 {
-                    box.DialogResult = answer;
-                    if (callback != null) callback(answer);
+                    box.DialogResult = result;
+                    if (callback != null) callback(result);
                 };
                 buttons.Children.Add(b);
             }

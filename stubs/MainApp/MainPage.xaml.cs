@@ -1,5 +1,4 @@
 // Stand-in of the trading application's main page (IxtaVel.MainPage in IxtaVel.xap), shown after a login.
-using System;
 using System.Windows;
 using System.Windows.Controls;
 using C1.Silverlight;
@@ -21,7 +20,7 @@ namespace IxtaVel
             txtUser.Text = string.IsNullOrEmpty(User.GroupId)
                 ? "User: " + User.UserId
                 : "User: " + User.UserId + " (group " + User.GroupId + ")";
-            txtMode.Text = "Mode: " + ModeName(Convert.ToInt32(User.LoginMode));
+            txtMode.Text = "Mode: " + ModeName(User.LoginMode);
         }
 
         private static string ModeName(int loginMode)

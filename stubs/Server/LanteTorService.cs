@@ -40,10 +40,10 @@ namespace IxtaVel.Server
                     case Op.GetCipherType: return Answer("", data.Param("CIPHER_TYPE"), true);
                     case Op.GetSecretQuestions:
                         return Ok(Set(data.SecretQuestions.Select(q => Row("sSecretQuestion", q.Value, "nSecretQuestCode", q.Key))));
-                    case Op.ValidateUser: return Checked(u, f) ? Ok() : Fail("11001");
-                    case Op.ResetPassword: return Checked(u, f) ? ResetPassword(u, f["SendMode"]) : Fail("11001");
-                    case Op.UnlockAccount: return Checked(u, f) ? UnlockAccount(u) : Fail("11001");
-                    case Op.ResetCipher: return Checked(u, f) || (u != null && u.LoggedIn) ? ResetCipher(u) : Fail("11001");
+                    case Op.ValidateUser: return DetailsMatch(u, f) ? Ok() : Fail("11001");
+                    case Op.ResetPassword: return DetailsMatch(u, f) ? ResetPassword(u, f["SendMode"]) : Fail("11001");
+                    case Op.UnlockAccount: return DetailsMatch(u, f) ? UnlockAccount(u) : Fail("11001");
+                    case Op.ResetCipher: return DetailsMatch(u, f) || (u != null && u.LoggedIn) ? ResetCipher(u) : Fail("11001");
                     default: return Answer("", "Unknown operation " + request.OperationCode, false);
                 }
             }
@@ -147,7 +147,7 @@ namespace IxtaVel.Server
         SLDataSet HideRegenerate(bool hide) => Set(new[] { Row("HideRegenerate", hide ? "1" : "0") });
 
         /// <summary>The forgot-password check: user, e-mail and (when the site asks) secret question and answer.</summary>
-        bool Checked(SiteUser u, Fields f)
+        bool DetailsMatch(SiteUser u, Fields f)
         {
             return u != null && string.Equals(u.Email, f["EmailId"].Trim(), StringComparison.OrdinalIgnoreCase)
                 && (data.Param("SECRET_QUEANS_STATUS") != "ON" || u.SecretQuestionCode == f["SecretQuestionCode"]
@@ -227,17 +227,17 @@ namespace IxtaVel.Server
         /// <summary>The request's fields: Tables["0"].Rows[0]; a missing one reads as "".</summary>
         class Fields
         {
-            readonly Dictionary<string, string> f = new Dictionary<string, string>();
+            readonly Dictionary<string, string> _values = new Dictionary<string, string>();
 
             public Fields(SLDataSet set)
             {
                 SLDataTable t;
                 SLDataRow r;
                 if (set != null && set.Tables.TryGetValue("0", out t) && t.Rows.TryGetValue(0, out r))
-                    f = r.Fields;
+                    _values = r.Fields;
             }
 
-            public string this[string name] => f.GetValueOrDefault(name) ?? "";
+            public string this[string name] => _values.GetValueOrDefault(name) ?? "";
 
             public bool Flag(string name) => this[name] == "1";
         }

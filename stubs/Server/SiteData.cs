@@ -71,28 +71,28 @@ namespace IxtaVel.Server
             Func<string, string, IEnumerable<XElement>> read = (file, name) => XDocument.Load(Path.Combine(dir, file)).Root.Elements(name);
             SiteData d = new SiteData();
             foreach (XElement e in read("AppParams.xml", "add"))
-                d.AppParams[A(e, "key")] = A(e, "value");
+                d.AppParams[Attr(e, "key")] = Attr(e, "value");
             foreach (XElement e in read("Messages.xml", "Message"))
-                d.Messages[A(e, "Code")] = A(e, "Text");
+                d.Messages[Attr(e, "Code")] = Attr(e, "Text");
             foreach (XElement e in read("Users.xml", "User"))
             {
                 SiteUser u = new SiteUser();
                 foreach (FieldInfo fi in typeof(SiteUser).GetFields())
-                    if (fi.FieldType == typeof(string)) fi.SetValue(u, A(e, fi.Name));
-                    else if (fi.FieldType == typeof(bool)) fi.SetValue(u, A(e, fi.Name) == "1");
+                    if (fi.FieldType == typeof(string)) fi.SetValue(u, Attr(e, fi.Name));
+                    else if (fi.FieldType == typeof(bool)) fi.SetValue(u, Attr(e, fi.Name) == "1");
                 if (u.AuthVendorId == "") u.AuthVendorId = "0";
                 foreach (XElement p in e.Elements("Preference"))
-                    u.Preferences[A(p, "Key")] = A(p, "Value");
+                    u.Preferences[Attr(p, "Key")] = Attr(p, "Value");
                 d.Users.Add(u);
             }
             foreach (XElement e in read("Links.xml", "Link"))
                 d.Links.Add(e.Attributes().ToDictionary(a => a.Name.LocalName, a => a.Value));
             foreach (XElement e in read("SecretQuestions.xml", "Question"))
-                d.SecretQuestions.Add(new KeyValuePair<string, string>(A(e, "Code"), A(e, "Text")));
+                d.SecretQuestions.Add(new KeyValuePair<string, string>(Attr(e, "Code"), Attr(e, "Text")));
             return d;
         }
 
-        static string A(XElement e, string name)
+        static string Attr(XElement e, string name)
         {
             return (string)e.Attribute(name) ?? "";
         }

@@ -129,7 +129,7 @@ namespace System.Windows.Data
             return u.IsInstanceOfType(value) ? value : FromString(System.Convert.ToString(value, CultureInfo.InvariantCulture), u);
         }
 
-        static double D(string s) => double.Parse(s, NumberStyles.Float, CultureInfo.InvariantCulture);
+        static double ParseDouble(string s) => double.Parse(s, NumberStyles.Float, CultureInfo.InvariantCulture);
 
         /// <summary>A XAML attribute string as a value of type <paramref name="u"/>.</summary>
         internal static object FromString(string s, Type u)
@@ -140,18 +140,18 @@ namespace System.Windows.Data
             if (u == typeof(string) || u == typeof(object)) return s;
             if (u.IsEnum) return Enum.Parse(u, t, true);
             if (u == typeof(bool)) return bool.Parse(t);
-            if (u == typeof(double)) return D(t);
+            if (u == typeof(double)) return ParseDouble(t);
             if (u.IsPrimitive) return System.Convert.ChangeType(t, u, inv);
             if (u == typeof(Thickness))
             {
-                double[] d = Array.ConvertAll(t.Split(','), D);
+                double[] d = Array.ConvertAll(t.Split(','), ParseDouble);
                 return d.Length == 1 ? new Thickness(d[0]) : new Thickness(d[0], d[1], d[2], d[3]);
             }
             if (u == typeof(GridLength))
             {
                 if (t == "Auto") return GridLength.Auto;
-                if (t.EndsWith("*")) return new GridLength(t.Length == 1 ? 1.0 : D(t.TrimEnd('*')), GridUnitType.Star);
-                return new GridLength(D(t), GridUnitType.Pixel);
+                if (t.EndsWith("*")) return new GridLength(t.Length == 1 ? 1.0 : ParseDouble(t.TrimEnd('*')), GridUnitType.Star);
+                return new GridLength(ParseDouble(t), GridUnitType.Pixel);
             }
             if (u == typeof(Color)) return Color.Parse(t);
             if (u.IsAssignableFrom(typeof(SolidColorBrush))) return new SolidColorBrush(Color.Parse(t));

@@ -82,9 +82,7 @@ namespace System.Windows.Media.Imaging
 
         public void SetSource(Stream streamSource)
         {
-            var ms = new MemoryStream();
-            streamSource.CopyTo(ms);
-            Bytes = ms.ToArray();
+            Bytes = Application.ReadAll(streamSource);
         }
     }
 }
@@ -162,7 +160,7 @@ namespace System.Windows.Media.Animation
     {
         public double? From { get; set; }
         public double? To { get; set; }
-        internal override object FinalValue => (object)(AutoReverse ? From : To) ?? DependencyProperty.UnsetValue;
+        internal override object FinalValue => (AutoReverse ? From : To) ?? DependencyProperty.UnsetValue;
     }
 }
 

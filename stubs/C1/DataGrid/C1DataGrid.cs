@@ -11,13 +11,13 @@ namespace C1.Silverlight.DataGrid
     public class C1DataGrid : ItemsControl
     {
         readonly List<StackPanel> _rows = new List<StackPanel>();
-        Brush _rowForeground, _alternatingRowForeground, _headerForeground;
+        Brush _rowForeground, _alternatingRowForeground;
 
         public bool IsReadOnly { get; set; }
         public Brush RowForeground { get { return _rowForeground; } set { _rowForeground = value; Paint(); } }
         public Brush AlternatingRowForeground { get { return _alternatingRowForeground; } set { _alternatingRowForeground = value; Paint(); } }
         // No header row is built; the brush is kept.
-        public Brush HeaderForeground { get { return _headerForeground; } set { _headerForeground = value; } }
+        public Brush HeaderForeground { get; set; }
 
         protected override DependencyObject GetContainerForItemOverride()
         {

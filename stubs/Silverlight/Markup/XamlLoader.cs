@@ -88,8 +88,8 @@ namespace System.Windows.Markup
         static readonly ConcurrentDictionary<Type, PropertyInfo> ContentProps = new ConcurrentDictionary<Type, PropertyInfo>();
 
         readonly object component;
-        readonly Assembly Asm;
-        readonly string Path;
+        readonly Assembly assembly;
+        readonly string path;
         readonly List<object> chain;
         readonly Dictionary<string, object> names = new Dictionary<string, object>();
         bool rootSeen;
@@ -97,8 +97,8 @@ namespace System.Windows.Markup
         public XamlBuilder(object component, Assembly asm, string path, object[] outer)
         {
             this.component = component;
-            Asm = asm;
-            Path = path;
+            assembly = asm;
+            this.path = path;
             chain = outer == null ? new List<object>() : new List<object>(outer);
         }
 
@@ -146,7 +146,7 @@ namespace System.Windows.Markup
                 Exception inner = ex is TargetInvocationException && ex.InnerException != null ? ex.InnerException : ex;
                 if (inner is XamlParseException xpe && xpe.LineNumber > 0) ExceptionDispatchInfo.Capture(inner).Throw();
                 int line = ((IXmlLineInfo)e).LineNumber;
-                throw new XamlParseException(inner.Message + " [" + (Path ?? "XAML") + " line " + line + ", <" + e.Name.LocalName + ">]",
+                throw new XamlParseException(inner.Message + " [" + (path ?? "XAML") + " line " + line + ", <" + e.Name.LocalName + ">]",
                     line, inner is XamlParseException ? inner.InnerException : inner);
             }
         }
@@ -156,7 +156,7 @@ namespace System.Windows.Markup
         {
             XElement content = e.Elements().FirstOrDefault(c => !c.Name.LocalName.Contains('.'));
             object[] outer = chain.ToArray();
-            return () => content == null ? null : new XamlBuilder(component, Asm, Path, outer).Build(content, null) as DependencyObject;
+            return () => content == null ? null : new XamlBuilder(component, assembly, path, outer).Build(content, null) as DependencyObject;
         }
 
         void SetAttributes(XElement e, object obj)
@@ -334,15 +334,15 @@ namespace System.Windows.Markup
         {
             string ns = n.NamespaceName, name = n.LocalName;
             bool clr = ns.StartsWith("clr-namespace:");
-            string key = ns + "|" + name + (clr && !ns.Contains("assembly=") ? "|" + Asm?.FullName : "");
+            string key = ns + "|" + name + (clr && !ns.Contains("assembly=") ? "|" + assembly?.FullName : "");
             if (Types.TryGetValue(key, out Type t)) return t;
             if (ns == XNs) t = typeof(object).Assembly.GetType("System." + name);
             else if (!clr) t = RuntimeNamespaces.Select(r => Runtime.GetType(r + "." + name)).FirstOrDefault(x => x != null);
             else
             {
                 string full = ns.Split(';')[0].Substring("clr-namespace:".Length).Trim() + "." + name;
-                string asmName = ns.Split(';').Select(s => s.Trim()).FirstOrDefault(s => s.StartsWith("assembly="))?.Substring(9);
-                IEnumerable<Func<Assembly>> places = new Func<Assembly>[] { () => asmName != null ? XamlLoader.FindAssembly(asmName) : Asm, () => Runtime }
+                string asmName = ns.Split(';').Select(s => s.Trim()).FirstOrDefault(s => s.StartsWith("assembly="))?.Substring("assembly=".Length);
+                IEnumerable<Func<Assembly>> places = new Func<Assembly>[] { () => asmName != null ? XamlLoader.FindAssembly(asmName) : assembly, () => Runtime }
                     .Concat(XamlLoader.Visible.Select(a => (Func<Assembly>)(() => a)));
                 foreach (Func<Assembly> place in places)
                 {
