@@ -8,11 +8,6 @@ using Xunit;
 
 namespace Tests
 {
-    static class SiteUsers
-    {
-        public static SiteUser Get(Site site, string userId) => site.Server.Data.Users.First(u => u.UserId == userId);
-    }
-
     public class LoginTests
     {
         [Fact]
@@ -25,7 +20,7 @@ namespace Tests
                 string dump = site.Run("click btnCloseValidation", "type txtGroupID 2", "type txtPassword Trade@456", "click btnLogin", "wait", "dump");
                 Assert.Contains("txtUser \"User: TRADER2 (group G02)\"", dump);
                 Assert.Contains("txtMode \"Mode: Refresh\"", dump);
-                Assert.True(SiteUsers.Get(site, "TRADER2").LoggedIn);
+                Assert.True(site.Server.Data.FindUser("TRADER2", "").LoggedIn);
             }
         }
 
@@ -45,7 +40,7 @@ namespace Tests
                 Assert.Contains("- \"Invalid password. 2 attempt(s) left before the account is locked.\"", dump);
                 Assert.DoesNotContain("Please enter", dump);
                 Assert.Contains("txtPassword password=0", dump);
-                Assert.False(SiteUsers.Get(site, "TRADER1").LoggedIn);
+                Assert.False(site.Server.Data.FindUser("TRADER1", "").LoggedIn);
             }
         }
 
@@ -100,7 +95,7 @@ namespace Tests
                 Assert.Single(Regex.Matches(site.Run("type txtConfirmPwd New@12345", "click btnLogin", "wait", "dump"), "window \"Second Level Authentication\""));
                 dump = site.Run("type txtOTP 135790", "click btnOK", "wait", "dump");
                 Assert.Contains("txtUser \"User: EXPIRED1", dump);
-                Assert.Equal("New@12345", SiteUsers.Get(site, "EXPIRED1").Password);
+                Assert.Equal("New@12345", site.Server.Data.FindUser("EXPIRED1", "").Password);
             }
         }
     }
@@ -112,7 +107,7 @@ namespace Tests
         {
             using (Site site = Site.Start(data => data.Users.First(u => u.UserId == "OTP1").Preferences["Theme"] = "ThemesGreen.xap"))
             {
-                SiteUser user = SiteUsers.Get(site, "OTP1");
+                SiteUser user = site.Server.Data.FindUser("OTP1", "");
                 Assert.Contains("window \"Second Level Authentication\"", site.Login("OTP1", "Otp@12345"));
                 Assert.Contains("txtValidation \"Invalid 2FA code. 2 attempt(s) left.\"", site.Run("type txtOTP 000000", "click btnOK", "dump"));
 

@@ -15,7 +15,7 @@ using Xunit;
 
 namespace Tests
 {
-    /// <summary>Jobs 12 to 20 of issue 7.</summary>
+    /// <summary>Jobs 12 to 20 of README's list.</summary>
     public class ScreenTests
     {
         static string Themes() =>
@@ -145,9 +145,9 @@ namespace Tests
         }
 
         /// <summary>Writes each log line of the server to a callback.</summary>
-        class LogLines(Action<string> line) : StringWriter
+        class LogLines(Action<string> writeLine) : StringWriter
         {
-            public override void WriteLine(string value) => line(value);
+            public override void WriteLine(string value) => writeLine(value);
         }
 
         [Fact]

@@ -30,7 +30,7 @@ namespace Tests
             var site = new Site();
             if (changeWeb != null)
                 changeWeb(site._web = CopyWeb());
-            site.Server = SiteServer.Start(0, site._web ?? SiteServer.DefaultWebRoot(), TextWriter.Synchronized(site.Log), null);
+            site.Server = SiteServer.Start(0, site._web ?? SiteServer.DefaultWebRoot(), site.Log);
             setup?.Invoke(site.Server.Data);
             site.Host = HostSession.Start(new Uri(site.Server.BaseUri, "ClientBin/LoginScreen.xap").AbsoluteUri, query, oob);
             return site;
