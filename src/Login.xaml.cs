@@ -790,8 +790,7 @@ namespace IxtaVel
         private void txtNewPassword_GotFocus(object sender, RoutedEventArgs e)
         {
             //To type password even when keypad is on
-            PasswordBox passwordbox = sender as PasswordBox;
-            focussedPasswordBox = passwordbox;
+            focussedPasswordBox = sender as PasswordBox;
 
             if ((sender as PasswordBox).Name.Equals("txtNewPassword") && ConfigManager.PWD_STRENGTH.Equals("ON"))
             {
